@@ -535,19 +535,19 @@ namespace LidarGame
             p.GetComponent<Image>().raycastTarget = true;
             _pageMaps = p.gameObject;
 
-            var title = UiKit.Label(p, "CHOISIR UNE CARTE", 28, UiKit.TextMain, FontStyle.Bold, TextAnchor.MiddleCenter);
+            var title = UiKit.Label(pRt, "CHOISIR UNE CARTE", 28, UiKit.TextMain, FontStyle.Bold, TextAnchor.MiddleCenter);
             var titleRt = (RectTransform)title.transform;
             titleRt.anchorMin = new Vector2(0f, 1f); titleRt.anchorMax = new Vector2(1f, 1f);
             titleRt.pivot = new Vector2(0.5f, 1f); titleRt.offsetMin = new Vector2(0f, -56f); titleRt.offsetMax = new Vector2(0f, 0f);
 
-            _mapsStatus = UiKit.Label(p, "", 17, UiKit.TextDim, FontStyle.Normal, TextAnchor.MiddleCenter);  // message : overlay au centre (le scroll vit au-dessus)
+            _mapsStatus = UiKit.Label(pRt, "", 17, UiKit.TextDim, FontStyle.Normal, TextAnchor.MiddleCenter);  // message : overlay au centre (le scroll vit au-dessus)
             var stRt = (RectTransform)_mapsStatus.transform;
             stRt.anchorMin = new Vector2(0f, 0.5f); stRt.anchorMax = new Vector2(1f, 0.5f);
             stRt.pivot = new Vector2(0.5f, 0.5f); stRt.offsetMin = new Vector2(24f, -24f); stRt.offsetMax = new Vector2(-24f, 24f);
 
             // Zone scrollable : ScrollRect vertical (molette + glisser souris/tactile).
             // Viewport masqué (RectMask2D) ; Content = boutons empilés (VLG + CSF).
-            var sc = UiKit.NewRect("Scroll", p);
+            var sc = UiKit.NewRect("Scroll", pRt);
             sc.anchorMin = new Vector2(0f, 0f); sc.anchorMax = new Vector2(1f, 1f);
             sc.offsetMin = new Vector2(20f, 74f); sc.offsetMax = new Vector2(-20f, -64f);
             var scroll = sc.gameObject.AddComponent<ScrollRect>();
@@ -602,17 +602,17 @@ namespace LidarGame
             p.GetComponent<Image>().raycastTarget = true;
             _pageTuto = p.gameObject;
 
-            var title = UiKit.Label(p, "NOUVELLE PARTIE", 26, UiKit.TextMain, FontStyle.Bold, TextAnchor.UpperCenter);
+            var title = UiKit.Label(pRt, "NOUVELLE PARTIE", 26, UiKit.TextMain, FontStyle.Bold, TextAnchor.UpperCenter);
             var titleRt = (RectTransform)title.transform;
             titleRt.anchorMin = new Vector2(0f, 1f); titleRt.anchorMax = new Vector2(1f, 1f);
             titleRt.pivot = new Vector2(0.5f, 1f); titleRt.offsetMin = new Vector2(0f, -54f); titleRt.offsetMax = new Vector2(0f, -14f);
 
-            var ask = UiKit.Label(p, "Veux-tu suivre le tutoriel ?", 19, UiKit.TextDim, FontStyle.Normal, TextAnchor.UpperCenter);
+            var ask = UiKit.Label(pRt, "Veux-tu suivre le tutoriel ?", 19, UiKit.TextDim, FontStyle.Normal, TextAnchor.UpperCenter);
             var askRt = (RectTransform)ask.transform;
             askRt.anchorMin = new Vector2(0f, 1f); askRt.anchorMax = new Vector2(1f, 1f);
             askRt.pivot = new Vector2(0.5f, 1f); askRt.offsetMin = new Vector2(0f, -92f); askRt.offsetMax = new Vector2(0f, -58f);
 
-            var col = UiKit.NewRect("Col", p);
+            var col = UiKit.NewRect("Col", pRt);
             col.anchorMin = new Vector2(0f, 0f); col.anchorMax = new Vector2(1f, 1f);
             col.offsetMin = new Vector2(40, 26f); col.offsetMax = new Vector2(-40, -108f);
             var lg = col.gameObject.AddComponent<VerticalLayoutGroup>();
@@ -645,13 +645,13 @@ namespace LidarGame
             p.GetComponent<Image>().raycastTarget = true;
             _pageOptions = p.gameObject;
 
-            var title = UiKit.Label(p, "OPTIONS", 28, UiKit.TextMain, FontStyle.Bold, TextAnchor.MiddleCenter);
+            var title = UiKit.Label(pRt, "OPTIONS", 28, UiKit.TextMain, FontStyle.Bold, TextAnchor.MiddleCenter);
             var titleRt = (RectTransform)title.transform;
             titleRt.anchorMin = new Vector2(0f, 1f); titleRt.anchorMax = new Vector2(1f, 1f);
             titleRt.pivot = new Vector2(0.5f, 1f); titleRt.offsetMin = new Vector2(0f, -56f); titleRt.offsetMax = new Vector2(0f, 0f);
 
             // Colonne de lignes : espacée, 8 lignes dans le panel 560 de haut
-            var col = UiKit.NewRect("Rows", p);
+            var col = UiKit.NewRect("Rows", pRt);
             col.anchorMin = new Vector2(0f, 0f); col.anchorMax = new Vector2(1f, 1f);
             col.offsetMin = new Vector2(20f, 78f); col.offsetMax = new Vector2(-20f, -60f);
             var lg = col.gameObject.AddComponent<VerticalLayoutGroup>();   // lignes empilées : compactes, sans débordement

@@ -117,9 +117,7 @@ namespace LidarGame
         void QuitToMenu()
         {
             Resolve();
-            // checkpoint: false leaves the stored checkpoint as the resume point instead of the
-            // current position.
-            SaveSystem.SaveNow(_scan, checkpoint: false);  // reprendra a son checkpoint
+            SaveSystem.SaveNow(_scan);
             PlayerPrefs.Save();
             IsPaused = false;
             // timeScale is global and survives scene loads. Left at 0, the menu scene would load
