@@ -1,6 +1,5 @@
 // Stand-in for Unity's UI events (UnityEngine.Events, UnityEngine.EventSystems) and the Input System's UI module:
 // listeners, the selection and keyboard / gamepad navigation are computed for real.
-using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
