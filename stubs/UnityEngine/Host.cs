@@ -117,6 +117,12 @@ namespace UnityEngine
             Application.QuitRequested = false;
             Application.isFocused = true;
             Application.targetFrameRate = -1;
+            Screen.fullScreen = true;
+            QualitySettings.vSyncCount = 1;
+            Cursor.visible = true;
+            Cursor.lockState = CursorLockMode.None;
+            AudioListener.volume = 1f;
+            AudioListener.pause = false;
             InputHost.Reset();
             PlayerPrefs.Reload();
         }
