@@ -8,9 +8,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum HideFlags { None = 0, HideInHierarchy = 1 }
 
     public partial class Object
     {
@@ -43,11 +41,6 @@ namespace UnityEngine
             if (obj is null || obj._destroyed) return;
             Lifecycle.QueueDestroy(obj, t);
         }
-        public static void DestroyImmediate(Object obj)
-        {
-            if (obj is null || obj._destroyed) return;
-            Lifecycle.DestroyNow(obj);
-        }
         public static void DontDestroyOnLoad(Object target)
         {
             var go = target as GameObject ?? (target as Component)?.gameObject;
@@ -73,14 +66,6 @@ namespace UnityEngine
                 if (IsActiveObject(o)) return o;
             return null;
         }
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object
-        {
-            var list = new List<T>();
-            foreach (var o in AllLive<T>())
-                if (IsActiveObject(o)) list.Add(o);
-            return list.ToArray();
-        }
-
         static bool IsActiveObject(Object o)
         {
             if (o is GameObject g) return g.activeInHierarchy;
@@ -130,7 +115,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public Transform transform => _transform;
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !_destroyed && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
         public bool CompareTag(string t) => tag == t;
@@ -175,11 +159,6 @@ namespace UnityEngine
             foreach (var c in _components)
                 if (!c._destroyed && type.IsInstanceOfType(c)) return c;
             return null;
-        }
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
         }
         public T[] GetComponents<T>()
         {
@@ -251,7 +230,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
@@ -297,24 +275,11 @@ namespace UnityEngine
             Coroutines.Advance(co);
             return co;
         }
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null) return;
-            routine._done = true;
-            _coroutines.Remove(routine);
-        }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var co in _coroutines.ToArray())
-                if (co._stack.Count > 0 && co._stack.ToArray()[co._stack.Count - 1] == routine) StopCoroutine(co);
-        }
         public void StopAllCoroutines()
         {
             foreach (var co in _coroutines) co._done = true;
             _coroutines.Clear();
         }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
@@ -345,11 +310,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SpaceAttribute : Attribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class MinAttribute : Attribute { public MinAttribute(float min) { } }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TextAreaAttribute : Attribute { public TextAreaAttribute() { } public TextAreaAttribute(int minLines, int maxLines) { } }
 
     // The engine side of the life cycle: creation, messages, destruction and the per-frame passes.
     internal static class Lifecycle
@@ -583,7 +543,7 @@ namespace UnityEngine
         internal static GameObject Clone(GameObject src, Transform parent)
         {
             var go = new GameObject(src.name);
-            go.tag = src.tag; go.layer = src.layer;
+            go.tag = src.tag;
             if (parent != null) go.transform.SetParent(parent, false);
             go.transform.localPosition = src.transform.localPosition;
             go.transform.localRotation = src.transform.localRotation;

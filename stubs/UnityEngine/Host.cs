@@ -25,7 +25,6 @@ namespace UnityEngine
             s_scenes.Add((name, build));
         }
 
-        internal static string SceneName(int index) => index >= 0 && index < s_scenes.Count ? s_scenes[index].name : null;
         internal static void RequestScene(string name) { s_pendingScene = name; }
 
         // Calls the game's [RuntimeInitializeOnLoadMethod] methods around the first scene's load.
@@ -63,7 +62,7 @@ namespace UnityEngine
             finally { Lifecycle.DeferAwake = false; }
             Lifecycle.FlushDeferred();
             Time.LevelLoadTime = Time.time;
-            SceneManager.Loaded(name, index);
+            SceneManager.Loaded(name);
         }
 
         // One frame of 1/60 s.

@@ -2,7 +2,6 @@
 // Resources and SceneManager. Time is stepped by the host's frame loop.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Text.Json;
 
@@ -21,7 +20,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup => unscaledTime;
         public static float timeSinceLevelLoad => time - LevelLoadTime;
         public static int frameCount { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get => s_timeScale; set => s_timeScale = Math.Max(0f, value); }
         internal static float LevelLoadTime;
 
@@ -42,15 +40,12 @@ namespace UnityEngine
         }
     }
 
-    public enum RuntimePlatform { LinuxPlayer = 13, WindowsPlayer = 2, Android = 11, IPhonePlayer = 8 }
-
     public static class Application
     {
         public static int targetFrameRate { get; set; } = -1;
         public static bool isMobilePlatform => false;
         public static bool runInBackground { get; set; }
         public static bool isFocused { get; internal set; } = true;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static string version => "1.0";
         public static event Action<bool> focusChanged;
         internal static bool QuitRequested;
@@ -84,9 +79,6 @@ namespace UnityEngine
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.WriteLine("Error: " + message);
-        public static void LogException(Exception e) => Console.WriteLine("Exception: " + e);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
     }
 
     // Kept in prefs.json under persistentDataPath, written on Save and when the game quits.
@@ -126,7 +118,6 @@ namespace UnityEngine
 
         public static bool HasKey(string key) => Values.ints.ContainsKey(key) || Values.floats.ContainsKey(key) || Values.strings.ContainsKey(key);
         public static void DeleteKey(string key) { Values.ints.Remove(key); Values.floats.Remove(key); Values.strings.Remove(key); }
-        public static void DeleteAll() { s_store = new Store(); }
 
         public static void Save()
         {
@@ -147,14 +138,12 @@ namespace UnityEngine
             try { return JsonSerializer.Deserialize<T>(json, s_options); }
             catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message, e); }
         }
-        public static string ToJson(object obj) => JsonSerializer.Serialize(obj, obj.GetType(), s_options);
     }
 
     // No art ships with the stand-in: every load finds nothing, so the game's fallbacks run.
     public static class Resources
     {
         public static T Load<T>(string path) where T : Object => null;
-        public static Object Load(string path) => null;
     }
 }
 
@@ -165,9 +154,6 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; internal set; }
-        public int buildIndex { get; internal set; }
-        public bool isLoaded => name != null;
-        public bool IsValid() => name != null;
     }
 
     public static class SceneManager
@@ -177,11 +163,10 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => s_active;
         public static void LoadScene(string sceneName) => Host.RequestScene(sceneName);
-        public static void LoadScene(int buildIndex) => Host.RequestScene(Host.SceneName(buildIndex));
 
-        internal static void Loaded(string name, int index)
+        internal static void Loaded(string name)
         {
-            s_active = new Scene { name = name, buildIndex = index };
+            s_active = new Scene { name = name };
             sceneLoaded?.Invoke(s_active, LoadSceneMode.Single);
         }
     }
