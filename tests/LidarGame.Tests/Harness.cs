@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using UnityEngine;
@@ -64,15 +66,24 @@ namespace LidarGame.Tests
         /// <summary>Ends the run as the player does on quit (OnApplicationQuit, PlayerPrefs written).</summary>
         public static void Quit() => Host.Shutdown();
 
-        static void ResetStatics()
+        // The game's static fields as they stand when the program is loaded, put back on each start.
+        static readonly List<(FieldInfo field, object value)> s_initialStatics = new List<(FieldInfo, object)>();
+
+        [ModuleInitializer]
+        internal static void SnapshotStatics()
         {
             foreach (var t in typeof(Program).Assembly.GetTypes())
             {
                 if (t.ContainsGenericParameters) continue;
+                RuntimeHelpers.RunClassConstructor(t.TypeHandle);
                 foreach (var f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsLiteral && !f.IsInitOnly) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
-                t.TypeInitializer?.Invoke(null, null);
+                    if (!f.IsLiteral && !f.IsInitOnly) s_initialStatics.Add((f, f.GetValue(null)));
             }
+        }
+
+        static void ResetStatics()
+        {
+            foreach (var (field, value) in s_initialStatics) field.SetValue(null, value);
         }
 
         public static void Run(float seconds) => Host.RunSeconds(seconds);
