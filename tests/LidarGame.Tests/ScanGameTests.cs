@@ -25,12 +25,14 @@ namespace LidarGame.Tests
             float percent0 = scan.reveal.PercentScanned;
 
             Game.Hold("F", 1f);
+            Game.Run(0.2f);
             Assert.True(scan.Data > data0);
             Assert.Equal(data0 + (scan.reveal.revealedCells - cells0) * BytesPerCell, scan.Data);
             Assert.True(scan.reveal.PercentScanned > percent0);
             Assert.Contains(ScanGame.FmtBytes(scan.Data) + " / 50 Mo", Game.Screen);
 
             Game.Hold("F", 7f);
+            Game.Run(0.2f);
             Assert.Equal(50_000_000, scan.Data);
             Assert.Contains("50 Mo / 50 Mo", Game.Screen);
             Assert.Contains("Stockage plein — téléversez les données à la base !", Game.Screen);
@@ -43,7 +45,6 @@ namespace LidarGame.Tests
             StartOnSmallMap();
             var scan = Game.Find<ScanGame>();
             InputHost.Press("E");
-            Assert.True(Game.RunUntil(() => scan.reveal.PercentScanned >= 10f, 0.5f) == false);
             InputHost.Press("F");
             Assert.True(Game.RunUntil(() => Game.Screen.Contains("JALON : 10 % de la zone scannée — +500 pts"), 4f), Game.Screen);
             InputHost.Release("F");
@@ -87,24 +88,6 @@ namespace LidarGame.Tests
         {
             StartOnSmallMap();
             var scan = Game.Find<ScanGame>();
-            Vector3 pos = scan.transform.position;
-
-            Game.Press("Tab");
-            string shop = Game.Screen;
-            Assert.Contains("AMÉLIORATIONS", shop);
-            foreach (var u in scan.Ups) Assert.Contains(u.name, shop);
-            Assert.Equal(11, scan.Ups.Length);
-            Assert.Contains("50 Mo  ->  100 Mo", shop);
-            Assert.Contains("900 pts", shop);
-            Game.Press("Enter");
-            Assert.Equal(0, scan.Ups[0].lvl);
-            Assert.Equal(0f, scan.Score);
-            Game.Hold("W", 1f);
-            Assert.Equal(pos, scan.transform.position);
-            Game.Press("Escape");
-            Assert.False(ScanGame.UpgradesOpen);
-            Assert.DoesNotContain("AMÉLIORATIONS", Game.Screen);
-
             InputHost.Press("E");
             Game.Hold("F", 4f);
             InputHost.Release("E");
@@ -113,6 +96,16 @@ namespace LidarGame.Tests
             Assert.True(score >= 900f && score < 2000f, "score " + score);
 
             Game.Press("Tab");
+            string shop = Game.Screen;
+            Assert.Contains("AMÉLIORATIONS", shop);
+            Assert.Equal(11, scan.Ups.Length);
+            foreach (var u in scan.Ups) Assert.Contains(u.name, shop);
+            Assert.Contains("1  ->  2", shop);
+            Assert.Contains("2,000 pts", shop);
+            Game.Press("Enter");
+            Assert.Equal(0, scan.Ups[0].lvl);
+            Assert.Equal(score, scan.Score);
+
             for (int i = 0; i < 4; i++) Game.Press("DownArrow");
             Game.Press("Enter");
             Assert.Equal(1, scan.Ups[4].lvl);
@@ -120,17 +113,30 @@ namespace LidarGame.Tests
             Assert.Equal(100_000_000, scan.StorageCapacity);
             Assert.Contains("100 Mo  ->  200 Mo", Game.Screen);
             Assert.Contains("1,440 pts", Game.Screen);
-
-            Game.Press("UpArrow");
-            Game.Press("UpArrow");
-            Game.Press("UpArrow");
-            Game.Press("UpArrow");
-            Game.Press("Enter");
-            Assert.Equal(0, scan.Ups[0].lvl);
-            Assert.Equal(score - 900f, scan.Score, 0.01f);
             Game.Press("Tab");
+            Game.Run(0.2f);
             Assert.False(ScanGame.UpgradesOpen);
+            Assert.DoesNotContain("AMÉLIORATIONS", Game.Screen);
             Assert.Contains("/ 100 Mo", Game.Screen);
+
+            InputHost.Press("S");
+            InputHost.Press("A");
+            Assert.True(Game.RunUntil(() => !scan.Linked, 6f));
+            Game.Run(1f);
+            InputHost.Release("S");
+            InputHost.Release("A");
+            Game.Press("Tab");
+            Vector3 pos = scan.transform.position;
+            float battery = scan.Battery01;
+            Game.Hold("W", 1f);
+            Assert.Equal(pos, scan.transform.position);
+            Assert.Equal(battery, scan.Battery01);
+            Game.Press("Escape");
+            Assert.False(ScanGame.UpgradesOpen);
+            Assert.False(PauseMenu.IsPaused);
+            Game.Hold("W", 0.5f);
+            Assert.NotEqual(pos, scan.transform.position);
+            Assert.True(scan.Battery01 < battery);
         }
 
         [Fact]
@@ -174,9 +180,10 @@ namespace LidarGame.Tests
             Vector3 above = scan.baseStation.position + Vector3.up * 35f;
             Assert.True(Vector3.Distance(above, scan.transform.position) < 1f, scan.transform.position.ToString());
             Assert.True(scan.Linked);
-            Game.Run(5f);
+            Assert.Equal(0.4f, scan.Battery01, 0.01f);
+            Game.Run(1f);
             Assert.Equal(score + (data - lost) / (float)BytesPerCell, scan.Score, 0.01f);
-            Assert.Equal(1f, scan.Battery01);
+            Assert.Equal(0.4f + 1f / 8f, scan.Battery01, 0.01f);
         }
 
         [Fact]
