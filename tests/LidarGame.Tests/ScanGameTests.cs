@@ -210,7 +210,6 @@ namespace LidarGame.Tests
             Assert.True(scan.Data > 0);
 
             string log = CaptureLog(() => Game.Press("Escape"));
-            Assert.True(SaveSystem.Enabled, "disabled");
             Assert.Contains("[LidarGame] partie sauvegardee", log);
             Assert.True(File.Exists(Path.Combine(Game.Data, "lidargame.sav")));
             float score = scan.Score;
@@ -225,7 +224,7 @@ namespace LidarGame.Tests
             log = CaptureLog(() =>
             {
                 Game.Click("CONTINUER LA PARTIE");
-                Assert.True(Game.RunUntil(() => Game.Find<ScanGame>()?.Ups != null, 10f));
+                WaitForScanGame();
             });
             Assert.Contains($"[LidarGame] progression restauree : score {(long)score:n0}, {ScanGame.FmtBytes(data)} en stockage", log);
             var restored = Game.Find<ScanGame>();
@@ -233,6 +232,7 @@ namespace LidarGame.Tests
             Assert.Equal(data, restored.Data);
             Assert.Equal(1, restored.Ups[2].lvl);
             Assert.Equal(cells, restored.reveal.revealedCells);
+            Assert.Empty(Host.Errors);
             Assert.True(Vector3.Distance(pos, restored.transform.position) < 0.01f, restored.transform.position.ToString());
         }
 
@@ -259,7 +259,14 @@ namespace LidarGame.Tests
             Game.Run(0.7f);
             Assert.Equal(Vector2.zero, InputHost.MotorSpeeds);
 
-            Rumble.Enabled = false;
+            Game.Press("Escape");
+            Game.Click("Paramètres");
+            for (int i = 0; i < 40 && !Game.Screen.Contains("Vibrations manette\n> OUI"); i++) Game.Press("DownArrow");
+            Game.Press("Enter");
+            Assert.Contains("Vibrations manette\n> NON", Game.Screen);
+            Game.Press("Escape");
+            Game.Press("Escape");
+            Assert.False(PauseMenu.IsPaused);
             InputHost.Press("rightTrigger");
             Game.Run(0.5f);
             Assert.Equal(Vector2.zero, InputHost.MotorSpeeds);
@@ -394,6 +401,12 @@ namespace LidarGame.Tests
             if (install != null) install();
             else if (!keepData) Game.InstallMap(points: points);
             UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
+            WaitForScanGame();
+            Game.Run(0.5f);
+        }
+
+        static void WaitForScanGame()
+        {
             var clock = System.Diagnostics.Stopwatch.StartNew();
             while (Game.Find<ScanGame>()?.Ups == null && clock.Elapsed.TotalSeconds < 10)
             {
@@ -401,7 +414,6 @@ namespace LidarGame.Tests
                 System.Threading.Thread.Sleep(1);
             }
             Assert.True(Game.Find<ScanGame>()?.Ups != null, "no ScanGame\n" + Game.Screen);
-            Game.Run(0.5f);
         }
 
         // A new run of the program. Game.Start zeroes the game's statics and calls
