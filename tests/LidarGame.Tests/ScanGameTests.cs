@@ -433,6 +433,7 @@ namespace LidarGame.Tests
             }
         }
 
+        // A full charge lasts 300 s of flight, so the battery is set close to each threshold.
         static void SetBatterySeconds(ScanGame scan, float seconds) =>
             typeof(ScanGame).GetField("_battery", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(scan, seconds);
 
