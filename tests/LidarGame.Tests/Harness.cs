@@ -42,25 +42,37 @@ namespace LidarGame.Tests
             RunUntil(() => Screen.Contains("NOUVEAU JEU") || Screen.Contains("CONTINUER"), 6f);
         }
 
-        /// <summary>A map of n × n tiles installed as a finished download would leave it.</summary>
-        public static void InstallMap(int n = 3, int version = 2, int points = 20000)
+        /// <summary>A map of n × n tiles of the given size, installed as a finished download would leave it.</summary>
+        public static void InstallMap(int n = 3, int version = 2, int points = 20000, float size = 1000f)
         {
             string dir = Path.Combine(Data, "baked_tiles");
             Directory.CreateDirectory(dir);
             for (int x = 0; x < n; x++)
                 for (int y = 0; y < n; y++)
-                    File.WriteAllBytes(Path.Combine(dir, $"tile_{x}_{y}.bin"), Tiles.Make(version, x * 1000f, y * 1000f, 1000f, points, x * 31 + y));
+                    File.WriteAllBytes(Path.Combine(dir, $"tile_{x}_{y}.bin"), Tiles.Make(version, x * size, y * size, size, points, x * 31 + y));
             File.WriteAllText(Path.Combine(dir, "download_complete.txt"), "ok");
         }
 
         /// <summary>A new run straight into the "Game" scene on an installed map, once the drone is ready.</summary>
-        public static void StartInGame(int n = 3, int version = 2, int points = 20000, bool keepData = false)
+        public static void StartInGame(int n = 3, int version = 2, int points = 20000, float size = 1000f, bool keepData = false)
         {
             Start(keepData: keepData);
-            if (!keepData) InstallMap(n, version, points);
+            if (!keepData) InstallMap(n, version, points, size);
             UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
-            Assert.True(RunUntil(() => Find<ScanGame>() != null, 10f), "no ScanGame\n" + Screen);
+            WaitForDrone();
             Run(0.5f);
+        }
+
+        /// <summary>Steps until the drone's ScanGame is ready; the tile catalogue is read off the main thread, so this waits in real time.</summary>
+        public static void WaitForDrone()
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (Find<ScanGame>()?.Ups == null && clock.Elapsed.TotalSeconds < 10)
+            {
+                Host.Step();
+                Thread.Sleep(1);
+            }
+            Assert.True(Find<ScanGame>()?.Ups != null, "no ScanGame\n" + Screen);
         }
 
         /// <summary>Ends the run as the player does on quit (OnApplicationQuit, PlayerPrefs written).</summary>

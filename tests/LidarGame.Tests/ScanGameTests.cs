@@ -15,7 +15,7 @@ namespace LidarGame.Tests
         [Fact]
         public void HoldingFRevealsCellsIntoStorageUntilItIsFull()
         {
-            StartInGame(points: 60000);
+            Game.StartInGame(points: 60000);
             var scan = Game.Find<ScanGame>();
             InputHost.Press("LeftShift");
             InputHost.Press("W");
@@ -58,7 +58,7 @@ namespace LidarGame.Tests
         [Fact]
         public void DataCarriedBackToTheBaseUploadsIntoTheScore()
         {
-            StartInGame();
+            Game.StartInGame();
             var scan = Game.Find<ScanGame>();
             InputHost.Press("W");
             Assert.True(Game.RunUntil(() => !scan.Linked, 6f));
@@ -142,7 +142,7 @@ namespace LidarGame.Tests
         [Fact]
         public void FlatBatteryLandsTheDroneAndLosesHalfTheData()
         {
-            StartInGame();
+            Game.StartInGame();
             var scan = Game.Find<ScanGame>();
             InputHost.Press("W");
             Assert.True(Game.RunUntil(() => !scan.Linked, 6f));
@@ -218,13 +218,13 @@ namespace LidarGame.Tests
             int cells = scan.reveal.revealedCells;
             Game.Quit();
 
-            Start(keepData: true);
+            Game.Start(keepData: true);
             Assert.True(Game.RunUntil(() => Game.Screen.Contains("CONTINUER"), 6f));
             Assert.Contains("> CONTINUER LA PARTIE", Game.Screen);
             log = CaptureLog(() =>
             {
                 Game.Click("CONTINUER LA PARTIE");
-                WaitForScanGame();
+                Game.WaitForDrone();
             });
             Assert.Contains($"[LidarGame] progression restauree : score {(long)score:n0}, {ScanGame.FmtBytes(data)} en stockage", log);
             var restored = Game.Find<ScanGame>();
@@ -239,7 +239,7 @@ namespace LidarGame.Tests
         [Fact]
         public void GamepadRumblesOnScanEventsAndBuzzesOnF9()
         {
-            StartInGame();
+            Game.StartInGame();
             InputHost.ConnectGamepad();
             Game.Frame();
             Assert.Equal(Vector2.zero, InputHost.MotorSpeeds);
@@ -275,7 +275,7 @@ namespace LidarGame.Tests
         [Fact]
         public void TouchSticksFlyTheDroneWhenTouchUiIsForced()
         {
-            StartInGame();
+            Game.StartInGame();
             var drone = Game.Find<VehicleController>();
             drone.forceTouchUI = true;
             InputHost.ConnectTouchscreen();
@@ -373,65 +373,24 @@ namespace LidarGame.Tests
         [Fact]
         public void SaveOfAnotherMapIsIgnored()
         {
-            StartInGame();
+            Game.StartInGame();
             Game.Quit();
             Assert.True(File.Exists(Path.Combine(Game.Data, "lidargame.sav")));
             Directory.Delete(Path.Combine(Game.Data, "baked_tiles"), true);
 
-            string log = CaptureLog(() => StartOnSmallMap(keepData: true));
+            string log = CaptureLog(() =>
+            {
+                Game.Start(keepData: true);
+                Game.InstallMap(points: 2000, size: 100f);
+                UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
+                Game.WaitForDrone();
+            });
             Assert.Contains("[LidarGame] sauvegarde d'une autre zone (tuiles differentes) -> ignoree", log);
             Assert.DoesNotContain("progression restauree", log);
         }
 
         // 3 × 3 tiles of 100 m, nearly every 5 m cell occupied; the drone spawns over the middle tile.
-        static void StartOnSmallMap(bool keepData = false) => StartInGame(keepData, () =>
-        {
-            string dir = Path.Combine(Game.Data, "baked_tiles");
-            Directory.CreateDirectory(dir);
-            for (int x = 0; x < 3; x++)
-                for (int y = 0; y < 3; y++)
-                    File.WriteAllBytes(Path.Combine(dir, $"tile_{x}_{y}.bin"), Tiles.Make(2, x * 100f, y * 100f, 100f, 2000, x * 31 + y));
-            File.WriteAllText(Path.Combine(dir, "download_complete.txt"), "ok");
-        });
-
-        // As Game.StartInGame, but waits in real time for the tile catalogue built off the main thread.
-        static void StartInGame(bool keepData = false, Action install = null, int points = 20000)
-        {
-            Start(keepData);
-            if (install != null) install();
-            else if (!keepData) Game.InstallMap(points: points);
-            UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
-            WaitForScanGame();
-            Game.Run(0.5f);
-        }
-
-        static void WaitForScanGame()
-        {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (Game.Find<ScanGame>()?.Ups == null && clock.Elapsed.TotalSeconds < 10)
-            {
-                Game.Frame();
-                System.Threading.Thread.Sleep(1);
-            }
-            Assert.True(Game.Find<ScanGame>()?.Ups != null, "no ScanGame\n" + Game.Screen);
-        }
-
-        // A new run of the program. Game.Start zeroes the game's statics and calls
-        // ConstructorInfo.Invoke on their type initializers, which does not run an initializer a
-        // second time on .NET 10, so the initialized ones (SaveSystem.Enabled = true, InputShim's
-        // free touch ids = -1...) are set again here.
-        static void Start(bool keepData = false)
-        {
-            Game.Start(keepData: keepData);
-            foreach (var t in new[] { typeof(SaveSystem), typeof(InputShim), typeof(HudSafeArea), typeof(ScanGame) })
-            {
-                var init = new System.Reflection.Emit.DynamicMethod("init", null, Type.EmptyTypes, t.Module, true);
-                var il = init.GetILGenerator();
-                il.Emit(System.Reflection.Emit.OpCodes.Call, t.TypeInitializer);
-                il.Emit(System.Reflection.Emit.OpCodes.Ret);
-                init.Invoke(null, null);
-            }
-        }
+        static void StartOnSmallMap() => Game.StartInGame(points: 2000, size: 100f);
 
         // A full charge lasts 300 s of flight, so the battery is set close to each threshold.
         static void SetBatterySeconds(ScanGame scan, float seconds) =>
