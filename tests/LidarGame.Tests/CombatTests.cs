@@ -1,0 +1,273 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using LidarGame;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace LidarGame.Tests
+{
+    public class CombatTests
+    {
+        static ScanGame Scan => Game.Find<ScanGame>();
+        static Transform Drone => Scan.transform;
+
+        static Vector3 Flat(Vector3 v) { v.y = 0f; return v.normalized; }
+        static Vector3 Ahead(float metres) => Drone.position + Flat(Drone.forward) * metres;
+
+        // The tile catalogue is built on a worker thread, so the wait runs in real time as well as in frames.
+        static void EnterGame(int n, int points = 3000, bool keepData = false)
+        {
+            Game.Start(keepData: keepData);
+            RestoreStaticInitialisers();
+            if (!keepData) Game.InstallMap(n, 2, points);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (Game.Find<ScanGame>() == null && clock.Elapsed.TotalSeconds < 20)
+            {
+                System.Threading.Thread.Sleep(1);
+                Game.Frame();
+            }
+            Assert.True(Game.Find<ScanGame>() != null, "no ScanGame\n" + Game.Screen);
+            Game.Run(0.5f);
+        }
+
+        // Game.Start zeroes the game's statics but cannot rerun their initialisers (a type initialiser runs once).
+        static void RestoreStaticInitialisers()
+        {
+            const BindingFlags flags = BindingFlags.Static | BindingFlags.NonPublic;
+            SaveSystem.Enabled = true;
+            typeof(SaveSystem).GetField("_lastSave", flags).SetValue(null, -999f);
+            typeof(HudSafeArea).GetField("_maxAspect", flags).SetValue(null, -1f);
+            typeof(InputShim).GetField("_lId", flags).SetValue(null, -1);
+            typeof(InputShim).GetField("_rId", flags).SetValue(null, -1);
+        }
+
+        static void Shows(string text) => Assert.True(Game.Screen.Contains(text), "not on screen: " + text + "\n" + Game.Screen);
+
+        static void HoldFireUntil(System.Func<bool> done, float seconds)
+        {
+            InputHost.Press("F");
+            Game.RunUntil(done, seconds);
+            InputHost.Release("F");
+            Game.Frame();
+        }
+
+        static List<Vector3> AnomalyPositions()
+        {
+            var list = (IList)typeof(AnomalyManager).GetField("_list", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(AnomalyManager.Instance);
+            return list.Cast<object>().Select(a => (Vector3)a.GetType().GetField("pos").GetValue(a)).ToList();
+        }
+
+        [Fact]
+        public void LockAndFireInCombatModeDestroysATower()
+        {
+            EnterGame(3);
+            var em = EnemyManager.Instance;
+            Assert.Empty(em.Enemies);
+            var tower = em.SpawnTowerAt(Ahead(160f), 1, 0);
+            Game.Run(0.3f);
+            Shows("Nv 1");
+            Assert.NotNull(GameObject.Find("reticle"));
+
+            Game.Press("Digit2");
+            Shows("Mode COMBAT — tir laser");
+            Assert.Null(GameObject.Find("reticle"));
+            Game.Press("R");
+            Assert.Same(tower, em.LockTarget);
+            float score = Scan.Score;
+            HoldFireUntil(() => !tower.alive, 4f);
+            Game.Run(0.1f);
+
+            Assert.False(tower.alive, "tower left at " + tower.hp);
+            Shows("Tour ennemie détruite (Nv 1) — +400 pts");
+            Assert.Equal(score + 400f, Scan.Score);
+            Assert.NotNull(Game.Find<EnemyBurst>());
+            Game.Press("Digit1");
+            Shows("Mode SCAN — relevé LiDAR");
+            Assert.NotNull(GameObject.Find("reticle"));
+        }
+
+        [Fact]
+        public void BossStaysShieldedUntilItsLastTowerFalls()
+        {
+            EnterGame(3);
+            var em = EnemyManager.Instance;
+            var right = new Vector3(Drone.forward.z, 0f, -Drone.forward.x).normalized;
+            var tower = em.SpawnTowerAt(Drone.position + right * 250f, 1, 3);
+            var boss = em.SpawnBossAt(Ahead(120f) + Vector3.down * 45f, 1, 3, true);
+            Game.Frame();
+            Shows("BOSS  ·  Nv 1");
+            Shows("BOUCLIER ACTIF — détruis les tours du bastion");
+
+            Game.Press("Digit2");
+            Game.Press("R");
+            Assert.Same(boss, em.LockTarget);
+            HoldFireUntil(() => boss.flashUntil > 0f, 2f);
+            Assert.True(boss.flashUntil > 0f, "no bolt reached the boss");
+            Assert.Equal(boss.maxHp, boss.hp);
+
+            em.Damage(tower, tower.hp, tower.pos);
+            Game.Run(0.1f);
+            Assert.False(boss.shielded);
+            Shows("Bouclier du boss neutralisé — attaque-le !");
+            Shows("VULNÉRABLE");
+            HoldFireUntil(() => boss.hp < boss.maxHp, 2f);
+            Assert.True(boss.hp < boss.maxHp);
+        }
+
+        [Fact]
+        public void EnemyFireWearsTheHullWhichRegeneratesAndAtZeroSendsTheDroneHomeWithoutItsData()
+        {
+            EnterGame(3);
+            var scan = Scan;
+            Drone.position = scan.baseStation.position + new Vector3(-400f, 80f, -400f);
+            Game.Hold("F", 0.6f);
+            Assert.True(scan.Data > 0);
+
+            var em = EnemyManager.Instance;
+            var enemy = em.SpawnDroneNear(Ahead(90f), 3);
+            Assert.True(Game.RunUntil(() => scan.Health01 < 1f, 6f), "the enemy drone never hit the hull");
+            em.Damage(enemy, enemy.hp, enemy.pos);
+            Game.Run(0.5f);
+            float hurt = scan.Health01;
+            Game.Run(4.5f);
+            Assert.Equal(hurt, scan.Health01);
+            Game.Run(2f);
+            Assert.True(scan.Health01 > hurt);
+
+            long data = scan.Data;
+            scan.HitPlayer(1000f);
+            Game.Run(0.1f);
+            Shows("APPAREIL ABATTU — rapatriement d'urgence, données perdues");
+            Game.Run(3f);
+            Assert.Equal(0, scan.Data);
+            Assert.Equal(1f, scan.Health01);
+            Assert.True(scan.Linked);
+            Shows("Drone rapatrié — " + ScanGame.FmtBytes(data) + " de données perdues dans l'incident");
+        }
+
+        [Fact]
+        public void ScanningAnAnomalyResolvesItWithABeaconAndItStaysResolvedAfterContinue()
+        {
+            EnterGame(3);
+            var am = AnomalyManager.Instance;
+            Vector3 a = AnomalyPositions()[0];
+            float ground = Scan.reveal.GroundHeightNear(a.x, a.z, 0f);
+            Drone.rotation = Quaternion.identity;
+            Drone.position = new Vector3(a.x, ground + 40f, a.z - 47f);
+            Game.Run(0.5f);
+            Shows("Signature inconnue détectée — scanne la zone pour la résoudre");
+
+            HoldFireUntil(() => am.ResolvedCount == 1, 3f);
+            Assert.Equal(1, am.ResolvedCount);
+            Assert.Matches("ANOMALIE RÉSOLUE : .+ — \\+[0-9  ,.]+ pts", Game.Screen);
+            Assert.NotNull(Game.Find<AnomalyBeacon>());
+            Game.Run(0.2f);
+            Shows($"ANOMALIES 1/{am.Total}");
+
+            Game.Press("Escape");
+            Game.Quit();
+            EnterGame(3, keepData: true);
+            Assert.Equal(1, AnomalyManager.Instance.ResolvedCount);
+            Assert.True(AnomalyManager.Instance.IsResolved(0));
+            Shows($"ANOMALIES 1/{am.Total}");
+        }
+
+        [Fact]
+        public void SegmentHitReturnsTheFirstLiveEnemyOnTheShot()
+        {
+            EnterGame(3);
+            var em = EnemyManager.Instance;
+            var near = em.SpawnDroneNear(new Vector3(1000f, 300f, 1100f), 1);
+            var far = em.SpawnDroneNear(new Vector3(1000f, 300f, 1200f), 1);
+            Vector3 from = new Vector3(1000f, 300.5f, 1000f), to = new Vector3(1000f, 300.5f, 1300f);
+
+            Assert.Same(near, em.SegmentHit(from, to));
+            Assert.Same(far, em.SegmentHit(to, from));
+            Assert.Null(em.SegmentHit(from + Vector3.right * 3f, to + Vector3.right * 3f));
+            Assert.Same(near, em.SegmentHit(from + Vector3.right * 2.5f, to + Vector3.right * 2.5f));
+            Assert.Null(em.SegmentHit(from, from + Vector3.forward * 90f));
+            near.alive = false;
+            Assert.Same(far, em.SegmentHit(from, to));
+        }
+
+        [Fact]
+        public void DamageLowersHealthKillsOnceAndSparesAShieldedBoss()
+        {
+            EnterGame(3);
+            var em = EnemyManager.Instance;
+            var scan = Scan;
+            var tower = em.SpawnTowerAt(new Vector3(800f, 0f, 800f), 2, 5);
+            var boss = em.SpawnBossAt(new Vector3(600f, 0f, 600f), 1, 6, true);
+            float score = scan.Score;
+
+            em.Damage(boss, 500f, boss.pos);
+            Assert.Equal(boss.maxHp, boss.hp);
+            Assert.True(boss.alive);
+
+            em.Damage(tower, 100f, tower.pos);
+            Assert.Equal(60f, tower.hp);
+            Assert.True(tower.alive);
+            em.Damage(tower, 60f, tower.pos);
+            Assert.False(tower.alive);
+            em.Damage(tower, 60f, tower.pos);
+            Assert.Equal(score + 800f, scan.Score);
+            Game.Run(0.1f);
+            Assert.DoesNotContain(tower, em.Enemies);
+            Shows("Tour ennemie détruite (Nv 2) — +800 pts");
+        }
+
+        [Theory]
+        [InlineData(new[] { 0.90f, 400f, 0.85f, 100f }, 1)]
+        [InlineData(new[] { 0.99f, 600f, 0.50f, 50f }, 0)]
+        [InlineData(new[] { 1.00f, 710f, 0.30f, 300f }, -1)]
+        [InlineData(new[] { 1.00f, 720f, 0.50f, 300f }, 1)]
+        [InlineData(new[] { -0.50f, 50f }, -1)]
+        public void LockTakesTheBestAlignedEnemyWithADistancePenalty(float[] cosAndDist, int expected)
+        {
+            EnterGame(3);
+            var em = EnemyManager.Instance;
+            Vector3 from = new Vector3(1500f, 400f, 1500f), aim = Vector3.forward;
+            var drones = new List<Drone>();
+            for (int i = 0; i < cosAndDist.Length; i += 2)
+            {
+                float c = cosAndDist[i], s = Mathf.Sqrt(1f - c * c);
+                drones.Add(em.SpawnDroneNear(from + new Vector3(s, 0f, c) * cosAndDist[i + 1], 1));
+            }
+
+            em.ToggleLock(from, aim);
+            Assert.Same(expected < 0 ? null : drones[expected], em.LockTarget);
+            em.ToggleLock(from, aim);
+            Assert.Null(em.LockTarget);
+        }
+
+        [Fact]
+        public void TheSaveKeepsDestroyedTowersAndTheUnshieldedBossOfAClearedZone()
+        {
+            EnterGame(4, 1500);
+            var em = EnemyManager.Instance;
+            int placed = em.PersistCount;
+            var guards = em.Enemies.OfType<Tower>().Where(t => t.sectorKey == 0).ToList();
+            Assert.NotEmpty(guards);
+            Assert.True(em.Enemies.OfType<Boss>().Single(b => b.zone == 0).shielded);
+            var ids = guards.Select(t => t.persistId).ToList();
+            foreach (var t in guards) em.Damage(t, t.hp, t.pos);
+            Game.Frame();
+            int left = em.Enemies.Count;
+
+            Game.Press("Escape");
+            Game.Quit();
+            EnterGame(4, keepData: true);
+            em = EnemyManager.Instance;
+            Assert.Equal(placed, em.PersistCount);
+            Assert.Equal(left, em.Enemies.Count);
+            Assert.All(ids, id => Assert.True(em.IsDestroyed(id)));
+            Assert.DoesNotContain(em.Enemies, e => ids.Contains(e.persistId));
+            Assert.False(em.Enemies.OfType<Boss>().Single(b => b.zone == 0).shielded);
+            Assert.All(em.Enemies.OfType<Boss>().Where(b => b.zone != 0 && em.Enemies.OfType<Tower>().Any(t => t.sectorKey == b.zone)), b => Assert.True(b.shielded));
+        }
+    }
+}
