@@ -16,6 +16,7 @@ namespace LidarGame.Tests
 
         static Vector3 Flat(Vector3 v) { v.y = 0f; return v.normalized; }
         static Vector3 Ahead(float metres) => Drone.position + Flat(Drone.forward) * metres;
+        static Vector3 OnGround(Vector3 p) => new Vector3(p.x, Tiles.Height(p.x, p.z), p.z);
 
         // The tile catalogue is built on a worker thread, so the wait runs in real time as well as in frames.
         static void EnterGame(int n, int points = 3000, bool keepData = false)
@@ -67,7 +68,7 @@ namespace LidarGame.Tests
             EnterGame(3);
             var em = EnemyManager.Instance;
             Assert.Empty(em.Enemies);
-            var tower = em.SpawnTowerAt(Ahead(160f), 1, 0);
+            var tower = em.SpawnTowerAt(OnGround(Ahead(160f)), 1, 0);
             Game.Run(0.3f);
             Shows("Nv 1");
             Assert.NotNull(GameObject.Find("reticle"));
@@ -152,7 +153,7 @@ namespace LidarGame.Tests
         [Fact]
         public void ScanningAnAnomalyResolvesItWithABeaconAndItStaysResolvedAfterContinue()
         {
-            EnterGame(3);
+            EnterGame(3, 20000);
             var am = AnomalyManager.Instance;
             Vector3 a = AnomalyPositions()[0];
             float ground = Scan.reveal.GroundHeightNear(a.x, a.z, 0f);
