@@ -18,7 +18,7 @@ namespace LidarGame.Tests
         static Vector3 Ahead(float metres) => Drone.position + Flat(Drone.forward) * metres;
         static Vector3 OnGround(Vector3 p) => new Vector3(p.x, Tiles.Height(p.x, p.z), p.z);
 
-        // The tile catalogue is built on a worker thread, so the wait runs in real time as well as in frames.
+        // The tile catalogue is built on a worker thread: frames are stepped at real pace until the drone is there.
         static void EnterGame(int n, int points = 3000, bool keepData = false)
         {
             Game.Start(keepData: keepData);
@@ -28,7 +28,7 @@ namespace LidarGame.Tests
             var clock = System.Diagnostics.Stopwatch.StartNew();
             while (Game.Find<ScanGame>() == null && clock.Elapsed.TotalSeconds < 20)
             {
-                System.Threading.Thread.Sleep(1);
+                System.Threading.Thread.Sleep(16);
                 Game.Frame();
             }
             Assert.True(Game.Find<ScanGame>() != null, "no ScanGame\n" + Game.Screen);

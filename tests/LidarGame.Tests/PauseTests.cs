@@ -1,0 +1,171 @@
+using System.Reflection;
+using LidarGame;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace LidarGame.Tests
+{
+    public class PauseTests
+    {
+        // The tile catalogue is built on a worker thread: frames are stepped at real pace until the drone is there.
+        static void EnterGame(bool keepData = false)
+        {
+            Game.Start(keepData: keepData);
+            RestoreStaticInitialisers();
+            if (!keepData) Game.InstallMap(3, 2, 3000);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
+            WaitForGame();
+        }
+
+        static void WaitForGame()
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (Game.Find<ScanGame>() == null && clock.Elapsed.TotalSeconds < 20)
+            {
+                System.Threading.Thread.Sleep(16);
+                Game.Frame();
+            }
+            Assert.True(Game.Find<ScanGame>() != null, "no ScanGame\n" + Game.Screen);
+            Game.Run(0.5f);
+        }
+
+        // Game.Start zeroes the game's statics but cannot rerun their initialisers (a type initialiser runs once).
+        static void RestoreStaticInitialisers()
+        {
+            const BindingFlags flags = BindingFlags.Static | BindingFlags.NonPublic;
+            SaveSystem.Enabled = true;
+            typeof(SaveSystem).GetField("_lastSave", flags).SetValue(null, -999f);
+            typeof(HudSafeArea).GetField("_maxAspect", flags).SetValue(null, -1f);
+            typeof(InputShim).GetField("_lId", flags).SetValue(null, -1);
+            typeof(InputShim).GetField("_rId", flags).SetValue(null, -1);
+        }
+
+        static void Shows(string text) => Assert.True(Game.Screen.Contains(text), "not on screen: " + text + "\n" + Game.Screen);
+
+        static GameObject Row(string label) => GameObject.Find("Row " + label);
+
+        static void SelectIn(string label, string child = null)
+        {
+            var row = Row(label);
+            Assert.True(row != null, "no row " + label + "\n" + Game.Screen);
+            var target = child == null ? row.GetComponentInChildren<Selectable>().gameObject : row.transform.Find("Control/" + child).gameObject;
+            EventSystem.current.SetSelectedGameObject(target);
+            Game.Frame();
+        }
+
+        [Fact]
+        public void EscapeSavesFreezesAndShowsThePauseMenuThenEscapeResumes()
+        {
+            EnterGame();
+            Assert.False(SaveSystem.HasSave);
+            Game.Press("Escape");
+            Assert.True(PauseMenu.IsPaused);
+            Assert.True(SaveSystem.HasSave);
+            Assert.Equal(0f, Time.timeScale);
+            Assert.True(AudioListener.pause);
+            Shows("PAUSE");
+            Shows("> Reprendre");
+            Shows("Paramètres");
+            Shows("Quitter vers le menu");
+            var drone = Game.Find<ScanGame>().transform.position;
+            Game.Hold("W", 0.5f);
+            Assert.Equal(drone, Game.Find<ScanGame>().transform.position);
+
+            Game.Press("Escape");
+            Assert.False(PauseMenu.IsPaused);
+            Assert.Equal(1f, Time.timeScale);
+            Assert.False(AudioListener.pause);
+            Assert.DoesNotContain("Reprendre", Game.Screen);
+        }
+
+        [Fact]
+        public void SettingsApplyAtOnceAndAreAppliedAgainOnTheNextGame()
+        {
+            EnterGame();
+            Game.Press("Escape");
+            Game.Click("Paramètres");
+            foreach (var page in new[] { "GRAPHISMES", "LASER", "CAMÉRA", "AUDIO", "INTERFACE", "PARTIE" }) Shows(page);
+
+            SelectIn("Inverser l'axe Y");
+            Game.Press("Enter");
+            SelectIn("Thème du nuage");
+            Game.Press("Enter");
+            SelectIn("Champ de vision");
+            Game.Press("RightArrow");
+            Game.Press("RightArrow");
+            SelectIn("Volume général");
+            Game.Press("LeftArrow");
+            SelectIn("Taille de la minimap");
+            Game.Press("RightArrow");
+            SelectIn("Couleur du laser", "Swatch1");
+            Game.Press("Enter");
+
+            var cam = Game.Find<ChaseCamera>();
+            var pcr = Game.Find<PointCloudRenderer>();
+            var map = Game.Find<MinimapHUD>();
+            var laser = Game.Find<ScanGame>().laserColor;
+            Assert.True(cam.invertY);
+            Assert.Equal(4, pcr.pointTheme);
+            Shows("Vision nocturne");
+            Assert.Equal(62f, Camera.main.fieldOfView);
+            Assert.Equal(0.49f, AudioListener.volume, 3);
+            Assert.Equal(301f, map.sizePx);
+            Assert.Equal(new Color(1f, 0.25f, 0.25f), laser);
+
+            Game.Press("Escape");
+            Shows("> Reprendre");
+            Assert.DoesNotContain("PARAMÈTRES", Game.Screen);
+            Game.Press("Escape");
+            Game.Quit();
+
+            AudioListener.volume = 1f;
+            EnterGame(keepData: true);
+            Assert.True(Game.Find<ChaseCamera>().invertY);
+            Assert.Equal(4, Game.Find<PointCloudRenderer>().pointTheme);
+            Assert.Equal(62f, Camera.main.fieldOfView);
+            Assert.Equal(0.49f, AudioListener.volume, 3);
+            Assert.Equal(301f, Game.Find<MinimapHUD>().sizePx);
+            Assert.Equal(laser, Game.Find<ScanGame>().laserColor);
+        }
+
+        [Fact]
+        public void TheSelectedSettingsRowScrollsIntoView()
+        {
+            EnterGame();
+            Game.Press("Escape");
+            Game.Click("Paramètres");
+            var content = (RectTransform)Row("Qualité auto (vise les FPS)").transform.parent;
+            var viewport = (RectTransform)content.parent;
+            Assert.Equal(0f, content.anchoredPosition.y);
+
+            for (int i = 0; i < 14; i++) Game.Press("DownArrow");
+            Game.Run(0.5f);
+            var selected = EventSystem.current.currentSelectedGameObject.transform;
+            while (selected.parent != content) selected = selected.parent;
+            float top = -selected.localPosition.y - content.anchoredPosition.y;
+            Assert.True(content.anchoredPosition.y > 0f, "the list did not scroll");
+            Assert.InRange(top, 0f, viewport.rect.height);
+        }
+
+        [Fact]
+        public void QuitToMenuSavesAndTheMenuContinuesTheGameWithoutTheSplash()
+        {
+            EnterGame();
+            var scan = Game.Find<ScanGame>();
+            scan.AddScore(1234f);
+            Vector3 at = scan.transform.position;
+            Game.Press("Escape");
+            Game.Click("Quitter vers le menu");
+            Assert.True(Game.RunUntil(() => Game.Screen.Contains("CONTINUER LA PARTIE"), 0.5f), Game.Screen);
+            Assert.Equal(1f, Time.timeScale);
+            Assert.False(PauseMenu.IsPaused);
+
+            Game.Click("CONTINUER LA PARTIE");
+            WaitForGame();
+            Assert.Equal(1234f, Game.Find<ScanGame>().Score);
+            Assert.Equal(at.x, Game.Find<ScanGame>().transform.position.x, 0.5f);
+        }
+    }
+}
