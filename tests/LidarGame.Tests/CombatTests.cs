@@ -18,6 +18,13 @@ namespace LidarGame.Tests
         static Vector3 Ahead(float metres) => Drone.position + Flat(Drone.forward) * metres;
         static Vector3 OnGround(Vector3 p) => new Vector3(p.x, Tiles.Height(p.x, p.z), p.z);
 
+        static Vector3 OnKnownGround(Vector3 p)
+        {
+            for (int i = 0; i < 200; i++, p.x += 5f)
+                if (!float.IsNegativeInfinity(Scan.reveal.GroundHeight(p.x, p.z, float.NegativeInfinity))) return OnGround(p);
+            return OnGround(p);
+        }
+
         // The tile catalogue is built on a worker thread: frames are stepped at real pace until the drone is there.
         static void EnterGame(int n, int points = 3000, bool keepData = false)
         {
@@ -122,16 +129,17 @@ namespace LidarGame.Tests
         [Fact]
         public void EnemyFireWearsTheHullWhichRegeneratesAndAtZeroSendsTheDroneHomeWithoutItsData()
         {
-            EnterGame(3);
+            EnterGame(3, 20000);
             var scan = Scan;
             Drone.position = scan.baseStation.position + new Vector3(-400f, 80f, -400f);
             Game.Hold("F", 0.6f);
             Assert.True(scan.Data > 0);
 
             var em = EnemyManager.Instance;
-            var enemy = em.SpawnDroneNear(Ahead(90f), 3);
+            var tower = em.SpawnTowerAt(OnKnownGround(Ahead(150f)), 3, 0, deployDrones: true);
+            Assert.True(Game.RunUntil(() => em.Enemies.OfType<Drone>().Any(d => d.home == tower), 10f), "the tower deployed no drone");
             Assert.True(Game.RunUntil(() => scan.Health01 < 1f, 6f), "the enemy drone never hit the hull");
-            em.Damage(enemy, enemy.hp, enemy.pos);
+            foreach (var e in em.Enemies.ToList()) em.Damage(e, e.hp, e.pos);
             Game.Run(0.5f);
             float hurt = scan.Health01;
             Game.Run(4.5f);
@@ -148,6 +156,10 @@ namespace LidarGame.Tests
             Assert.Equal(1f, scan.Health01);
             Assert.True(scan.Linked);
             Shows("Drone rapatrié — " + ScanGame.FmtBytes(data) + " de données perdues dans l'incident");
+            scan.HitPlayer(30f);
+            Assert.True(scan.Health01 < 1f);
+            Game.Frame();
+            Assert.Equal(1f, scan.Health01);
         }
 
         [Fact]
@@ -175,6 +187,34 @@ namespace LidarGame.Tests
             Assert.Equal(1, AnomalyManager.Instance.ResolvedCount);
             Assert.True(AnomalyManager.Instance.IsResolved(0));
             Shows($"ANOMALIES 1/{am.Total}");
+        }
+
+        [Fact]
+        public void HudHintsFollowTheLastDeviceAndTheMinimapZoomsWithNOrDpadUp()
+        {
+            EnterGame(3);
+            Assert.NotNull(GameObject.Find("HintsKb"));
+            Assert.Null(GameObject.Find("HintsPad"));
+            Shows("Ø 2.8 km");
+            Game.Press("N");
+            Game.Run(0.5f);
+            Shows("Ø 7 km");
+
+            InputHost.ConnectGamepad();
+            Game.Press("dpad/up");
+            Game.Run(0.5f);
+            Shows("Ø 16 km");
+            Assert.NotNull(GameObject.Find("HintsPad"));
+            Assert.Null(GameObject.Find("HintsKb"));
+            Game.Press("dpad/left");
+            Shows("Mode COMBAT — tir laser");
+
+            Game.Press("W");
+            Assert.NotNull(GameObject.Find("HintsKb"));
+            Assert.Null(GameObject.Find("HintsPad"));
+            Drone.position = Scan.baseStation.position + new Vector3(300f, 0f, 400f);
+            Game.Run(0.2f);
+            Assert.Matches("BASE · 5[0-9]{2} m", Game.Screen);
         }
 
         [Fact]
