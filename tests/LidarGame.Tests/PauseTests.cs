@@ -78,6 +78,14 @@ namespace LidarGame.Tests
             Assert.Equal(1f, Time.timeScale);
             Assert.False(AudioListener.pause);
             Assert.DoesNotContain("Reprendre", Game.Screen);
+
+            UnityEngine.InputSystem.InputHost.ConnectGamepad();
+            Game.Press("start");
+            Assert.True(PauseMenu.IsPaused);
+            Shows("PAUSE");
+            Game.Press("start");
+            Assert.False(PauseMenu.IsPaused);
+            Assert.Equal(1f, Time.timeScale);
         }
 
         [Fact]
