@@ -25,33 +25,7 @@ namespace LidarGame.Tests
             return OnGround(p);
         }
 
-        // The tile catalogue is built on a worker thread: frames are stepped at real pace until the drone is there.
-        static void EnterGame(int n, int points = 3000, bool keepData = false)
-        {
-            Game.Start(keepData: keepData);
-            RestoreStaticInitialisers();
-            if (!keepData) Game.InstallMap(n, 2, points);
-            UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (Game.Find<ScanGame>() == null && clock.Elapsed.TotalSeconds < 20)
-            {
-                System.Threading.Thread.Sleep(16);
-                Game.Frame();
-            }
-            Assert.True(Game.Find<ScanGame>() != null, "no ScanGame\n" + Game.Screen);
-            Game.Run(0.5f);
-        }
-
-        // Game.Start zeroes the game's statics but cannot rerun their initialisers (a type initialiser runs once).
-        static void RestoreStaticInitialisers()
-        {
-            const BindingFlags flags = BindingFlags.Static | BindingFlags.NonPublic;
-            SaveSystem.Enabled = true;
-            typeof(SaveSystem).GetField("_lastSave", flags).SetValue(null, -999f);
-            typeof(HudSafeArea).GetField("_maxAspect", flags).SetValue(null, -1f);
-            typeof(InputShim).GetField("_lId", flags).SetValue(null, -1);
-            typeof(InputShim).GetField("_rId", flags).SetValue(null, -1);
-        }
+        static void EnterGame(int n, int points = 3000, bool keepData = false) => Game.StartInGame(n, 2, points, keepData: keepData);
 
         static void Shows(string text) => Assert.True(Game.Screen.Contains(text), "not on screen: " + text + "\n" + Game.Screen);
 

@@ -9,38 +9,7 @@ namespace LidarGame.Tests
 {
     public class PauseTests
     {
-        // The tile catalogue is built on a worker thread: frames are stepped at real pace until the drone is there.
-        static void EnterGame(bool keepData = false)
-        {
-            Game.Start(keepData: keepData);
-            RestoreStaticInitialisers();
-            if (!keepData) Game.InstallMap(3, 2, 3000);
-            UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
-            WaitForGame();
-        }
-
-        static void WaitForGame()
-        {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (Game.Find<ScanGame>() == null && clock.Elapsed.TotalSeconds < 20)
-            {
-                System.Threading.Thread.Sleep(16);
-                Game.Frame();
-            }
-            Assert.True(Game.Find<ScanGame>() != null, "no ScanGame\n" + Game.Screen);
-            Game.Run(0.5f);
-        }
-
-        // Game.Start zeroes the game's statics but cannot rerun their initialisers (a type initialiser runs once).
-        static void RestoreStaticInitialisers()
-        {
-            const BindingFlags flags = BindingFlags.Static | BindingFlags.NonPublic;
-            SaveSystem.Enabled = true;
-            typeof(SaveSystem).GetField("_lastSave", flags).SetValue(null, -999f);
-            typeof(HudSafeArea).GetField("_maxAspect", flags).SetValue(null, -1f);
-            typeof(InputShim).GetField("_lId", flags).SetValue(null, -1);
-            typeof(InputShim).GetField("_rId", flags).SetValue(null, -1);
-        }
+        static void EnterGame(bool keepData = false) => Game.StartInGame(3, 2, 3000, keepData: keepData);
 
         static void Shows(string text) => Assert.True(Game.Screen.Contains(text), "not on screen: " + text + "\n" + Game.Screen);
 
@@ -171,7 +140,8 @@ namespace LidarGame.Tests
             Assert.False(PauseMenu.IsPaused);
 
             Game.Click("CONTINUER LA PARTIE");
-            WaitForGame();
+            Game.WaitForDrone();
+            Game.Run(0.5f);
             Assert.Equal(1234f, Game.Find<ScanGame>().Score);
             Assert.Equal(at.x, Game.Find<ScanGame>().transform.position.x, 0.5f);
         }
