@@ -67,6 +67,194 @@ namespace LidarGame.Tests
             Assert.Empty(Host.Errors);
         }
 
+        [Fact]
+        public void StatsTurnedOnInThePauseSettingsShowFpsPointsBudgetAndTiles()
+        {
+            InGame();
+            Assert.DoesNotContain("FPS ·", Game.Screen);
+            Game.Press("Escape");
+            Game.Click("Paramètres");
+            for (int i = 0; i < 30 && !Game.Screen.Contains("Stats (FPS / tuiles / budget)\n> "); i++)
+                Game.Press("DownArrow");
+            Assert.Contains("Stats (FPS / tuiles / budget)\n> NON", Game.Screen);
+            Game.Press("Enter");
+            Assert.Contains("Stats (FPS / tuiles / budget)\n> OUI", Game.Screen);
+            Game.Press("Escape");
+            Game.Press("Escape");
+            Game.Run(0.5f);
+            Assert.Matches(@"\n  60 FPS · \d+\.\d M pts · budget \d+\.\d M · tuiles 9/25\n", Game.Screen);
+            Assert.Empty(Host.Errors);
+        }
+
+        [Theory]
+        [InlineData(false, new[] { "W" }, 0, 0, 1, 0)]
+        [InlineData(false, new[] { "Z" }, 0, 0, 1, 0)]
+        [InlineData(false, new[] { "S" }, 0, 0, -1, 0)]
+        [InlineData(false, new[] { "A" }, -1, 0, 0, 0)]
+        [InlineData(false, new[] { "D" }, 1, 0, 0, 0)]
+        [InlineData(false, new[] { "Space" }, 0, 1, 0, 0)]
+        [InlineData(false, new[] { "LeftCtrl" }, 0, -1, 0, 0)]
+        [InlineData(false, new[] { "E" }, 0, 0, 0, 1)]
+        [InlineData(false, new[] { "Q" }, 0, 0, 0, -1)]
+        [InlineData(false, new[] { "LeftShift", "W" }, 0, 0, 3, 0)]
+        [InlineData(true, new[] { "leftStick/up" }, 0, 0, 1, 0)]
+        [InlineData(true, new[] { "leftStick/left" }, -1, 0, 0, 0)]
+        [InlineData(true, new[] { "rightShoulder" }, 0, 1, 0, 0)]
+        [InlineData(true, new[] { "leftShoulder" }, 0, -1, 0, 0)]
+        [InlineData(true, new[] { "rightStick/right" }, 0, 0, 0, 1)]
+        [InlineData(true, new[] { "leftTrigger", "leftStick/up" }, 0, 0, 3, 0)]
+        public void HeldControlsFlyTheDroneAndTheChaseCameraFollows(bool pad, string[] controls, int right, int up, int forward, int turn)
+        {
+            InGame();
+            if (pad) InputHost.ConnectGamepad();
+            var drone = Game.Find<VehicleController>().transform;
+            Vector3 p0 = drone.position;
+            float yaw0 = drone.eulerAngles.y;
+            foreach (var c in controls) Assert.True(InputHost.Press(c), c);
+            Game.Run(1f);
+            foreach (var c in controls) InputHost.Release(c);
+            Vector3 d = drone.position - p0;
+            float turned = Mathf.DeltaAngle(yaw0, drone.eulerAngles.y);
+
+            // Full speed is 55 m/s (climb 70 %), eased in at 4/s: about 41 m in the first second.
+            Assert.InRange(d.x, right * 41f - 5f, right * 41f + 5f);
+            Assert.InRange(d.y, up * 29f - 4f, up * 29f + 4f);
+            Assert.InRange(d.z, forward * 41f - 5f, forward * 41f + 5f);
+            Assert.InRange(turned, turn * 110f - 3f, turn * 110f + 3f);
+            Game.Run(0.5f);
+            Assert.InRange(Vector3.Distance(Camera.main.transform.position, drone.position), 10f, 30f);
+            Assert.Empty(Host.Errors);
+        }
+
+        [Fact]
+        public void MouseMotionOrbitsTheChaseCameraAroundTheDrone()
+        {
+            InGame();
+            var drone = Game.Find<VehicleController>().transform;
+            var cam = Camera.main.transform;
+            Game.Run(1f);
+            Assert.Equal(0f, Mathf.Atan2(drone.position.x - cam.position.x, drone.position.z - cam.position.z) * Mathf.Rad2Deg, 0.5f);
+            InputHost.MouseDelta(100f, 0f);
+            Game.Run(2f);
+            float after = Mathf.Atan2(drone.position.x - cam.position.x, drone.position.z - cam.position.z) * Mathf.Rad2Deg;
+            Assert.Equal(18f, after, 0.5f);
+            Assert.Equal(18f, cam.eulerAngles.y, 0.5f);
+        }
+
+        [Fact]
+        public void TheWorldBarrierStopsTheDroneAtTheMapEdgeAndTheHudTellsTheDistanceToTheBase()
+        {
+            InGame();
+            var drone = Game.Find<VehicleController>().transform;
+            InputHost.Press("LeftShift");
+            Game.Hold("A", 12f);
+            InputHost.Release("LeftShift");
+            Assert.InRange(drone.position.x, 5f, 5.01f);
+            Assert.InRange(drone.position.z, 1490f, 1510f);
+            Game.Run(0.3f);
+            Vector3 toBase = drone.position - BaseStation.Instance.transform.position;
+            toBase.y = 0f;
+            Assert.Contains($"BASE · {toBase.magnitude:0} m", Game.Screen);
+        }
+
+        [Fact]
+        public void TilesLoadAndUnloadAroundTheDroneAsItFlies()
+        {
+            InGame(4, 2000);
+            var pcr = Game.Find<PointCloudRenderer>();
+            var drone = Game.Find<VehicleController>().transform;
+            pcr.MaxCacheTiles = 4;
+            pcr.showStats = true;
+            Game.Run(1f);
+            int cx = Mathf.FloorToInt(drone.position.x / 1000f), cz = Mathf.FloorToInt(drone.position.z / 1000f);
+            string start = $"tile_{cx}_{cz}", farCorner = $"tile_{(cx < 2 ? 3 : 0)}_{(cz < 2 ? 3 : 0)}";
+            Assert.Contains(start, LoadedTiles());
+            Assert.DoesNotContain(farCorner, LoadedTiles());
+            Assert.Contains($"tuiles {LoadedTiles().Length}/4", Game.Screen);
+
+            foreach (var key in new[] { "LeftShift", cx < 2 ? "D" : "A", cz < 2 ? "W" : "S" }) InputHost.Press(key);
+            Game.Run(14f);
+            InputHost.ReleaseAll();
+            Game.Run(1f);
+            var loaded = LoadedTiles();
+            Assert.Contains(farCorner, loaded);
+            Assert.DoesNotContain(start, loaded);
+            Assert.InRange(loaded.Length, 4, 8);
+            Assert.Contains($"tuiles {loaded.Length}/4", Game.Screen);
+            Assert.Empty(Host.Errors);
+        }
+
+        [Theory]
+        [InlineData(true, 50f, 1)]
+        [InlineData(true, 90f, -1)]
+        [InlineData(false, 90f, 0)]
+        public void AutoQualityMovesThePointBudgetWithTheMeasuredFps(bool auto, float targetFps, int direction)
+        {
+            InGame();
+            var pcr = Game.Find<PointCloudRenderer>();
+            pcr.autoQuality = auto;
+            pcr.targetFPS = targetFps;
+            int before = pcr.pointBudget;
+            Game.Run(4f);
+            Assert.Equal(direction, Math.Sign(pcr.pointBudget - before));
+        }
+
+        [Fact]
+        public void WithoutVehicleTheFreeCameraFliesTheView()
+        {
+            InGame(set: pcr => pcr.spawnVehicle = false);
+            Assert.Null(Game.Find<VehicleController>());
+            var fly = Camera.main.GetComponent<FreeCamera>();
+            Assert.True(fly.enabled);
+            var cam = Camera.main.transform;
+
+            InputHost.MouseDelta(200f, 0f);
+            Game.Frame();
+            Assert.Equal(0f, cam.eulerAngles.y, 0.01f);
+            InputHost.Press("rightButton");
+            InputHost.MouseDelta(200f, 0f);
+            Game.Frame();
+            InputHost.Release("rightButton");
+            Assert.Equal(30f, cam.eulerAngles.y, 0.01f);
+
+            Vector3 p0 = cam.position;
+            Game.Hold("W", 1f);
+            Vector3 moved = cam.position - p0;
+            Assert.Equal(300f, moved.magnitude, 10f);
+            Assert.True(Vector3.Angle(moved, cam.forward) < 1f);
+            Assert.Empty(Host.Errors);
+        }
+
+        [Fact]
+        public void WithScanModeOffTheWholeCloudShowsAndNoScanGameIsMade()
+        {
+            InGame(set: pcr => pcr.scanMode = false);
+            Assert.NotNull(Game.Find<VehicleController>());
+            Assert.Null(Game.Find<ScanGame>());
+            Assert.Equal(0f, Shader.GetGlobalFloat("_LgScan"));
+            Game.Hold("W", 0.5f);
+            Assert.Empty(Host.Errors);
+        }
+
+        static void InGame(int n = 3, int points = 4000, Action<PointCloudRenderer> set = null)
+        {
+            Game.Start();
+            Game.InstallMap(n, points: points);
+            void Set(UnityEngine.SceneManagement.Scene s, UnityEngine.SceneManagement.LoadSceneMode m) => set?.Invoke(Game.Find<PointCloudRenderer>());
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += Set;
+            try
+            {
+                UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
+                Assert.True(Served(() => Game.Find<PointCloudRenderer>()?.WorldReady == true), "world not ready\n" + Game.Screen);
+            }
+            finally { UnityEngine.SceneManagement.SceneManager.sceneLoaded -= Set; }
+            Game.Run(0.5f);
+        }
+
+        static string[] LoadedTiles() =>
+            Game.Find<PointCloudRenderer>().GetComponentsInChildren<MeshRenderer>()
+                .Where(r => r.enabled && r.name.StartsWith("tile_")).Select(r => r.name).OrderBy(n => n).ToArray();
+
         static bool Served(Func<bool> done)
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
