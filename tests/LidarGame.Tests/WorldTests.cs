@@ -31,7 +31,7 @@ namespace LidarGame.Tests
                 Assert.True(Game.RunUntil(() => Host.ActiveScene == "Game", 1f));
                 float loaded = Time.unscaledTime;
                 var pcr = Game.Find<PointCloudRenderer>();
-                Assert.True(Game.RunUntil(() => !Game.Screen.Contains("CHARGEMENT"), 5f), Game.Screen);
+                Assert.True(Served(() => !Game.Screen.Contains("CHARGEMENT")), Game.Screen);
                 Assert.True(pcr.WorldReady);
                 Assert.True(Time.unscaledTime - loaded > 0.8f + 0.45f - 0.05f);
             });
@@ -234,6 +234,164 @@ namespace LidarGame.Tests
             Assert.Equal(0f, Shader.GetGlobalFloat("_LgScan"));
             Game.Hold("W", 0.5f);
             Assert.Empty(Host.Errors);
+        }
+
+        [Theory]
+        [InlineData(2)]
+        [InlineData(3)]
+        public void BinTileReadsTheBoundsAndPointsOfBothVersions(int version)
+        {
+            string file = TileFile(Tiles.Make(version, 2000f, 1000f, 1000f, 500, 7));
+            Assert.True(BinTile.ReadHeaderBounds(file, out var bounds, out int n));
+            Assert.Equal(500, n);
+            Assert.Equal((2000f, 3000f, 1000f, 2000f), (bounds.min.x, bounds.max.x, bounds.min.z, bounds.max.z));
+            Assert.InRange(bounds.min.y, 95f, bounds.max.y - 1f);
+            Assert.InRange(bounds.max.y, bounds.min.y + 1f, 145f);
+
+            foreach (var (max, dst, expected) in new[] { (0, 500, 500), (120, 500, 120), (0, 50, 50) })
+            {
+                var pts = new VPoint[dst];
+                Assert.Equal(expected, BinTile.ParseInto(file, max, pts, new TileScratch(), out var parsed));
+                Assert.Equal(bounds, parsed);
+                foreach (var p in pts.Take(expected))
+                {
+                    Assert.True(bounds.SqrDistance(new Vector3(p.x, p.y, p.z)) < 0.01f, $"{p.x} {p.y} {p.z} {bounds}");
+                    Assert.Equal(Tiles.Height(p.x, p.z), p.y, 0.5f);
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData(2, "cut", 36 + 100 * 8 + 5, true, "100")]
+        [InlineData(3, "cut", 36 + 4 + 8 + 40, true, "fichier tronque")]
+        [InlineData(2, "cut", 20, false, "format invalide")]
+        [InlineData(3, "magic", 0, false, "format invalide")]
+        [InlineData(2, "version", 4, false, "version 4 inconnue")]
+        [InlineData(3, "version", 1, false, "version 1 inconnue")]
+        public void BinTileCopesWithTruncatedFilesAndRejectsBadMagicOrVersion(int version, string fault, int value, bool headerReads, string result)
+        {
+            byte[] data = Tiles.Make(version, 0f, 0f, 1000f, 500, 3);
+            if (fault == "cut") Array.Resize(ref data, value);
+            if (fault == "magic") data[3] = (byte)'X';
+            if (fault == "version") BitConverter.GetBytes(value).CopyTo(data, 4);
+            string file = TileFile(data);
+
+            Assert.Equal(headerReads, BinTile.ReadHeaderBounds(file, out _, out _));
+            var pts = new VPoint[500];
+            if (int.TryParse(result, out int count))
+                Assert.Equal(count, BinTile.ParseInto(file, 0, pts, new TileScratch(), out _));
+            else
+                Assert.Contains(result, Assert.ThrowsAny<Exception>(() => BinTile.ParseInto(file, 0, pts, new TileScratch(), out _)).Message);
+        }
+
+        [Fact]
+        public void TileStreamerCataloguesOnlyReadableTilesAndFailsWithNone()
+        {
+            string dir = Directory.CreateTempSubdirectory("lidaflow-tiles-").FullName;
+            byte[] bad = Tiles.Make(2, 0f, 0f, 1000f, 10, 1);
+            bad[0] = (byte)'X';
+            File.WriteAllBytes(Path.Combine(dir, "tile_0_0.bin"), bad);
+            File.WriteAllBytes(Path.Combine(dir, "tile_1_0.bin"), Tiles.Make(2, 1000f, 0f, 1000f, 0, 2));
+            File.WriteAllBytes(Path.Combine(dir, "tile_2_0.bin"), new byte[10]);
+            var err = Assert.ThrowsAny<Exception>(() => new TileStreamer(dir, null, null, 0));
+            Assert.Contains("aucune tuile lisible", err.Message);
+
+            File.WriteAllBytes(Path.Combine(dir, "tile_3_0.bin"), Tiles.Make(3, 3000f, 0f, 1000f, 10, 3));
+            File.WriteAllBytes(Path.Combine(dir, "tile_3_1.bin"), Tiles.Make(2, 3000f, 1000f, 1000f, 10, 4));
+            var streamer = new TileStreamer(dir, null, null, 0);
+            Assert.Equal(2, streamer.TotalTiles);
+            Assert.Equal(3000f, streamer.UnionBounds.min.x);
+            Assert.Equal(2000f, streamer.UnionBounds.max.z);
+        }
+
+        [Fact]
+        public void TileStreamerLoadsTheNearestTilesKeepsAMarginAndEvictsTheRest()
+        {
+            Game.Start();
+            string dir = Directory.CreateTempSubdirectory("lidaflow-tiles-").FullName;
+            for (int x = 0; x < 4; x++)
+                for (int z = 0; z < 4; z++)
+                    File.WriteAllBytes(Path.Combine(dir, $"tile_{x}_{z}.bin"), Tiles.Make(2, x * 1000f, z * 1000f, 1000f, 200, x * 4 + z));
+            var streamer = new TileStreamer(dir, new Material(Shader.Find("LidarGame/PointsBillboard")), new GameObject("PointCloud").transform, 0) { MaxCacheTiles = 4 };
+            streamer.Begin(null);
+            try
+            {
+                Assert.Equal("tile_0_0 tile_0_1 tile_1_0 tile_1_1", Stream(streamer, 0, 0, 4));
+                Assert.Equal("tile_0_0 tile_0_1 tile_1_0 tile_1_1 tile_2_0", Stream(streamer, 1, 0, 5));
+                Assert.Equal("tile_2_2 tile_2_3 tile_3_2 tile_3_3", Stream(streamer, 3, 3, 4));
+                Assert.Equal("tuiles 4/4", streamer.Status);
+            }
+            finally { streamer.Dispose(); }
+        }
+
+        [Theory]
+        [InlineData(1_000_000)]
+        [InlineData(6000)]
+        public void ThePointBudgetIsSplitNearestFirstOverTheTilesInView(int budget)
+        {
+            InGame(3, 3000);
+            var pcr = Game.Find<PointCloudRenderer>();
+            pcr.autoQuality = false;
+            pcr.pointBudget = budget;
+            Game.Run(1f);
+            var streamer = (TileStreamer)typeof(PointCloudRenderer).GetField("_streamer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pcr);
+            var planes = GeometryUtility.CalculateFrustumPlanes(Camera.main);
+            var inView = streamer.Loaded.Where(t => GeometryUtility.TestPlanesAABB(planes, t.bounds)).ToList();
+            var under = streamer.NearestTo(Game.Find<VehicleController>().transform.position);
+            Assert.Equal(9, streamer.Loaded.Count);
+            Assert.InRange(inView.Count, 2, 8);
+            Assert.Contains(under, inView);
+            Assert.Equal(under.loaded, under.visible);
+            if (budget >= 9 * 3000)
+                Assert.All(inView, t => Assert.Equal(t.loaded, t.visible));
+            else
+            {
+                Assert.InRange(inView.Sum(t => t.visible), budget * 0.9f, budget * 1.1f);
+                Assert.All(inView.Where(t => t != under), t => Assert.InRange(t.visible, 1, t.loaded - 1));
+            }
+        }
+
+        [Theory]
+        [InlineData(500f, 500f, 600f, 700f, 600f, 700f)]
+        [InlineData(500f, 500f, -20f, 520f, 5f, 520f)]
+        [InlineData(500f, 500f, 480f, -30f, 480f, 5f)]
+        [InlineData(1500f, 500f, 1500f, 1020f, 1500f, 995f)]
+        [InlineData(1500f, 500f, 2010f, 520f, 1995f, 520f)]
+        [InlineData(995f, 995f, 1010f, 1010f, 995f, 995f)]
+        [InlineData(-50f, 500f, -60f, 510f, -60f, 510f)]
+        public void TheWorldBarrierClampsMovesIntoMissingTilesAndLetsTheOtherAxisSlide(float ox, float oz, float nx, float nz, float ex, float ez)
+        {
+            Game.Start();
+            string log = Logged(() => new WorldBarrier(LShapedMap(), new GameObject("PointCloud").transform));
+            Assert.Contains("[LidarGame] barriere de monde : 8 parois", log);
+            Vector3 got = WorldBarrier.Instance.Clamp(new Vector3(ox, 200f, oz), new Vector3(nx, 210f, nz));
+            Assert.Equal(new Vector3(ex, 210f, ez), got);
+        }
+
+        static StreamedTile[] LShapedMap() => new[] { (0, 0), (1, 0), (0, 1) }
+            .Select(c => new StreamedTile { bounds = new Bounds(new Vector3(c.Item1 * 1000f + 500f, 120f, c.Item2 * 1000f + 500f), new Vector3(1000f, 40f, 1000f)), totalPoints = 10 })
+            .ToArray();
+
+        static string Stream(TileStreamer streamer, int x, int z, int count)
+        {
+            var focus = new Vector3(x * 1000f + 500f, 200f, z * 1000f + 500f);
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (streamer.Loaded.Count != count || streamer.Status.Contains("chargement"))
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < 3, streamer.Status);
+                streamer.Tick(focus);
+                Game.Frame();
+                System.Threading.Thread.Sleep(1);
+            }
+            for (int i = 0; i < 60; i++) { streamer.Tick(focus); Game.Frame(); }
+            return string.Join(" ", streamer.Loaded.Select(t => Path.GetFileNameWithoutExtension(t.path)).OrderBy(n => n));
+        }
+
+        static string TileFile(byte[] data)
+        {
+            string file = Path.Combine(Directory.CreateTempSubdirectory("lidaflow-tile-").FullName, "tile_0_0.bin");
+            File.WriteAllBytes(file, data);
+            return file;
         }
 
         static void InGame(int n = 3, int points = 4000, Action<PointCloudRenderer> set = null)
