@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -33,7 +32,7 @@ namespace LidarGame.Tests
                 var pcr = Game.Find<PointCloudRenderer>();
                 Assert.True(Served(() => !Game.Screen.Contains("CHARGEMENT")), Game.Screen);
                 Assert.True(pcr.WorldReady);
-                Assert.True(Time.unscaledTime - loaded > 0.8f + 0.45f - 0.05f);
+                Assert.InRange(Time.unscaledTime - loaded, 0.8f + 0.4f, 3f);
             });
 
             Assert.Contains("[LidarGame] dossier tuiles : " + Path.Combine(Game.Data, "baked_tiles"), log);
