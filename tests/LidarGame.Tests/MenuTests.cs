@@ -26,14 +26,13 @@ namespace LidarGame.Tests
         public void KeyPressSkipsTheSplashOnlyAfterItsGraceTime()
         {
             Game.Start();
-            Game.Run(0.8f);
+            Game.Run(0.9f);
             Game.Press("Space");
-            Game.Run(0.3f);
+            Game.Run(0.7f);
             Assert.DoesNotContain("NOUVEAU JEU", Game.Screen);
-            Game.Run(0.3f);
             Game.Press("Space");
-            Assert.True(Game.RunUntil(() => Game.Screen.Contains("NOUVEAU JEU"), 1f));
-            Assert.True(Time.unscaledTime < 2.5f);
+            Assert.True(Game.RunUntil(() => Game.Screen.Contains("NOUVEAU JEU"), 0.6f));
+            Assert.True(Time.unscaledTime < 2.2f);
         }
 
         [Fact]
