@@ -35,28 +35,18 @@ namespace UnityEngine
             Array.Copy(data, 0, _data, at, Math.Min(data.Length, _data.Length - at));
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int at = offsetSamples * channels;
-            if (data == null || at < 0 || at > _data.Length) return false;
-            Array.Copy(_data, at, data, 0, Math.Min(data.Length, _data.Length - at));
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
     {
         bool _playing, _paused;
-        float _startTime, _pausedAt, _oneShotEnd;
+        float _startTime, _oneShotEnd;
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public float spatialBlend { get; set; }
-        public bool playOnAwake { get; set; } = true;
 
         // The last one-shot asked for, kept for inspection.
         internal AudioClip lastOneShot;
@@ -65,63 +55,12 @@ namespace UnityEngine
         static float Now => Time.unscaledTime;
         float Rate => Mathf.Max(Mathf.Abs(pitch), 1e-4f);
 
-        // Playhead of the main clip in seconds.
-        public float time
-        {
-            get
-            {
-                if (!_playing || clip == null) return 0f;
-                float t = (_paused ? _pausedAt : Now - _startTime) * Rate;
-                return loop && clip.length > 0f ? t % clip.length : Mathf.Min(t, clip.length);
-            }
-            set
-            {
-                if (_paused) _pausedAt = value / Rate;
-                else _startTime = Now - value / Rate;
-            }
-        }
-
-        // True while the clip (or a one-shot) would still be sounding.
-        public bool isPlaying
-        {
-            get
-            {
-                if (!isActiveAndEnabled || _paused) return false;
-                if (Now < _oneShotEnd) return true;
-                if (!_playing || clip == null) return false;
-                return loop || (Now - _startTime) * Rate < clip.length;
-            }
-        }
-
         public void Play()
         {
             _playing = clip != null;
             _paused = false;
             _startTime = Now;
         }
-
-        public void Stop()
-        {
-            _playing = false;
-            _paused = false;
-            _oneShotEnd = 0f;
-        }
-
-        public void Pause()
-        {
-            if (!_playing || _paused) return;
-            _paused = true;
-            _pausedAt = Now - _startTime;
-        }
-
-        public void UnPause()
-        {
-            if (!_paused) return;
-            _paused = false;
-            _startTime = Now - _pausedAt;
-        }
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {

@@ -1,10 +1,10 @@
 // Stand-in for Unity's Camera and GeometryUtility: settings are kept and the projection maths
-// (view/projection matrices, world <-> viewport/screen, frustum planes) is computed for real.
+// (view/projection matrices, world -> viewport, frustum planes) is computed for real.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1 }
 
     public partial class Camera : Behaviour
     {
@@ -21,9 +21,6 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
         public bool allowHDR { get; set; } = true;
         public RenderTexture targetTexture { get; set; }
 
@@ -36,8 +33,6 @@ namespace UnityEngine
             get => _aspect ?? (float)pixelWidth / pixelHeight;
             set => _aspect = value;
         }
-
-        public void ResetAspect() => _aspect = null;
 
         // The first enabled camera, on an active object, tagged "MainCamera".
         public static Camera main
@@ -58,8 +53,6 @@ namespace UnityEngine
         public Matrix4x4 worldToCameraMatrix
             => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
 
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-
         // x, y in 0..1 across the view; z is the distance in front of the camera (negative behind).
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
@@ -68,26 +61,6 @@ namespace UnityEngine
             float w = clip.w != 0f ? clip.w : 1e-7f;
             return new Vector3((clip.x / w + 1f) * 0.5f, (clip.y / w + 1f) * 0.5f, -v.z);
         }
-
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 vp = WorldToViewportPoint(position);
-            return new Vector3(vp.x * pixelWidth, vp.y * pixelHeight, vp.z);
-        }
-
-        // The point at viewport (x, y) lying z units in front of the camera.
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            Matrix4x4 p = projectionMatrix;
-            float z = position.z, viewZ = -z;
-            float nx = position.x * 2f - 1f, ny = position.y * 2f - 1f;
-            float x = (nx * z - p.m02 * viewZ) / p.m00;
-            float y = (ny * z - p.m12 * viewZ) / p.m11;
-            return cameraToWorldMatrix.MultiplyPoint3x4(new Vector3(x, y, viewZ));
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-            => ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
     }
 
     public static class GeometryUtility

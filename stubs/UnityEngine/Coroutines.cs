@@ -10,7 +10,6 @@ namespace UnityEngine
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
     public class WaitForSecondsRealtime : YieldInstruction
@@ -19,13 +18,10 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float time) { waitTime = time; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     public partial class AsyncOperation : YieldInstruction
     {
         bool _raised;
         public virtual bool isDone => true;
-        public virtual float progress => isDone ? 1f : 0f;
         public event Action<AsyncOperation> completed;
 
         protected void RaiseCompleted()

@@ -28,7 +28,6 @@ namespace UnityEngine.InputSystem
         }
 
         public string name => _name;
-        public string displayName => _name;
         public InputDevice device => _device;
         public InputControl parent => _parent;
         public string path => _parent == null ? "/" + _name : _parent.path + "/" + _name;
@@ -94,7 +93,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => ReadValue() >= PressPoint;
         public bool wasPressedThisFrame => _pressedFrame;
-        public bool wasReleasedThisFrame => _releasedFrame;
 
         internal bool pendingDown => pending >= PressPoint;
 

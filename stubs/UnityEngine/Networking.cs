@@ -52,10 +52,6 @@ namespace UnityEngine.Networking
         /// <summary>Whole-request timeout in seconds; 0 means none.</summary>
         public int timeout { get; set; }
 
-        public UnityWebRequest(string url) : this(url, kHttpVerbGET)
-        {
-        }
-
         public UnityWebRequest(string url, string method)
         {
             _url = url;
@@ -73,8 +69,6 @@ namespace UnityEngine.Networking
 
         /// <summary>Null on success and while in progress.</summary>
         public string error => _done ? _error : null;
-
-        public long responseCode => _done ? _responseCode : Interlocked.Read(ref _responseCode);
 
         public ulong downloadedBytes => (ulong)Interlocked.Read(ref _bytes);
 
@@ -246,15 +240,11 @@ namespace UnityEngine.Networking
                 return done;
             }
         }
-
-        public override float progress => webRequest.isDone ? 1f : Math.Max(0f, webRequest.downloadProgress);
     }
 
     public abstract class DownloadHandler : IDisposable
     {
         public virtual string text => null;
-
-        public virtual byte[] data => null;
 
         // Called from the request's worker: before the body, per chunk, and once at the end.
         internal virtual void Begin(long length)
@@ -281,8 +271,6 @@ namespace UnityEngine.Networking
             _buffer.Write(buffer, 0, count);
         }
 
-        public override byte[] data => _buffer.ToArray();
-
         public override string text
         {
             get
@@ -307,8 +295,6 @@ namespace UnityEngine.Networking
         public bool removeFileOnAbort { get; set; }
 
         public override string text => throw new NotSupportedException("Raw data access is not supported");
-
-        public override byte[] data => throw new NotSupportedException("Raw data access is not supported");
 
         internal override void Begin(long length)
         {

@@ -15,20 +15,17 @@ namespace UnityEngine.Rendering
     {
         Default = 0,
         DontValidateIndices = 1,
-        DontResetBoneBounds = 2,
-        DontNotifyMeshUsers = 4,
         DontRecalculateBounds = 8,
     }
 
     public enum VertexAttribute
     {
-        Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3,
-        TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices,
+        Position, Color, TexCoord0,
     }
 
     public enum VertexAttributeFormat
     {
-        Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32,
+        Float32, UNorm8, SNorm8, UInt8, SInt8, UInt32, SInt32,
     }
 
     public struct VertexAttributeDescriptor
@@ -89,21 +86,21 @@ namespace UnityEngine.Rendering
         }
     }
 
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum ShadowCastingMode { Off, On }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
 }
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0, Points = 5 }
     public enum PrimitiveType { Sphere = 0, Cube = 3 }
     public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
-    public enum LineAlignment { View, TransformZ }
+    public enum LineAlignment { View }
     public enum TextureFormat { RGBA32 = 4, RFloat = 18, R8 = 63 }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7, DefaultHDR = 9, RFloat = 14 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7, RFloat = 14 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum SpriteMeshType { FullRect, Tight }
 
     public sealed class Shader : Object
@@ -138,18 +135,11 @@ namespace UnityEngine
         }
 
         public static void SetGlobalFloat(string name, float value) => s_globals.SetFloat(PropertyToID(name), value);
-        public static void SetGlobalFloat(int id, float value) => s_globals.SetFloat(id, value);
         public static void SetGlobalColor(string name, Color value) => s_globals.SetVector(PropertyToID(name), value);
-        public static void SetGlobalColor(int id, Color value) => s_globals.SetVector(id, value);
         public static void SetGlobalVector(string name, Vector4 value) => s_globals.SetVector(PropertyToID(name), value);
-        public static void SetGlobalVector(int id, Vector4 value) => s_globals.SetVector(id, value);
         public static void SetGlobalTexture(string name, Texture value) => s_globals.SetTexture(PropertyToID(name), value);
-        public static void SetGlobalTexture(int id, Texture value) => s_globals.SetTexture(id, value);
 
         public static float GetGlobalFloat(string name) => s_globals.GetFloat(PropertyToID(name));
-        public static Color GetGlobalColor(string name) => s_globals.GetVector(PropertyToID(name));
-        public static Vector4 GetGlobalVector(string name) => s_globals.GetVector(PropertyToID(name));
-        public static Texture GetGlobalTexture(string name) => s_globals.GetTexture(PropertyToID(name));
     }
 
     // Property values by id, shared by Material, MaterialPropertyBlock and the shader globals.
@@ -164,10 +154,6 @@ namespace UnityEngine
         internal void SetVector(int id, Vector4 v) => Vectors[id] = v;
         internal void SetTexture(int id, Texture t) => Textures[id] = t;
         internal float GetFloat(int id) => Floats.TryGetValue(id, out float v) ? v : 0f;
-        internal Vector4 GetVector(int id) => Vectors.TryGetValue(id, out Vector4 v) ? v : Vector4.zero;
-        internal Texture GetTexture(int id) => Textures.TryGetValue(id, out Texture t) ? t : null;
-        internal bool Has(int id) => Floats.ContainsKey(id) || Vectors.ContainsKey(id) || Textures.ContainsKey(id);
-        internal bool IsEmpty => Floats.Count == 0 && Vectors.Count == 0 && Textures.Count == 0;
 
         internal void Clear()
         {
@@ -187,63 +173,21 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        static readonly int ColorId = Shader.PropertyToID("_Color");
-        static readonly int MainTexId = Shader.PropertyToID("_MainTex");
-
         internal readonly PropertyStore Props = new PropertyStore();
-        readonly HashSet<string> _keywords = new HashSet<string>();
-        int _renderQueue = -1;
 
         public Material(Shader shader)
         {
             this.shader = shader;
         }
 
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            source.Props.CopyTo(Props);
-            _keywords.UnionWith(source._keywords);
-            _renderQueue = source._renderQueue;
-        }
-
         public Shader shader { get; set; }
-
-        public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
-        public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
-
-        // -1 means "the shader's queue", which is the geometry queue here.
-        public int renderQueue { get => _renderQueue >= 0 ? _renderQueue : 2000; set => _renderQueue = value; }
 
         public void SetFloat(string name, float value) => Props.SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int id, float value) => Props.SetFloat(id, value);
-        public float GetFloat(string name) => Props.GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int id) => Props.GetFloat(id);
-        public void SetInt(string name, int value) => Props.SetFloat(Shader.PropertyToID(name), value);
-        public void SetInt(int id, int value) => Props.SetFloat(id, value);
-        public int GetInt(string name) => (int)Props.GetFloat(Shader.PropertyToID(name));
-        public int GetInt(int id) => (int)Props.GetFloat(id);
         public void SetColor(string name, Color value) => Props.SetVector(Shader.PropertyToID(name), value);
         public void SetColor(int id, Color value) => Props.SetVector(id, value);
-        public Color GetColor(string name) => Props.GetVector(Shader.PropertyToID(name));
-        public Color GetColor(int id) => Props.GetVector(id);
-        public void SetVector(string name, Vector4 value) => Props.SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int id, Vector4 value) => Props.SetVector(id, value);
-        public Vector4 GetVector(string name) => Props.GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int id) => Props.GetVector(id);
-        public void SetTexture(string name, Texture value) => Props.SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int id, Texture value) => Props.SetTexture(id, value);
-        public Texture GetTexture(string name) => Props.GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int id) => Props.GetTexture(id);
-
-        // No shader source exists, so a property "exists" once a value was set for it.
-        public bool HasProperty(string name) => Props.Has(Shader.PropertyToID(name));
-        public bool HasProperty(int id) => Props.Has(id);
-
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         public bool SetPass(int pass) => true;
     }
@@ -251,26 +195,8 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly PropertyStore Props = new PropertyStore();
-
-        public bool isEmpty => Props.IsEmpty;
-        public void Clear() => Props.Clear();
-
-        public void SetFloat(string name, float value) => Props.SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int id, float value) => Props.SetFloat(id, value);
-        public float GetFloat(string name) => Props.GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int id) => Props.GetFloat(id);
-        public void SetColor(string name, Color value) => Props.SetVector(Shader.PropertyToID(name), value);
         public void SetColor(int id, Color value) => Props.SetVector(id, value);
-        public Color GetColor(string name) => Props.GetVector(Shader.PropertyToID(name));
-        public Color GetColor(int id) => Props.GetVector(id);
-        public void SetVector(string name, Vector4 value) => Props.SetVector(Shader.PropertyToID(name), value);
-        public void SetVector(int id, Vector4 value) => Props.SetVector(id, value);
-        public Vector4 GetVector(string name) => Props.GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int id) => Props.GetVector(id);
-        public void SetTexture(string name, Texture value) => Props.SetTexture(Shader.PropertyToID(name), value);
-        public void SetTexture(int id, Texture value) => Props.SetTexture(id, value);
-        public Texture GetTexture(string name) => Props.GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int id) => Props.GetTexture(id);
     }
 
     public sealed class Mesh : Object
@@ -284,7 +210,6 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public Bounds bounds { get; set; }
-        public int vertexCount => _vertices.Length;
 
         public int subMeshCount
         {
@@ -297,7 +222,6 @@ namespace UnityEngine
         }
 
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => SetVertices(value); }
-        public Color32[] colors32 { get => (Color32[])_colors.Clone(); set => SetColors(value); }
         public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => SetUVs(0, value); }
 
         // Indices of every triangle sub-mesh, base vertex applied.
@@ -344,14 +268,10 @@ namespace UnityEngine
 
         public void SetVertices(Vector3[] inVertices, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default)
             => SetVerticesCore(inVertices, start, length, flags);
-        public void SetVertices(List<Vector3> inVertices, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default)
-            => SetVerticesCore(inVertices, start, length, flags);
 
         public void SetColors(Color32[] inColors) => _colors = Slice(inColors, 0, inColors.Length);
         public void SetColors(List<Color32> inColors) => _colors = Slice(inColors, 0, inColors.Count);
         public void SetColors(Color32[] inColors, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default)
-            => _colors = Slice(inColors, start, length);
-        public void SetColors(List<Color32> inColors, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default)
             => _colors = Slice(inColors, start, length);
 
         // Only channel 0 is kept; the other UV channels are not used by the game.
@@ -416,8 +336,6 @@ namespace UnityEngine
             return r;
         }
 
-        public MeshTopology GetTopology(int submesh) => _subMeshes[submesh].topology;
-
         public void SetIndexBufferParams(int indexCount, IndexFormat format)
         {
             indexFormat = format;
@@ -446,8 +364,6 @@ namespace UnityEngine
             _subMeshes[index] = desc;
             if ((flags & MeshUpdateFlags.DontRecalculateBounds) == 0) RecalculateBounds();
         }
-
-        public SubMeshDescriptor GetSubMesh(int index) => _subMeshes[index];
 
         public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes)
         {
@@ -511,25 +427,6 @@ namespace UnityEngine
                 max = Vector3.Max(max, v);
             }
             bounds = new Bounds((min + max) * 0.5f, max - min);
-        }
-
-        public void MarkDynamic() { }
-
-        internal Mesh Copy()
-        {
-            var m = new Mesh
-            {
-                name = name,
-                _vertices = (Vector3[])_vertices.Clone(),
-                _colors = (Color32[])_colors.Clone(),
-                _uv = (Vector2[])_uv.Clone(),
-                _indices = (int[])_indices.Clone(),
-                _layout = _layout,
-                indexFormat = indexFormat,
-                bounds = bounds,
-            };
-            m._subMeshes.AddRange(_subMeshes);
-            return m;
         }
 
         static T[] Slice<T>(IList<T> src, int start, int length)
@@ -611,28 +508,11 @@ namespace UnityEngine
             get => _mesh;
             set { _mesh = value; _instanced = false; }
         }
-
-        // Like Unity, the first access gives this filter its own copy of the shared mesh.
-        public Mesh mesh
-        {
-            get
-            {
-                if (!_instanced && _mesh)
-                {
-                    _mesh = _mesh.Copy();
-                    _mesh.name += " Instance";
-                    _instanced = true;
-                }
-                return _mesh;
-            }
-            set => sharedMesh = value;
-        }
     }
 
     public class Renderer : Component
     {
         Material[] _materials = new Material[0];
-        Material _ownInstance;
         readonly PropertyStore _block = new PropertyStore();
 
         public bool enabled { get; set; } = true;
@@ -641,7 +521,6 @@ namespace UnityEngine
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {
@@ -653,69 +532,10 @@ namespace UnityEngine
             }
         }
 
-        public Material[] sharedMaterials
-        {
-            get => (Material[])_materials.Clone();
-            set => _materials = (Material[])value.Clone();
-        }
-
-        // The first access replaces the shared material with this renderer's own copy.
-        public Material material
-        {
-            get
-            {
-                var m = sharedMaterial;
-                if (m && !ReferenceEquals(m, _ownInstance))
-                {
-                    _ownInstance = new Material(m) { name = m.name + " (Instance)" };
-                    sharedMaterial = _ownInstance;
-                }
-                return sharedMaterial;
-            }
-            set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                _ = material;
-                return sharedMaterials;
-            }
-            set => sharedMaterials = value;
-        }
-
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null) _block.Clear();
             else properties.Props.CopyTo(_block);
-        }
-
-        public void GetPropertyBlock(MaterialPropertyBlock dest) => _block.CopyTo(dest.Props);
-        public bool HasPropertyBlock() => !_block.IsEmpty;
-
-        // World-space box around what the renderer draws.
-        public virtual Bounds bounds
-        {
-            get
-            {
-                var mf = GetComponent<MeshFilter>();
-                var mesh = mf != null ? mf.sharedMesh : null;
-                if (!mesh) return new Bounds(transform.position, Vector3.zero);
-                return TransformBounds(mesh.bounds, transform);
-            }
-        }
-
-        internal static Bounds TransformBounds(Bounds local, Transform t)
-        {
-            Vector3 c = local.center, e = local.extents;
-            var b = new Bounds(t.TransformPoint(c - e), Vector3.zero);
-            for (int i = 1; i < 8; i++)
-            {
-                var corner = new Vector3((i & 1) != 0 ? e.x : -e.x, (i & 2) != 0 ? e.y : -e.y, (i & 4) != 0 ? e.z : -e.z);
-                b.Encapsulate(t.TransformPoint(c + corner));
-            }
-            return b;
         }
     }
 
@@ -727,10 +547,8 @@ namespace UnityEngine
 
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public int numCapVertices { get; set; }
         public bool useWorldSpace { get; set; } = true;
-        public Gradient colorGradient { get; set; } = new Gradient();
 
         public int positionCount
         {
@@ -739,24 +557,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-        public Vector3 GetPosition(int index) => _positions[index];
-
-        public void SetPositions(Vector3[] positions)
-        {
-            Array.Copy(positions, _positions, Math.Min(positions.Length, _positions.Length));
-        }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                if (_positions.Length == 0) return new Bounds(transform.position, Vector3.zero);
-                Vector3 P(int i) => useWorldSpace ? _positions[i] : transform.TransformPoint(_positions[i]);
-                var b = new Bounds(P(0), Vector3.zero);
-                for (int i = 1; i < _positions.Length; i++) b.Encapsulate(P(i));
-                return b;
-            }
-        }
     }
 
     // The trail's points would be laid down while drawing; only its settings are kept.
@@ -766,34 +566,25 @@ namespace UnityEngine
         public float minVertexDistance { get; set; } = 0.1f;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public int numCapVertices { get; set; }
         public LineAlignment alignment { get; set; } = LineAlignment.View;
         public bool generateLightingData { get; set; }
         public Gradient colorGradient { get; set; } = new Gradient();
         public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
-        public int positionCount => 0;
 
         public void Clear() { }
     }
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
     }
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
     }
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
     }
 
     public sealed partial class GameObject
@@ -820,15 +611,12 @@ namespace UnityEngine
         public int height { get; internal set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
     }
 
     // Pixels are kept in the texture's own format until Apply makes the texture unreadable.
     public sealed class Texture2D : Texture
     {
         byte[] _data;
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
@@ -840,7 +628,6 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; }
-        public bool isReadable => _data != null;
 
         static int BytesPerPixel(TextureFormat f) => f == TextureFormat.R8 ? 1 : 4;
 
@@ -866,28 +653,9 @@ namespace UnityEngine
             }
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            int i = Index(x, y);
-            var d = Data;
-            switch (format)
-            {
-                case TextureFormat.R8: return new Color(d[i] / 255f, 0f, 0f, 1f);
-                case TextureFormat.RFloat: return new Color(MemoryMarshal.Read<float>(d.AsSpan(i * 4)), 0f, 0f, 1f);
-                default: return new Color32(d[i * 4], d[i * 4 + 1], d[i * 4 + 2], d[i * 4 + 3]);
-            }
-        }
-
         public void SetPixels32(Color32[] colors)
         {
             for (int i = 0; i < colors.Length && i < width * height; i++) SetPixel(i % width, i / width, colors[i]);
-        }
-
-        public Color32[] GetPixels32()
-        {
-            var r = new Color32[width * height];
-            for (int i = 0; i < r.Length; i++) r[i] = GetPixel(i % width, i / width);
-            return r;
         }
 
         // Raw pixel data in the texture's format; only mip level 0 is kept.
@@ -915,8 +683,6 @@ namespace UnityEngine
         static readonly List<RenderTexture> s_free = new List<RenderTexture>();
         bool _created;
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             this.width = width;
@@ -932,7 +698,6 @@ namespace UnityEngine
 
         public bool Create() => _created = true;
         public void Release() => _created = false;
-        public bool IsCreated() => _created;
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0,
             RenderTextureFormat format = RenderTextureFormat.Default)
@@ -998,8 +763,6 @@ namespace UnityEngine
     // Immediate-mode drawing: accepted and dropped.
     public static class GL
     {
-        public const int LINES = 1;
-        public const int TRIANGLES = 4;
         public const int QUADS = 7;
 
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f) { }
@@ -1017,7 +780,6 @@ namespace UnityEngine
     {
         public static Color color { get; set; } = Color.white;
         public static Color contentColor { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
         public static void DrawTexture(Rect position, Texture image) { }

@@ -2,7 +2,7 @@
 // are kept.
 namespace UnityEngine
 {
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Screen
     {

@@ -34,7 +34,7 @@ namespace TMPro
     [System.Flags]
     public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
 
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
+    public enum TextOverflowModes { Overflow = 0, Truncate = 3 }
 
     public class TMP_FontAsset : Object
     {

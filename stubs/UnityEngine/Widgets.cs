@@ -49,7 +49,7 @@ namespace UnityEngine.UI
     // for automatic navigation.
     public class Selectable : MonoBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
 
         internal static readonly List<Selectable> s_active = new List<Selectable>();
 
@@ -77,12 +77,6 @@ namespace UnityEngine.UI
                 if (stop) break;
             }
             return true;
-        }
-
-        public virtual void Select()
-        {
-            var es = EventSystem.current;
-            if (es != null) es.SetSelectedGameObject(gameObject);
         }
 
         public virtual Selectable FindSelectableOnLeft() => FindAlong(Vector2.left, Navigation.Mode.Horizontal, navigation.selectOnLeft);
@@ -172,7 +166,7 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { LeftToRight, RightToLeft, TopToBottom }
 
         public class SliderEvent : UnityEvent<float> { }
 
@@ -323,34 +317,6 @@ namespace UnityEngine.UI
                 cMax[axis] = centre + vs * 0.5f;
             }
             return true;
-        }
-
-        public float horizontalNormalizedPosition { get => Normalized(0); set => SetNormalized(value, 0); }
-        public float verticalNormalizedPosition { get => Normalized(1); set => SetNormalized(value, 1); }
-        public Vector2 normalizedPosition
-        {
-            get => new Vector2(Normalized(0), Normalized(1));
-            set { SetNormalized(value.x, 0); SetNormalized(value.y, 1); }
-        }
-
-        float Normalized(int axis)
-        {
-            if (!Bounds(out var cMin, out var cMax, out var vMin, out var vMax)) return 0f;
-            float cs = cMax[axis] - cMin[axis], vs = vMax[axis] - vMin[axis];
-            if (cs <= vs) return vMin[axis] > cMin[axis] ? 1f : 0f;
-            return (vMin[axis] - cMin[axis]) / (cs - vs);
-        }
-
-        void SetNormalized(float value, int axis)
-        {
-            if (!Bounds(out var cMin, out var cMax, out var vMin, out var vMax)) return;
-            float hidden = (cMax[axis] - cMin[axis]) - (vMax[axis] - vMin[axis]);
-            float newMin = vMin[axis] - value * hidden;
-            float delta = newMin - cMin[axis];
-            if (Mathf.Abs(delta) <= 0.01f) return;
-            var ap = content.anchoredPosition;
-            ap[axis] += delta;
-            content.anchoredPosition = ap;
         }
 
         // How far the content must move to stay within the view (Clamped / Elastic), after a move by delta.
