@@ -10,6 +10,7 @@ namespace UnityEngine
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float m_Seconds;
+        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
     public class WaitForSecondsRealtime : YieldInstruction
