@@ -111,8 +111,8 @@ namespace LidarGame.Tests
 
             var em = EnemyManager.Instance;
             var tower = em.SpawnTowerAt(OnKnownGround(Ahead(150f)), 3, 0, deployDrones: true);
-            Assert.True(Game.RunUntil(() => em.Enemies.OfType<Drone>().Any(d => d.home == tower), 10f), "the tower deployed no drone");
-            Assert.True(Game.RunUntil(() => scan.Health01 < 1f, 6f), "the enemy drone never hit the hull");
+            Assert.True(Game.Await(() => em.Enemies.OfType<Drone>().Any(d => d.home == tower), 10), "the tower deployed no drone");
+            Assert.True(Game.Await(() => scan.Health01 < 1f, 10), "the enemy drone never hit the hull");
             foreach (var e in em.Enemies.ToList()) em.Damage(e, e.hp, e.pos);
             Game.Run(0.5f);
             float hurt = scan.Health01;

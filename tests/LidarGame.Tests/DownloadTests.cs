@@ -27,11 +27,11 @@ namespace LidarGame.Tests
             File.WriteAllText(save, "old");
 
             Game.Click("NOUVEAU JEU");
-            Assert.True(Await(() => Game.Screen.Contains("Zone A")), Game.Screen);
+            Assert.True(Game.Await(() => Game.Screen.Contains("Zone A")), Game.Screen);
             Assert.Contains("CHOISIR UNE CARTE", Game.Screen);
             Game.Click("Zone A");
 
-            Assert.True(Await(() => Game.Screen.Contains("TERMINÉ")), Game.Screen);
+            Assert.True(Game.Await(() => Game.Screen.Contains("TERMINÉ")), Game.Screen);
             string page = Game.Screen;
             Assert.False(File.Exists(save));
             Assert.Contains("INSTALLATION DES DONNÉES LIDAR", page);
@@ -43,7 +43,7 @@ namespace LidarGame.Tests
             Assert.Contains("100.0 %", page);
             Assert.Matches(@"[\d.]+ (Ko|Mo) reçus   ·   [\d.]+ (Ko|Mo)/s   ·   reste ~", page);
 
-            Assert.True(Await(() => Game.Screen.Contains(TutorialQuestion)), Game.Screen);
+            Assert.True(Game.Await(() => Game.Screen.Contains(TutorialQuestion)), Game.Screen);
             string ask = Game.Screen;
             Assert.Contains("> OUI, TUTORIEL", ask);
             Assert.Contains("NON, JOUER", ask);
@@ -76,7 +76,7 @@ namespace LidarGame.Tests
             Game.StartToMenu(url);
 
             Game.Click("NOUVEAU JEU");
-            Assert.True(Await(() => Game.Screen.Contains(shown)), Game.Screen);
+            Assert.True(Game.Await(() => Game.Screen.Contains(shown)), Game.Screen);
             Assert.Contains("CHOISIR UNE CARTE", Game.Screen);
             Assert.DoesNotContain("Chargement des cartes", Game.Screen);
 
@@ -96,7 +96,7 @@ namespace LidarGame.Tests
             PlayerPrefs.SetString("lg_map", "Zone A");
 
             Game.Click("NOUVEAU JEU");
-            Assert.True(Await(() => Game.Screen.Contains("Zone B")), Game.Screen);
+            Assert.True(Game.Await(() => Game.Screen.Contains("Zone B")), Game.Screen);
             Assert.Contains("Zone A   · installée", Game.Screen);
             Assert.DoesNotContain("Zone B   · installée", Game.Screen);
             Game.Click("Zone A");
@@ -156,7 +156,7 @@ namespace LidarGame.Tests
             Assert.Equal(new[] { "tile_0_0.bin", "tile_0_1.bin", "tile_1_0.bin", "tile_1_1.bin" }, TileFiles());
             Assert.Equal(Tile(0, 0), File.ReadAllBytes(Path.Combine(TilesDir, "tile_0_0.bin")));
             Assert.Equal(Fetch(server, "a/tiles.txt"), File.ReadAllText(Path.Combine(TilesDir, "catalog.txt")));
-            Assert.True(Await(() => Game.Screen.Contains(TutorialQuestion)), Game.Screen);
+            Assert.True(Game.Await(() => Game.Screen.Contains(TutorialQuestion)), Game.Screen);
             Assert.Equal("Zone A", PlayerPrefs.GetString("lg_map", ""));
         }
 
@@ -169,10 +169,10 @@ namespace LidarGame.Tests
             server.Remove("a/tile_1_1.bin");
             Game.StartToMenu(server.Url("maps.json"));
             Game.Click("NOUVEAU JEU");
-            Assert.True(Await(() => Game.Screen.Contains("Zone A")), Game.Screen);
+            Assert.True(Game.Await(() => Game.Screen.Contains("Zone A")), Game.Screen);
             Game.Click("Zone A");
 
-            Assert.True(Await(() => Game.Screen.Contains("x 1 tuiles en échec — cliquez RÉESSAYER")), Game.Screen);
+            Assert.True(Game.Await(() => Game.Screen.Contains("x 1 tuiles en échec — cliquez RÉESSAYER")), Game.Screen);
             string page = Game.Screen;
             for (int i = 1; i <= 3; i++) Assert.Contains($"x tile_1_1.bin : HTTP/1.1 404 Not Found (essai {i}/3)", page);
             Assert.Contains("4 / 4 tuiles", page);
@@ -184,10 +184,10 @@ namespace LidarGame.Tests
 
             server.Put("a/tile_1_1.bin", missing);
             Game.Click("RÉESSAYER");
-            Assert.True(Await(() => Game.Screen.Contains("TERMINÉ")), Game.Screen);
+            Assert.True(Game.Await(() => Game.Screen.Contains("TERMINÉ")), Game.Screen);
             Assert.Contains("> 3 tuiles déjà présentes (reprise)", Game.Screen);
             Assert.Equal(1, server.Hits["a/tile_0_0.bin"]);
-            Assert.True(Await(() => Game.Screen.Contains(TutorialQuestion)), Game.Screen);
+            Assert.True(Game.Await(() => Game.Screen.Contains(TutorialQuestion)), Game.Screen);
             Assert.True(File.Exists(Marker));
             Assert.Equal(4, TileFiles().Length);
             Assert.Empty(Host.Errors);
@@ -201,12 +201,12 @@ namespace LidarGame.Tests
             server.Remove("a/tile_1_1.bin");
             Game.StartToMenu(server.Url("maps.json"));
             Game.Click("NOUVEAU JEU");
-            Assert.True(Await(() => Game.Screen.Contains("Zone A")), Game.Screen);
+            Assert.True(Game.Await(() => Game.Screen.Contains("Zone A")), Game.Screen);
             Game.Click("Zone A");
-            Assert.True(Await(() => Game.Screen.Contains("(essai 1/3)")), Game.Screen);
+            Assert.True(Game.Await(() => Game.Screen.Contains("(essai 1/3)")), Game.Screen);
 
             Game.Click("ANNULER");
-            Assert.True(Await(() => Game.Screen.Contains("CHOISIR UNE CARTE") && Game.Screen.Contains("Zone A")), Game.Screen);
+            Assert.True(Game.Await(() => Game.Screen.Contains("CHOISIR UNE CARTE") && Game.Screen.Contains("Zone A")), Game.Screen);
             Assert.DoesNotContain("INSTALLATION", Game.Screen);
             Game.Run(3f);
             Assert.Equal(1, server.Hits["a/tile_1_1.bin"]);
@@ -227,7 +227,7 @@ namespace LidarGame.Tests
             Game.InstallMap(3, points: 2000);
             PlayerPrefs.SetString("lg_map", "Zone A");
             Game.Click("NOUVEAU JEU");
-            Assert.True(Await(() => Game.Screen.Contains("installée")), Game.Screen);
+            Assert.True(Game.Await(() => Game.Screen.Contains("installée")), Game.Screen);
             Game.Click("Zone A");
             Game.Click("NON, JOUER");
             Assert.True(Game.RunUntil(() => Game.Find<ScanGame>() != null, 5f), Game.Screen);
@@ -257,9 +257,9 @@ namespace LidarGame.Tests
         static void ChooseAndAwaitEnd(string map)
         {
             Game.Click("NOUVEAU JEU");
-            Assert.True(Await(() => Game.Screen.Contains(map)), Game.Screen);
+            Assert.True(Game.Await(() => Game.Screen.Contains(map)), Game.Screen);
             Game.Click(map);
-            Assert.True(Await(() => Game.Screen.Contains("TERMINÉ")), Game.Screen);
+            Assert.True(Game.Await(() => Game.Screen.Contains("TERMINÉ")), Game.Screen);
         }
 
         static byte[] Tile(int x, int y) => Tiles.Make(2, x * 1000f, y * 1000f, 1000f, 4000, x * 31 + y);
@@ -277,16 +277,5 @@ namespace LidarGame.Tests
             "{\"maps\":[" + string.Join(",", maps.Select(m => $"{{\"mapName\":\"{m.name}\",\"TileTxt\":\"{m.tiles}\"}}")) + "]}";
 
         // Steps the game while HTTP runs on its own threads, so the wait is bounded in wall time.
-        static bool Await(Func<bool> done, double wallSeconds = 3)
-        {
-            var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < wallSeconds)
-            {
-                if (done()) return true;
-                Game.Frame();
-                Thread.Sleep(1);
-            }
-            return done();
-        }
     }
 }

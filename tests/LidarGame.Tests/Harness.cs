@@ -63,16 +63,21 @@ namespace LidarGame.Tests
             Run(0.5f);
         }
 
-        /// <summary>Steps until the drone's ScanGame is ready; the tile catalogue is read off the main thread, so this waits in real time.</summary>
-        public static void WaitForDrone()
+        /// <summary>Steps until the drone's ScanGame is ready.</summary>
+        public static void WaitForDrone() =>
+            Assert.True(Await(() => Find<ScanGame>()?.Ups != null, 10), "no ScanGame\n" + Screen);
+
+        /// <summary>Steps frames in real time until done: downloads and tile parsing run off the frame loop.</summary>
+        public static bool Await(Func<bool> done, double wallSeconds = 5)
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (Find<ScanGame>()?.Ups == null && clock.Elapsed.TotalSeconds < 10)
+            while (clock.Elapsed.TotalSeconds < wallSeconds)
             {
+                if (done()) return true;
                 Host.Step();
                 Thread.Sleep(1);
             }
-            Assert.True(Find<ScanGame>()?.Ups != null, "no ScanGame\n" + Screen);
+            return done();
         }
 
         /// <summary>Ends the run as the player does on quit (OnApplicationQuit, PlayerPrefs written).</summary>

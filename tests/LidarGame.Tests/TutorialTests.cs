@@ -92,17 +92,7 @@ namespace LidarGame.Tests
 
         static void WaitFor(string text) => WaitFor(() => Game.Screen.Contains(text));
 
-        // Steps in real time too: downloads and tile loading run off the frame loop.
-        static void WaitFor(Func<bool> done)
-        {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!done() && clock.Elapsed.TotalSeconds < 10)
-            {
-                Host.Step();
-                System.Threading.Thread.Sleep(2);
-            }
-            Assert.True(done(), Game.Screen);
-        }
+        static void WaitFor(Func<bool> done) => Assert.True(Game.Await(done, 10), Game.Screen);
 
         // Flies 40 m south of the tower, 30 m up, then aims at its shaft and fires until it falls.
         static void FreeFire(Transform drone, Tower tower)

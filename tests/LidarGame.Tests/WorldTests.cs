@@ -20,9 +20,9 @@ namespace LidarGame.Tests
             {
                 Game.StartToMenu(server.Url("maps.json"));
                 Game.Click("NOUVEAU JEU");
-                Assert.True(Served(() => Game.Screen.Contains("Colline")), Game.Screen);
+                Assert.True(Game.Await(() => Game.Screen.Contains("Colline")), Game.Screen);
                 Game.Click("Colline");
-                Assert.True(Served(() => Game.Screen.Contains("NON, JOUER")), Game.Screen);
+                Assert.True(Game.Await(() => Game.Screen.Contains("NON, JOUER")), Game.Screen);
                 Game.Click("NON, JOUER");
                 Assert.Contains("CHARGEMENT DU NUAGE", Game.Screen);
                 Assert.Contains("> initialisation du moteur de rendu", Game.Screen);
@@ -30,7 +30,7 @@ namespace LidarGame.Tests
                 Assert.True(Game.RunUntil(() => Host.ActiveScene == "Game", 1f));
                 float loaded = Time.unscaledTime;
                 var pcr = Game.Find<PointCloudRenderer>();
-                Assert.True(Served(() => !Game.Screen.Contains("CHARGEMENT")), Game.Screen);
+                Assert.True(Game.Await(() => !Game.Screen.Contains("CHARGEMENT")), Game.Screen);
                 Assert.True(pcr.WorldReady);
                 Assert.InRange(Time.unscaledTime - loaded, 0.8f + 0.4f, 3f);
             });
@@ -402,7 +402,7 @@ namespace LidarGame.Tests
             try
             {
                 UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
-                Assert.True(Served(() => Game.Find<PointCloudRenderer>()?.WorldReady == true), "world not ready\n" + Game.Screen);
+                Assert.True(Game.Await(() => Game.Find<PointCloudRenderer>()?.WorldReady == true), "world not ready\n" + Game.Screen);
             }
             finally { UnityEngine.SceneManagement.SceneManager.sceneLoaded -= Set; }
             Game.Run(0.5f);
@@ -411,18 +411,6 @@ namespace LidarGame.Tests
         static string[] LoadedTiles() =>
             Game.Find<PointCloudRenderer>().GetComponentsInChildren<MeshRenderer>()
                 .Where(r => r.enabled && r.name.StartsWith("tile_")).Select(r => r.name).OrderBy(n => n).ToArray();
-
-        static bool Served(Func<bool> done)
-        {
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!done())
-            {
-                if (clock.Elapsed.TotalSeconds > 5) return false;
-                System.Threading.Thread.Sleep(2);
-                Game.Frame();
-            }
-            return true;
-        }
 
         static string Logged(Action run)
         {
