@@ -28,6 +28,7 @@ namespace LidarGame
         private float _targetScroll;
         private bool _autoScroll;
         private bool _applied;
+        private float _born;
         private TMP_FontAsset _font;
         private const string P = "lg_";
 
@@ -47,6 +48,7 @@ namespace LidarGame
             var scaler = GetComponentInParent<CanvasScaler>();
             if (scaler != null) scaler.dynamicPixelsPerUnit = 4f;          // texte plus net
             _font = UiKit.MainFontAsset;
+            _born = Time.unscaledTime;
             BuildSkeleton();
             // The skeleton is built while the panel is still active, then hidden. IsPaused is
             // static and is reset here because a new scene does not clear it.
@@ -169,9 +171,9 @@ namespace LidarGame
         {
             Resolve();
             // While the renderer or camera is still missing, application is retried every frame
-            // for up to 3 unscaled seconds. After that, whatever exists is configured once and the
-            // rest keeps its defaults. _applied is never reset.
-            if (_pcr == null || _cam == null) { if (Time.unscaledTime < 3f) return; }
+            // for up to 3 unscaled seconds after the menu starts. After that, whatever exists is
+            // configured once and the rest keeps its defaults. _applied is never reset.
+            if (_pcr == null || _cam == null) { if (Time.unscaledTime - _born < 3f) return; }
             _applied = true;
             if (_pcr != null)
             {

@@ -230,7 +230,7 @@ namespace LidarGame.Tests
             Assert.True(Game.Await(() => Game.Screen.Contains("installée")), Game.Screen);
             Game.Click("Zone A");
             Game.Click("NON, JOUER");
-            Assert.True(Game.RunUntil(() => Game.Find<ScanGame>() != null, 5f), Game.Screen);
+            Game.WaitForDrone();
             Game.Run(0.5f);
             Game.Quit();
             Assert.True(File.Exists(Path.Combine(Game.Data, "lidargame.sav")));

@@ -97,8 +97,10 @@ namespace LidarGame.Tests
             Game.Press("Escape");
             Game.Quit();
 
-            AudioListener.volume = 1f;
-            EnterGame(keepData: true);
+            Game.StartToMenu(keepData: true);
+            Game.Click("CONTINUER LA PARTIE");
+            Game.WaitForDrone();
+            Game.Run(0.5f);
             Assert.True(Game.Find<ChaseCamera>().invertY);
             Assert.Equal(4, Game.Find<PointCloudRenderer>().pointTheme);
             Assert.Equal(62f, Camera.main.fieldOfView);

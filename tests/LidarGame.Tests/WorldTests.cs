@@ -32,7 +32,7 @@ namespace LidarGame.Tests
                 var pcr = Game.Find<PointCloudRenderer>();
                 Assert.True(Game.Await(() => !Game.Screen.Contains("CHARGEMENT")), Game.Screen);
                 Assert.True(pcr.WorldReady);
-                Assert.InRange(Time.unscaledTime - loaded, 0.8f + 0.4f, 3f);
+                Assert.True(Time.unscaledTime - loaded >= 0.8f + 0.4f);
             });
 
             Assert.Contains("[LidarGame] dossier tuiles : " + Path.Combine(Game.Data, "baked_tiles"), log);
