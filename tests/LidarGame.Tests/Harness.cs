@@ -67,15 +67,16 @@ namespace LidarGame.Tests
         public static void WaitForDrone() =>
             Assert.True(Await(() => Find<ScanGame>()?.Ups != null, 10), "no ScanGame\n" + Screen);
 
-        /// <summary>Steps frames in real time until done: downloads and tile parsing run off the frame loop.</summary>
+        /// <summary>Steps frames at the player's pace (60 a second) until done: downloads and tile parsing run off the frame loop.</summary>
         public static bool Await(Func<bool> done, double wallSeconds = 5)
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < wallSeconds)
+            for (int frame = 1; clock.Elapsed.TotalSeconds < wallSeconds; frame++)
             {
                 if (done()) return true;
                 Host.Step();
-                Thread.Sleep(1);
+                int ahead = (int)(frame * 1000.0 / 60.0 - clock.Elapsed.TotalMilliseconds);
+                if (ahead > 0) Thread.Sleep(ahead);
             }
             return done();
         }
