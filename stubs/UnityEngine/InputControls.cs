@@ -163,7 +163,7 @@ namespace UnityEngine.InputSystem.Controls
         }
     }
 
-    // Value made of its four direction buttons (host presses "leftStick/up" etc.).
+    // Value made of its four direction buttons (host presses "leftStick/up", "dpad/up" etc.).
     public class StickControl : Vector2Control
     {
         internal StickControl(string name, InputControl parent) : base(name, parent)
@@ -184,24 +184,9 @@ namespace UnityEngine.InputSystem.Controls
         internal override void Latch() { }
     }
 
-    public class DpadControl : Vector2Control
+    public class DpadControl : StickControl
     {
-        internal DpadControl(string name, InputControl parent) : base(name, parent)
-        {
-            up = new ButtonControl("up", this);
-            down = new ButtonControl("down", this);
-            left = new ButtonControl("left", this);
-            right = new ButtonControl("right", this);
-        }
-
-        public ButtonControl up { get; }
-        public ButtonControl down { get; }
-        public ButtonControl left { get; }
-        public ButtonControl right { get; }
-
-        public override Vector2 ReadValue() => FromDirections(up, down, left, right);
-
-        internal override void Latch() { }
+        internal DpadControl(string name, InputControl parent) : base(name, parent) { }
     }
 
     public class IntegerControl : InputControl<int>
