@@ -141,6 +141,18 @@ namespace LidarGame.Tests
 
         public static string Screen => UiDebug.Screen();
 
+        /// <summary>What the game prints on standard output while run runs (it is still printed).</summary>
+        public static string Log(Action run)
+        {
+            var was = Console.Out;
+            var sw = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(sw));
+            try { run(); }
+            finally { Console.SetOut(was); }
+            was.Write(sw.ToString());
+            return sw.ToString();
+        }
+
         public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
     }
 

@@ -209,7 +209,7 @@ namespace LidarGame.Tests
             Game.Run(0.5f);
             Assert.True(scan.Data > 0);
 
-            string log = CaptureLog(() => Game.Press("Escape"));
+            string log = Game.Log(() => Game.Press("Escape"));
             Assert.Contains("[LidarGame] partie sauvegardee", log);
             Assert.True(File.Exists(Path.Combine(Game.Data, "lidargame.sav")));
             float score = scan.Score;
@@ -221,7 +221,7 @@ namespace LidarGame.Tests
             Game.Start(keepData: true);
             Assert.True(Game.RunUntil(() => Game.Screen.Contains("CONTINUER"), 6f));
             Assert.Contains("> CONTINUER LA PARTIE", Game.Screen);
-            log = CaptureLog(() =>
+            log = Game.Log(() =>
             {
                 Game.Click("CONTINUER LA PARTIE");
                 Game.WaitForDrone();
@@ -251,7 +251,7 @@ namespace LidarGame.Tests
             Game.Run(1f);
             Assert.Equal(Vector2.zero, InputHost.MotorSpeeds);
 
-            string log = CaptureLog(() => Game.Press("F9"));
+            string log = Game.Log(() => Game.Press("F9"));
             Assert.Contains("[Rumble] test F9 : Gamepad", log);
             Assert.True(InputHost.MotorSpeeds.x > 0.9f && InputHost.MotorSpeeds.y > 0.9f, InputHost.MotorSpeeds.ToString());
             Game.Run(0.8f);
@@ -378,7 +378,7 @@ namespace LidarGame.Tests
             Assert.True(File.Exists(Path.Combine(Game.Data, "lidargame.sav")));
             Directory.Delete(Path.Combine(Game.Data, "baked_tiles"), true);
 
-            string log = CaptureLog(() =>
+            string log = Game.Log(() =>
             {
                 Game.Start(keepData: true);
                 Game.InstallMap(points: 2000, size: 100f);
@@ -395,16 +395,5 @@ namespace LidarGame.Tests
         // A full charge lasts 300 s of flight, so the battery is set close to each threshold.
         static void SetBatterySeconds(ScanGame scan, float seconds) =>
             typeof(ScanGame).GetField("_battery", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(scan, seconds);
-
-        static string CaptureLog(Action run)
-        {
-            var old = Console.Out;
-            var sw = new StringWriter();
-            Console.SetOut(sw);
-            try { run(); }
-            finally { Console.SetOut(old); }
-            old.Write(sw.ToString());
-            return sw.ToString();
-        }
     }
 }

@@ -16,7 +16,7 @@ namespace LidarGame.Tests
             using var server = new TileServer();
             string tiles = server.PutMap("m", 3, points: 3000);
             server.Put("maps.json", "{\"maps\":[{\"mapName\":\"Colline\",\"TileTxt\":\"" + tiles + "\"}]}");
-            string log = Logged(() =>
+            string log = Game.Log(() =>
             {
                 Game.StartToMenu(server.Url("maps.json"));
                 Game.Click("NOUVEAU JEU");
@@ -361,7 +361,7 @@ namespace LidarGame.Tests
         public void TheWorldBarrierClampsMovesIntoMissingTilesAndLetsTheOtherAxisSlide(float ox, float oz, float nx, float nz, float ex, float ez)
         {
             Game.Start();
-            string log = Logged(() => new WorldBarrier(LShapedMap(), new GameObject("PointCloud").transform));
+            string log = Game.Log(() => new WorldBarrier(LShapedMap(), new GameObject("PointCloud").transform));
             Assert.Contains("[LidarGame] barriere de monde : 8 parois", log);
             Vector3 got = WorldBarrier.Instance.Clamp(new Vector3(ox, 200f, oz), new Vector3(nx, 210f, nz));
             Assert.Equal(new Vector3(ex, 210f, ez), got);
@@ -411,15 +411,5 @@ namespace LidarGame.Tests
         static string[] LoadedTiles() =>
             Game.Find<PointCloudRenderer>().GetComponentsInChildren<MeshRenderer>()
                 .Where(r => r.enabled && r.name.StartsWith("tile_")).Select(r => r.name).OrderBy(n => n).ToArray();
-
-        static string Logged(Action run)
-        {
-            var was = Console.Out;
-            var sw = new StringWriter();
-            Console.SetOut(TextWriter.Synchronized(sw));
-            try { run(); }
-            finally { Console.SetOut(was); }
-            return sw.ToString();
-        }
     }
 }
