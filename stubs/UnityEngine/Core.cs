@@ -50,13 +50,9 @@ namespace UnityEngine
         internal virtual void OnObjectDestroyed() { }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            if (original is GameObject go) return (T)(Object)Lifecycle.Clone(go, parent);
-            if (original is Component c) return (T)(Object)Lifecycle.Clone(c.gameObject, parent).GetComponent(c.GetType());
-            var copy = (T)original.MemberwiseClone();
-            return copy;
-        }
+        // The game only instantiates prefab GameObjects.
+        public static T Instantiate<T>(T original, Transform parent) where T : Object =>
+            (T)(Object)Lifecycle.Clone(original as GameObject, parent);
 
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
         public static T FindFirstObjectByType<T>() where T : Object
@@ -264,7 +260,7 @@ namespace UnityEngine
             if (routine == null) return null;
             var co = new Coroutine(this, routine);
             _coroutines.Add(co);
-            Coroutines.Advance(co);
+            co.Advance();
             return co;
         }
         public void StopAllCoroutines()
@@ -367,7 +363,9 @@ namespace UnityEngine
         {
             if (!(c is MonoBehaviour mb)) return;
             mb._order = For(mb.GetType()).Order;
-            Behaviours.Add(mb);
+            // Kept in execution order: by [DefaultExecutionOrder], then creation.
+            int at = Behaviours.FindLastIndex(b => b._order <= mb._order) + 1;
+            Behaviours.Insert(at, mb);
             if (!mb.gameObject.activeInHierarchy) return;
             if (DeferAwake) { s_deferredAwake.Add(mb); return; }
             Wake(mb);
@@ -450,7 +448,7 @@ namespace UnityEngine
             if (obj._destroyed) return;
             if (obj is GameObject go)
             {
-                // Children and components first, then the object itself.
+                // The object's own behaviours get OnDisable before its children are torn down.
                 foreach (var c in go.ComponentsSnapshot())
                     if (c is MonoBehaviour mb && mb._onEnableCalled) Disable(mb);
             }
@@ -485,16 +483,9 @@ namespace UnityEngine
             return c != 0 ? c : a.GetInstanceID().CompareTo(b.GetInstanceID());
         }
 
-        internal static MonoBehaviour[] Sorted()
-        {
-            var list = Behaviours.ToArray();
-            Array.Sort(list, CompareOrder);
-            return list;
-        }
-
         internal static void Broadcast(Func<Messages, MethodInfo> pick, bool startedOnly = true, params object[] args)
         {
-            foreach (var mb in Sorted())
+            foreach (var mb in Behaviours.ToArray())
             {
                 if (mb._destroyed || !mb.isActiveAndEnabled || (startedOnly && !mb._started)) continue;
                 var mi = pick(For(mb.GetType()));
@@ -510,7 +501,7 @@ namespace UnityEngine
                 foreach (var co in mb._coroutines.ToArray())
                 {
                     if (co._done || mb._destroyed) continue;
-                    if (co.Ready()) Coroutines.Advance(co);
+                    if (co.Ready()) co.Advance();
                 }
             }
         }

@@ -88,9 +88,4 @@ namespace UnityEngine
             _owner._coroutines.Remove(this);
         }
     }
-
-    internal static class Coroutines
-    {
-        internal static void Advance(Coroutine co) => co.Advance();
-    }
 }
