@@ -27,8 +27,6 @@ namespace LidarGame.Tests
 
         static void EnterGame(int n, int points = 3000, bool keepData = false) => Game.StartInGame(n, 2, points, keepData: keepData);
 
-        static void Shows(string text) => Assert.True(Game.Screen.Contains(text), "not on screen: " + text + "\n" + Game.Screen);
-
         static void HoldFireUntil(System.Func<bool> done, float seconds)
         {
             InputHost.Press("F");
@@ -51,11 +49,11 @@ namespace LidarGame.Tests
             Assert.Empty(em.Enemies);
             var tower = em.SpawnTowerAt(OnGround(Ahead(160f)), 1, 0);
             Game.Run(0.3f);
-            Shows("Nv 1");
+            Game.Shows("Nv 1");
             Assert.NotNull(GameObject.Find("reticle"));
 
             Game.Press("Digit2");
-            Shows("Mode COMBAT — tir laser");
+            Game.Shows("Mode COMBAT — tir laser");
             Assert.Null(GameObject.Find("reticle"));
             Game.Press("R");
             Assert.Same(tower, em.LockTarget);
@@ -64,11 +62,11 @@ namespace LidarGame.Tests
             Game.Run(0.1f);
 
             Assert.False(tower.alive, "tower left at " + tower.hp);
-            Shows("Tour ennemie détruite (Nv 1) — +400 pts");
+            Game.Shows("Tour ennemie détruite (Nv 1) — +400 pts");
             Assert.Equal(score + 400f, Scan.Score);
             Assert.NotNull(Game.Find<EnemyBurst>());
             Game.Press("Digit1");
-            Shows("Mode SCAN — relevé LiDAR");
+            Game.Shows("Mode SCAN — relevé LiDAR");
             Assert.NotNull(GameObject.Find("reticle"));
         }
 
@@ -81,8 +79,8 @@ namespace LidarGame.Tests
             var tower = em.SpawnTowerAt(Drone.position + right * 250f, 1, 3);
             var boss = em.SpawnBossAt(Ahead(120f) + Vector3.down * 45f, 1, 3, true);
             Game.Frame();
-            Shows("BOSS  ·  Nv 1");
-            Shows("BOUCLIER ACTIF — détruis les tours du bastion");
+            Game.Shows("BOSS  ·  Nv 1");
+            Game.Shows("BOUCLIER ACTIF — détruis les tours du bastion");
 
             Game.Press("Digit2");
             Game.Press("R");
@@ -94,8 +92,8 @@ namespace LidarGame.Tests
             em.Damage(tower, tower.hp, tower.pos);
             Game.Run(0.1f);
             Assert.False(boss.shielded);
-            Shows("Bouclier du boss neutralisé — attaque-le !");
-            Shows("VULNÉRABLE");
+            Game.Shows("Bouclier du boss neutralisé — attaque-le !");
+            Game.Shows("VULNÉRABLE");
             HoldFireUntil(() => boss.hp < boss.maxHp, 2f);
             Assert.True(boss.hp < boss.maxHp);
         }
@@ -124,12 +122,12 @@ namespace LidarGame.Tests
             long data = scan.Data;
             scan.HitPlayer(1000f);
             Game.Run(0.1f);
-            Shows("APPAREIL ABATTU — rapatriement d'urgence, données perdues");
+            Game.Shows("APPAREIL ABATTU — rapatriement d'urgence, données perdues");
             Game.Run(3f);
             Assert.Equal(0, scan.Data);
             Assert.Equal(1f, scan.Health01);
             Assert.True(scan.Linked);
-            Shows("Drone rapatrié — " + ScanGame.FmtBytes(data) + " de données perdues dans l'incident");
+            Game.Shows("Drone rapatrié — " + ScanGame.FmtBytes(data) + " de données perdues dans l'incident");
             scan.HitPlayer(30f);
             Assert.True(scan.Health01 < 1f);
             Game.Frame();
@@ -146,21 +144,21 @@ namespace LidarGame.Tests
             Drone.rotation = Quaternion.identity;
             Drone.position = new Vector3(a.x, ground + 40f, a.z - 47f);
             Game.Run(0.5f);
-            Shows("Signature inconnue détectée — scanne la zone pour la résoudre");
+            Game.Shows("Signature inconnue détectée — scanne la zone pour la résoudre");
 
             HoldFireUntil(() => am.ResolvedCount == 1, 3f);
             Assert.Equal(1, am.ResolvedCount);
             Assert.Matches("ANOMALIE RÉSOLUE : .+ — \\+[0-9  ,.]+ pts", Game.Screen);
             Assert.NotNull(Game.Find<AnomalyBeacon>());
             Game.Run(0.2f);
-            Shows($"ANOMALIES 1/{am.Total}");
+            Game.Shows($"ANOMALIES 1/{am.Total}");
 
             Game.Press("Escape");
             Game.Quit();
             EnterGame(3, keepData: true);
             Assert.Equal(1, AnomalyManager.Instance.ResolvedCount);
             Assert.True(AnomalyManager.Instance.IsResolved(0));
-            Shows($"ANOMALIES 1/{am.Total}");
+            Game.Shows($"ANOMALIES 1/{am.Total}");
         }
 
         [Fact]
@@ -169,19 +167,19 @@ namespace LidarGame.Tests
             EnterGame(3);
             Assert.NotNull(GameObject.Find("HintsKb"));
             Assert.Null(GameObject.Find("HintsPad"));
-            Shows("Ø 2.8 km");
+            Game.Shows("Ø 2.8 km");
             Game.Press("N");
             Game.Run(0.5f);
-            Shows("Ø 7 km");
+            Game.Shows("Ø 7 km");
 
             InputHost.ConnectGamepad();
             Game.Press("dpad/up");
             Game.Run(0.5f);
-            Shows("Ø 16 km");
+            Game.Shows("Ø 16 km");
             Assert.NotNull(GameObject.Find("HintsPad"));
             Assert.Null(GameObject.Find("HintsKb"));
             Game.Press("dpad/left");
-            Shows("Mode COMBAT — tir laser");
+            Game.Shows("Mode COMBAT — tir laser");
 
             Game.Press("W");
             Assert.NotNull(GameObject.Find("HintsKb"));
@@ -232,7 +230,7 @@ namespace LidarGame.Tests
             Assert.Equal(score + 800f, scan.Score);
             Game.Run(0.1f);
             Assert.DoesNotContain(tower, em.Enemies);
-            Shows("Tour ennemie détruite (Nv 2) — +800 pts");
+            Game.Shows("Tour ennemie détruite (Nv 2) — +800 pts");
         }
 
         [Theory]

@@ -141,6 +141,8 @@ namespace LidarGame.Tests
 
         public static string Screen => UiDebug.Screen();
 
+        public static void Shows(string text) => Assert.True(Screen.Contains(text), "not on screen: " + text + "\n" + Screen);
+
         /// <summary>What the game prints on standard output while run runs (it is still printed).</summary>
         public static string Log(Action run)
         {

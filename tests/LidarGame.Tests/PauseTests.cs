@@ -11,8 +11,6 @@ namespace LidarGame.Tests
     {
         static void EnterGame(bool keepData = false) => Game.StartInGame(3, 2, 3000, keepData: keepData);
 
-        static void Shows(string text) => Assert.True(Game.Screen.Contains(text), "not on screen: " + text + "\n" + Game.Screen);
-
         static GameObject Row(string label) => GameObject.Find("Row " + label);
 
         static void SelectIn(string label, string child = null)
@@ -34,10 +32,10 @@ namespace LidarGame.Tests
             Assert.True(SaveSystem.HasSave);
             Assert.Equal(0f, Time.timeScale);
             Assert.True(AudioListener.pause);
-            Shows("PAUSE");
-            Shows("> Reprendre");
-            Shows("Paramètres");
-            Shows("Quitter vers le menu");
+            Game.Shows("PAUSE");
+            Game.Shows("> Reprendre");
+            Game.Shows("Paramètres");
+            Game.Shows("Quitter vers le menu");
             var drone = Game.Find<ScanGame>().transform.position;
             Game.Hold("W", 0.5f);
             Assert.Equal(drone, Game.Find<ScanGame>().transform.position);
@@ -51,7 +49,7 @@ namespace LidarGame.Tests
             UnityEngine.InputSystem.InputHost.ConnectGamepad();
             Game.Press("start");
             Assert.True(PauseMenu.IsPaused);
-            Shows("PAUSE");
+            Game.Shows("PAUSE");
             Game.Press("start");
             Assert.False(PauseMenu.IsPaused);
             Assert.Equal(1f, Time.timeScale);
@@ -63,7 +61,7 @@ namespace LidarGame.Tests
             EnterGame();
             Game.Press("Escape");
             Game.Click("Paramètres");
-            foreach (var page in new[] { "GRAPHISMES", "LASER", "CAMÉRA", "AUDIO", "INTERFACE", "PARTIE" }) Shows(page);
+            foreach (var page in new[] { "GRAPHISMES", "LASER", "CAMÉRA", "AUDIO", "INTERFACE", "PARTIE" }) Game.Shows(page);
 
             SelectIn("Inverser l'axe Y");
             Game.Press("Enter");
@@ -85,14 +83,14 @@ namespace LidarGame.Tests
             var laser = Game.Find<ScanGame>().laserColor;
             Assert.True(cam.invertY);
             Assert.Equal(4, pcr.pointTheme);
-            Shows("Vision nocturne");
+            Game.Shows("Vision nocturne");
             Assert.Equal(62f, Camera.main.fieldOfView);
             Assert.Equal(0.49f, AudioListener.volume, 3);
             Assert.Equal(301f, map.sizePx);
             Assert.Equal(new Color(1f, 0.25f, 0.25f), laser);
 
             Game.Press("Escape");
-            Shows("> Reprendre");
+            Game.Shows("> Reprendre");
             Assert.DoesNotContain("PARAMÈTRES", Game.Screen);
             Game.Press("Escape");
             Game.Quit();
