@@ -185,7 +185,7 @@ namespace LidarGame
                 _pcr.pointSizePx = PlayerPrefs.GetFloat("lg_ptsize", _pcr.pointSizePx);
                 _pcr.MaxCacheTiles = PlayerPrefs.GetInt("lg_cache", _pcr.MaxCacheTiles);
                 _pcr.showStats = GetB("stats", false);
-                _pcr.showMinimap = GetB("map", _pcr.showMinimap);
+                _pcr.showMinimap = GetB("minimap", _pcr.showMinimap);
                 _pcr.SetTint(GetColor("tint", _pcr.pointCloudTint));
                 // Theme index 3 is the default when nothing is saved, independent of the
                 // renderer's own current theme.
@@ -310,7 +310,7 @@ namespace LidarGame
             if (_pcr != null)
             {
                 ToggleRow("Stats (FPS / tuiles / budget)", _pcr.showStats, b => { _pcr.showStats = b; SetB("stats", b); });
-                ToggleRow("Minimap (N : zoom)", _pcr.showMinimap, b => { _pcr.showMinimap = b; SetB("map", b); });
+                ToggleRow("Minimap (N : zoom)", _pcr.showMinimap, b => { _pcr.showMinimap = b; SetB("minimap", b); });
             }
             if (_map != null) SliderRow("Taille de la minimap", 120f, 512f, _map.sizePx, true, x => { _map.SetSize(x); PlayerPrefs.SetFloat("lg_mapsz", _map.sizePx); }, x => $"{x:0} px");
 

@@ -38,7 +38,12 @@ namespace LidarGame
             cam.tag = "MainCamera";
 
             new GameObject("EventSystem", typeof(EventSystem), typeof(InputSystemUIInputModule));
+            BuildPauseCanvas();
+            new GameObject("PointCloud").AddComponent<PointCloudRenderer>();
+        }
 
+        static void BuildPauseCanvas()
+        {
             var canvasGo = new GameObject("Canvas", typeof(RectTransform));
             var canvas = canvasGo.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
@@ -52,13 +57,12 @@ namespace LidarGame
             panel.anchorMax = Vector2.one;
             panel.offsetMin = Vector2.zero;
             panel.offsetMax = Vector2.zero;
-
-            new GameObject("PointCloud").AddComponent<PointCloudRenderer>();
         }
 
         static void BuildTutorial()
         {
             new GameObject("Tutorial").AddComponent<Tutorial>();
+            BuildPauseCanvas();
         }
     }
 }

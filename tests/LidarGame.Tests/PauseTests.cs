@@ -108,6 +108,27 @@ namespace LidarGame.Tests
         }
 
         [Fact]
+        public void MinimapSwitchKeepsTheInstalledMapAndHoldsForTheNextGame()
+        {
+            EnterGame();
+            PlayerPrefs.SetString("lg_map", "Zone A");
+            Game.Press("Escape");
+            Game.Click("Paramètres");
+            SelectIn("Minimap (N : zoom)");
+            Game.Press("Enter");
+            Assert.False(Game.Find<PointCloudRenderer>().showMinimap);
+            Game.Press("Escape");
+            Game.Click("Quitter vers le menu");
+            Assert.True(Game.RunUntil(() => Game.Screen.Contains("CONTINUER LA PARTIE"), 0.5f), Game.Screen);
+            Assert.Equal("Zone A", PlayerPrefs.GetString("lg_map"));
+
+            Game.Click("CONTINUER LA PARTIE");
+            Game.WaitForDrone();
+            Game.Run(0.5f);
+            Assert.False(Game.Find<PointCloudRenderer>().showMinimap);
+        }
+
+        [Fact]
         public void TheSelectedSettingsRowScrollsIntoView()
         {
             EnterGame();

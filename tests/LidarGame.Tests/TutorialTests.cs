@@ -76,6 +76,30 @@ namespace LidarGame.Tests
             Assert.Empty(Host.Errors);
         }
 
+        [Fact]
+        public void EscapePausesTheTutorialAndQuitToMenuWritesNoSave()
+        {
+            using var server = new TileServer();
+            StartTutorial(server);
+            Transform drone = GameObject.Find("Vehicle").transform;
+            Game.Press("Escape");
+            Assert.True(PauseMenu.IsPaused);
+            Game.Shows("> Reprendre");
+            Vector3 at = drone.position;
+            Game.Hold("W", 0.6f);
+            Assert.Equal(at, drone.position);
+            Assert.Contains("Étape 1 / 10", Game.Screen);
+            Assert.DoesNotContain("Validé", Game.Screen);
+            Game.Press("Escape");
+            Assert.False(PauseMenu.IsPaused);
+
+            Game.Press("Escape");
+            Game.Click("Quitter vers le menu");
+            Assert.True(Game.RunUntil(() => Game.Screen.Contains("NOUVEAU JEU"), 0.5f), Game.Screen);
+            Assert.False(File.Exists(Path.Combine(Game.Data, "lidargame.sav")));
+            Assert.Empty(Host.Errors);
+        }
+
         static void StartTutorial(TileServer server)
         {
             string tiles = server.PutMap("m", 1, 2, 2000);
