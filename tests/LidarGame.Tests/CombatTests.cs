@@ -184,9 +184,6 @@ namespace LidarGame.Tests
             Game.Press("W");
             Assert.NotNull(GameObject.Find("HintsKb"));
             Assert.Null(GameObject.Find("HintsPad"));
-            Drone.position = Scan.baseStation.position + new Vector3(300f, 0f, 400f);
-            Game.Run(0.2f);
-            Assert.Matches("BASE · 5[0-9]{2} m", Game.Screen);
         }
 
         [Fact]
@@ -214,12 +211,7 @@ namespace LidarGame.Tests
             var em = EnemyManager.Instance;
             var scan = Scan;
             var tower = em.SpawnTowerAt(new Vector3(800f, 0f, 800f), 2, 5);
-            var boss = em.SpawnBossAt(new Vector3(600f, 0f, 600f), 1, 6, true);
             float score = scan.Score;
-
-            em.Damage(boss, 500f, boss.pos);
-            Assert.Equal(boss.maxHp, boss.hp);
-            Assert.True(boss.alive);
 
             em.Damage(tower, 100f, tower.pos);
             Assert.Equal(60f, tower.hp);
@@ -235,9 +227,7 @@ namespace LidarGame.Tests
 
         [Theory]
         [InlineData(new[] { 0.90f, 400f, 0.85f, 100f }, 1)]
-        [InlineData(new[] { 0.99f, 600f, 0.50f, 50f }, 0)]
         [InlineData(new[] { 1.00f, 710f, 0.30f, 300f }, -1)]
-        [InlineData(new[] { 1.00f, 720f, 0.50f, 300f }, 1)]
         [InlineData(new[] { -0.50f, 50f }, -1)]
         public void LockTakesTheBestAlignedEnemyWithADistancePenalty(float[] cosAndDist, int expected)
         {

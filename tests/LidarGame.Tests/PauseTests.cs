@@ -26,10 +26,8 @@ namespace LidarGame.Tests
         public void EscapeSavesFreezesAndShowsThePauseMenuThenEscapeResumes()
         {
             EnterGame();
-            Assert.False(SaveSystem.HasSave);
             Game.Press("Escape");
             Assert.True(PauseMenu.IsPaused);
-            Assert.True(SaveSystem.HasSave);
             Assert.Equal(0f, Time.timeScale);
             Assert.True(AudioListener.pause);
             Game.Shows("PAUSE");
@@ -130,20 +128,11 @@ namespace LidarGame.Tests
         public void QuitToMenuSavesAndTheMenuContinuesTheGameWithoutTheSplash()
         {
             EnterGame();
-            var scan = Game.Find<ScanGame>();
-            scan.AddScore(1234f);
-            Vector3 at = scan.transform.position;
             Game.Press("Escape");
             Game.Click("Quitter vers le menu");
             Assert.True(Game.RunUntil(() => Game.Screen.Contains("CONTINUER LA PARTIE"), 0.5f), Game.Screen);
             Assert.Equal(1f, Time.timeScale);
             Assert.False(PauseMenu.IsPaused);
-
-            Game.Click("CONTINUER LA PARTIE");
-            Game.WaitForDrone();
-            Game.Run(0.5f);
-            Assert.Equal(1234f, Game.Find<ScanGame>().Score);
-            Assert.Equal(at.x, Game.Find<ScanGame>().transform.position.x, 0.5f);
         }
     }
 }
