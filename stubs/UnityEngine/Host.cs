@@ -18,6 +18,11 @@ namespace UnityEngine
     {
         static readonly List<(string name, Action build)> s_scenes = new List<(string, Action)>();
         static string s_pendingScene;
+        // The console's finger: its id, whether it is down, where it is, and where it slides after the frame it lands in.
+        static int s_touchId;
+        static bool s_touching;
+        static Vector2 s_touchAt;
+        static Vector2? s_slideTo;
 
         public static void RegisterScene(string name, Action build)
         {
@@ -145,6 +150,7 @@ namespace UnityEngine
             while (!Application.QuitRequested)
             {
                 if (busy == 0 && held != null) { InputHost.Release(held); held = null; }
+                if (busy == 0 && s_touching) { InputHost.Touch(s_touchId, s_touchAt, false); s_touching = false; }
                 while (busy == 0 && !Application.QuitRequested)
                 {
                     if (!lines.TryTake(out var line))
@@ -157,6 +163,7 @@ namespace UnityEngine
                 if (Application.QuitRequested) break;
                 Step();
                 if (busy > 0) busy--;
+                if (s_slideTo is Vector2 to) { s_touchAt = to; s_slideTo = null; InputHost.Touch(s_touchId, to, true); }
 
                 int fps = Application.targetFrameRate > 0 ? Application.targetFrameRate : 60;
                 next += 1000.0 / fps;
@@ -196,6 +203,8 @@ namespace UnityEngine
                 case "pad":
                     InputHost.ConnectGamepad();
                     return 1;
+                case "touch":
+                    return Touch(args, line);
                 case "mouse":
                     if (args.Length >= 2) InputHost.MouseDelta(ParseFloat(args[0]), ParseFloat(args[1]));
                     return 1;
@@ -211,7 +220,23 @@ namespace UnityEngine
             }
         }
 
-        static float ParseFloat(string s) =>
-            float.TryParse(s.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : 0f;
+        // touch X Y [X2 Y2] [SECONDS]: one finger lands, slides in the next frame, stays down, then lifts.
+        static int Touch(string[] args, string line)
+        {
+            var v = new float[args.Length];
+            bool ok = args.Length >= 2 && args.Length <= 5;
+            for (int i = 0; ok && i < args.Length; i++) ok = TryParseFloat(args[i], out v[i]);
+            if (!ok) { Console.WriteLine($"? touch X Y [X2 Y2] [SECONDS]: {line}"); return 0; }
+            s_touchAt = new Vector2(v[0], v[1]);
+            if (!InputHost.Touch(++s_touchId, s_touchAt, true)) { Console.WriteLine("? no touchscreen (LIDAFLOW_MOBILE=1)"); return 0; }
+            s_touching = true;
+            s_slideTo = args.Length >= 4 ? new Vector2(v[2], v[3]) : (Vector2?)null;
+            return Frames(args.Length % 2 == 1 ? v[args.Length - 1] : 0.1f);
+        }
+
+        static bool TryParseFloat(string s, out float f) =>
+            float.TryParse(s.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out f);
+
+        static float ParseFloat(string s) => TryParseFloat(s, out var f) ? f : 0f;
     }
 }

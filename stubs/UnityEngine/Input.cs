@@ -203,7 +203,7 @@ namespace UnityEngine.InputSystem
             for (int i = 0; i < TouchCount; i++) _touches[i] = new TouchControl("touch" + i, this);
         }
 
-        public static Touchscreen current { get; internal set; }
+        public static Touchscreen current { get; internal set; } = Application.isMobilePlatform ? new Touchscreen() : null;
 
         public TouchControl primaryTouch { get; }
         public ReadOnlyArray<TouchControl> touches => new ReadOnlyArray<TouchControl>(_touches);
@@ -305,12 +305,6 @@ namespace UnityEngine.InputSystem
             return Gamepad.current;
         }
 
-        internal static Touchscreen ConnectTouchscreen()
-        {
-            if (Touchscreen.current == null) Touchscreen.current = new Touchscreen();
-            return Touchscreen.current;
-        }
-
         // A finger (id) goes down / moves (down = true) or lifts (down = false) at pos, in screen
         // pixels with y from the bottom; false without a touchscreen or a free slot.
         internal static bool Touch(int id, Vector2 pos, bool down)
@@ -331,13 +325,13 @@ namespace UnityEngine.InputSystem
             Touchscreen.current?.Rest();
         }
 
-        // Back to the start state: fresh keyboard and mouse, no gamepad, no touchscreen.
+        // Back to the start state: fresh keyboard and mouse, no gamepad, a touchscreen only on a phone.
         internal static void Reset()
         {
             Keyboard.current = new Keyboard();
             Mouse.current = new Mouse();
             Gamepad.current = null;
-            Touchscreen.current = null;
+            Touchscreen.current = Application.isMobilePlatform ? new Touchscreen() : null;
         }
 
         // Gamepad motor speeds last set by the game (x = low frequency, y = high); zero without a gamepad.

@@ -43,7 +43,8 @@ namespace UnityEngine
     public static class Application
     {
         public static int targetFrameRate { get; set; } = -1;
-        public static bool isMobilePlatform => false;
+        // LIDAFLOW_MOBILE=1 stands in for a phone.
+        public static bool isMobilePlatform => Environment.GetEnvironmentVariable("LIDAFLOW_MOBILE") == "1";
         public static bool runInBackground { get; set; }
         public static bool isFocused { get; internal set; } = true;
         public static string version => "1.0";

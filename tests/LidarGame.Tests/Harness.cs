@@ -23,9 +23,10 @@ namespace LidarGame.Tests
     {
         public static string Data { get; private set; }
 
-        /// <summary>A new run of the program: no objects, the game's statics as at launch, the start's scenes.</summary>
-        public static void Start(string manifestUrl = "", bool keepData = false)
+        /// <summary>A new run of the program: no objects, the game's statics as at launch, the start's scenes; mobile as LIDAFLOW_MOBILE=1.</summary>
+        public static void Start(string manifestUrl = "", bool keepData = false, bool mobile = false)
         {
+            Environment.SetEnvironmentVariable("LIDAFLOW_MOBILE", mobile ? "1" : null);
             Host.Reset();
             ResetStatics();
             if (!keepData || Data == null)
@@ -54,9 +55,9 @@ namespace LidarGame.Tests
         }
 
         /// <summary>A new run straight into the "Game" scene on an installed map, once the drone is ready.</summary>
-        public static void StartInGame(int n = 3, int version = 2, int points = 20000, float size = 1000f, bool keepData = false)
+        public static void StartInGame(int n = 3, int version = 2, int points = 20000, float size = 1000f, bool keepData = false, bool mobile = false)
         {
-            Start(keepData: keepData);
+            Start(keepData: keepData, mobile: mobile);
             if (!keepData) InstallMap(n, version, points, size);
             UnityEngine.SceneManagement.SceneManager.LoadScene("Game");
             WaitForDrone();

@@ -273,12 +273,10 @@ namespace LidarGame.Tests
         }
 
         [Fact]
-        public void TouchSticksFlyTheDroneWhenTouchUiIsForced()
+        public void TouchSticksFlyTheDroneOnAPhone()
         {
-            Game.StartInGame();
+            Game.StartInGame(mobile: true);
             var drone = Game.Find<VehicleController>();
-            drone.forceTouchUI = true;
-            InputHost.ConnectTouchscreen();
             Vector3 start = drone.transform.position;
 
             InputHost.Touch(1, new Vector2(400f, 300f), true);
