@@ -1,5 +1,5 @@
-// Stand-in for Unity's audio: clips keep their samples, sources keep their settings and play
-// state (timed with the unscaled clock), the listener keeps the global volume and pause.
+// Stand-in for Unity's audio: clips keep their samples, sources keep their settings, the
+// listener keeps the global volume and pause.
 using System;
 
 namespace UnityEngine
@@ -13,7 +13,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -39,36 +38,14 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        bool _playing, _paused;
-        float _startTime, _oneShotEnd;
-
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public float spatialBlend { get; set; }
 
-        // The last one-shot asked for, kept for inspection.
-        internal AudioClip lastOneShot;
-        internal float lastOneShotVolume;
-
-        static float Now => Time.unscaledTime;
-        float Rate => Mathf.Max(Mathf.Abs(pitch), 1e-4f);
-
-        public void Play()
-        {
-            _playing = clip != null;
-            _paused = false;
-            _startTime = Now;
-        }
-
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-            if (clip == null) return;
-            lastOneShot = clip;
-            lastOneShotVolume = volumeScale;
-            _oneShotEnd = Mathf.Max(_oneShotEnd, Now + clip.length / Rate);
-        }
+        public void Play() { }
+        public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 
     public class AudioListener : Behaviour

@@ -22,12 +22,11 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public bool allowHDR { get; set; } = true;
-        public RenderTexture targetTexture { get; set; }
 
-        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
-        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
+        public int pixelWidth => Screen.width;
+        public int pixelHeight => Screen.height;
 
-        // Width over height of the target unless set explicitly.
+        // Width over height of the screen unless set explicitly.
         public float aspect
         {
             get => _aspect ?? (float)pixelWidth / pixelHeight;

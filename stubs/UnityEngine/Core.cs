@@ -313,7 +313,7 @@ namespace UnityEngine
 
         internal sealed class Messages
         {
-            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, OnGUI, OnDisable, OnDestroy, OnApplicationQuit, OnApplicationFocus;
+            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, OnGUI, OnDisable, OnDestroy, OnApplicationQuit;
             public int Order;
         }
 
@@ -325,7 +325,7 @@ namespace UnityEngine
                 Awake = Find(t, "Awake"), OnEnable = Find(t, "OnEnable"), Start = Find(t, "Start"),
                 Update = Find(t, "Update"), LateUpdate = Find(t, "LateUpdate"), OnGUI = Find(t, "OnGUI"),
                 OnDisable = Find(t, "OnDisable"), OnDestroy = Find(t, "OnDestroy"),
-                OnApplicationQuit = Find(t, "OnApplicationQuit"), OnApplicationFocus = Find(t, "OnApplicationFocus"),
+                OnApplicationQuit = Find(t, "OnApplicationQuit"),
             };
             var order = t.GetCustomAttribute<DefaultExecutionOrder>(true);
             m.Order = order != null ? order.order : 0;
@@ -338,15 +338,15 @@ namespace UnityEngine
             for (; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
                 foreach (var mi in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (mi.Name == name && (mi.GetParameters().Length == 0 || name == "OnApplicationFocus")) return mi;
+                    if (mi.Name == name && mi.GetParameters().Length == 0) return mi;
             }
             return null;
         }
 
-        internal static object Send(MonoBehaviour mb, MethodInfo mi, params object[] args)
+        internal static object Send(MonoBehaviour mb, MethodInfo mi)
         {
             if (mi == null) return null;
-            try { return mi.Invoke(mb, args.Length == 0 ? null : args); }
+            try { return mi.Invoke(mb, null); }
             catch (TargetInvocationException e) { Report(e.InnerException ?? e); }
             return null;
         }
@@ -483,13 +483,13 @@ namespace UnityEngine
             return c != 0 ? c : a.GetInstanceID().CompareTo(b.GetInstanceID());
         }
 
-        internal static void Broadcast(Func<Messages, MethodInfo> pick, bool startedOnly = true, params object[] args)
+        internal static void Broadcast(Func<Messages, MethodInfo> pick, bool startedOnly = true)
         {
             foreach (var mb in Behaviours.ToArray())
             {
                 if (mb._destroyed || !mb.isActiveAndEnabled || (startedOnly && !mb._started)) continue;
                 var mi = pick(For(mb.GetType()));
-                if (mi != null) Send(mb, mi, args);
+                if (mi != null) Send(mb, mi);
             }
         }
 

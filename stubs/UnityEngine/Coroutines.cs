@@ -7,12 +7,6 @@ namespace UnityEngine
 {
     public class YieldInstruction { }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
-    }
-
     public class WaitForSecondsRealtime : YieldInstruction
     {
         public float waitTime { get; set; }
@@ -21,16 +15,7 @@ namespace UnityEngine
 
     public partial class AsyncOperation : YieldInstruction
     {
-        bool _raised;
         public virtual bool isDone => true;
-        public event Action<AsyncOperation> completed;
-
-        protected void RaiseCompleted()
-        {
-            if (_raised) return;
-            _raised = true;
-            completed?.Invoke(this);
-        }
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -53,7 +38,6 @@ namespace UnityEngine
             switch (_wait)
             {
                 case null: return true;
-                case WaitForSeconds _: return Time.time >= _until;
                 case WaitForSecondsRealtime _: return Time.unscaledTime >= _until;
                 case Coroutine c: return c._done;
                 case AsyncOperation op: return op.isDone;
@@ -74,8 +58,7 @@ namespace UnityEngine
                 var y = top.Current;
                 if (y is IEnumerator nested) { _stack.Push(nested); continue; }
                 _wait = y;
-                if (y is WaitForSeconds ws) _until = Time.time + ws.m_Seconds;
-                else if (y is WaitForSecondsRealtime wr) _until = Time.unscaledTime + wr.waitTime;
+                if (y is WaitForSecondsRealtime wr) _until = Time.unscaledTime + wr.waitTime;
                 else if (y is AsyncOperation op && op.isDone) { _wait = null; }
                 return;
             }

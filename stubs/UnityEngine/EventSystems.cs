@@ -36,12 +36,7 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.EventSystems
 {
-    public class BaseEventData
-    {
-        public BaseEventData(EventSystem eventSystem) { this.eventSystem = eventSystem; }
-
-        internal EventSystem eventSystem { get; }
-    }
+    public class BaseEventData { }
 
     public enum EventTriggerType
     {
@@ -72,10 +67,10 @@ namespace UnityEngine.EventSystems
         }
 
         // Sends the event to every enabled trigger on the object.
-        internal static void Send(GameObject go, EventTriggerType type, EventSystem es)
+        internal static void Send(GameObject go, EventTriggerType type)
         {
             if (go == null) return;
-            var data = new BaseEventData(es);
+            var data = new BaseEventData();
             foreach (var t in go.GetComponents<EventTrigger>()) t.Fire(type, data);
         }
     }
@@ -90,25 +85,18 @@ namespace UnityEngine.EventSystems
         public static EventSystem current => s_enabled.Count > 0 ? s_enabled[0] : null;
 
         public GameObject currentSelectedGameObject => _selected;
-        public GameObject firstSelectedGameObject { get; set; }
-        public bool sendNavigationEvents { get; set; } = true;
 
         public void SetSelectedGameObject(GameObject selected)
         {
             if (ReferenceEquals(_selected, selected)) return;
             var old = _selected;
             _selected = selected;
-            if (old != null) EventTrigger.Send(old, EventTriggerType.Deselect, this);
-            if (selected != null) EventTrigger.Send(selected, EventTriggerType.Select, this);
+            if (old != null) EventTrigger.Send(old, EventTriggerType.Deselect);
+            if (selected != null) EventTrigger.Send(selected, EventTriggerType.Select);
         }
 
         protected virtual void OnEnable() { if (!s_enabled.Contains(this)) s_enabled.Add(this); }
         protected virtual void OnDisable() { s_enabled.Remove(this); }
-
-        protected virtual void Start()
-        {
-            if (_selected == null && firstSelectedGameObject != null) SetSelectedGameObject(firstSelectedGameObject);
-        }
     }
 }
 
@@ -126,7 +114,7 @@ namespace UnityEngine.InputSystem.UI
         protected virtual void Update()
         {
             var es = GetComponent<EventSystem>();
-            if (es == null || !es.isActiveAndEnabled || EventSystem.current != es || !es.sendNavigationEvents) return;
+            if (es == null || !es.isActiveAndEnabled || EventSystem.current != es) return;
 
             var dir = HeldDirection(out bool fresh);
             float now = Time.unscaledTime;
@@ -147,7 +135,7 @@ namespace UnityEngine.InputSystem.UI
             var selected = es.currentSelectedGameObject;
             if (move && selected != null && selected.activeInHierarchy)
             {
-                EventTrigger.Send(selected, EventTriggerType.Move, es);
+                EventTrigger.Send(selected, EventTriggerType.Move);
                 foreach (var s in selected.GetComponents<Selectable>())
                     if (s.isActiveAndEnabled) { s.OnMove(dir); break; }
             }
@@ -157,7 +145,7 @@ namespace UnityEngine.InputSystem.UI
             {
                 foreach (var s in selected.GetComponents<Selectable>())
                     if (s.isActiveAndEnabled) s.OnSubmit();
-                EventTrigger.Send(selected, EventTriggerType.Submit, es);
+                EventTrigger.Send(selected, EventTriggerType.Submit);
             }
         }
 

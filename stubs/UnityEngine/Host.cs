@@ -82,7 +82,6 @@ namespace UnityEngine
                 s_pendingScene = null;
                 LoadNow(name);
             }
-            InputHost.EndFrame();
         }
 
         public static void Step(int frames)

@@ -145,7 +145,6 @@ namespace UnityEngine.InputSystem
             rightTrigger = new ButtonControl("rightTrigger", this);
             startButton = new ButtonControl("start", this);
             selectButton = new ButtonControl("select", this);
-            leftStickButton = new ButtonControl("leftStickPress", this);
             rightStickButton = new ButtonControl("rightStickPress", this);
             leftStick = new StickControl("leftStick", this);
             rightStick = new StickControl("rightStick", this);
@@ -153,7 +152,6 @@ namespace UnityEngine.InputSystem
             // Property names as aliases of Unity's control names.
             byPath["startButton"] = startButton;
             byPath["selectButton"] = selectButton;
-            byPath["leftStickButton"] = leftStickButton;
             byPath["rightStickButton"] = rightStickButton;
         }
 
@@ -169,7 +167,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightTrigger { get; }
         public ButtonControl startButton { get; }
         public ButtonControl selectButton { get; }
-        public ButtonControl leftStickButton { get; }
         public ButtonControl rightStickButton { get; }
         public StickControl leftStick { get; }
         public StickControl rightStick { get; }
@@ -245,7 +242,7 @@ namespace UnityEngine.InputSystem
 
     // Lets the host (Host's loop, the console, tests) set the devices' state. Changes made between
     // two frames are latched by BeginFrame: isPressed and values then hold for the whole frame,
-    // and wasPressedThisFrame / wasReleasedThisFrame are true in the frame after a press / release.
+    // and wasPressedThisFrame is true in the frame after a press.
     internal static class InputHost
     {
         internal static void BeginFrame()
@@ -255,9 +252,6 @@ namespace UnityEngine.InputSystem
             Gamepad.current?.Latch();
             Touchscreen.current?.Latch();
         }
-
-        // The latched state stays readable until the next BeginFrame, as between Unity's input updates.
-        internal static void EndFrame() { }
 
         internal static bool Press(string control) => Set(control, 1f);
 
@@ -357,14 +351,11 @@ namespace UnityEngine.InputSystem.Layouts
     public struct InputDeviceDescription
     {
         public string interfaceName { get; set; }
-        public string deviceClass { get; set; }
-        public string manufacturer { get; set; }
         public string product { get; set; }
 
         public override string ToString()
         {
-            string who = string.IsNullOrEmpty(manufacturer) ? product : manufacturer + " " + product;
-            if (string.IsNullOrEmpty(who)) who = deviceClass ?? "";
+            string who = product ?? "";
             return string.IsNullOrEmpty(interfaceName) ? who : who + " (" + interfaceName + ")";
         }
     }

@@ -86,8 +86,8 @@ namespace UnityEngine.InputSystem.Controls
         // Unity's default button press point.
         internal const float PressPoint = 0.5f;
 
-        // Edges seen since the last frame, then latched for one frame.
-        bool _pressEvent, _releaseEvent, _pressedFrame, _releasedFrame;
+        // A press seen since the last frame, then latched for one frame.
+        bool _pressEvent, _pressedFrame;
 
         internal ButtonControl(string name, InputControl parent) : base(name, parent) { }
 
@@ -100,7 +100,6 @@ namespace UnityEngine.InputSystem.Controls
         {
             bool was = pendingDown, now = value >= PressPoint;
             if (now && !was) _pressEvent = true;
-            if (was && !now) _releaseEvent = true;
             base.Set(value);
         }
 
@@ -108,8 +107,7 @@ namespace UnityEngine.InputSystem.Controls
         {
             base.Latch();
             _pressedFrame = _pressEvent;
-            _releasedFrame = _releaseEvent;
-            _pressEvent = _releaseEvent = false;
+            _pressEvent = false;
         }
     }
 
@@ -118,10 +116,7 @@ namespace UnityEngine.InputSystem.Controls
         internal KeyControl(Key key, InputControl parent)
             : base(char.ToLowerInvariant(key.ToString()[0]) + key.ToString().Substring(1), parent)
         {
-            keyCode = key;
         }
-
-        public Key keyCode { get; }
     }
 
     // Pressed while any key of the keyboard is down (kept up to date by Keyboard).

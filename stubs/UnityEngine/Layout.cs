@@ -21,19 +21,14 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class LayoutElement : MonoBehaviour, ILayoutInput
     {
-        public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; } = -1f;
         public float minHeight { get; set; } = -1f;
         public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
-        public int layoutPriority { get; set; } = 1;
 
-        float ILayoutInput.Min(int axis) => axis == 0 ? minWidth : minHeight;
+        float ILayoutInput.Min(int axis) => axis == 0 ? -1f : minHeight;
         float ILayoutInput.Preferred(int axis) => axis == 0 ? preferredWidth : preferredHeight;
-        float ILayoutInput.Flexible(int axis) => axis == 0 ? flexibleWidth : flexibleHeight;
-        int ILayoutInput.Priority => layoutPriority;
+        float ILayoutInput.Flexible(int axis) => -1f;
+        int ILayoutInput.Priority => 1;
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -79,8 +74,6 @@ namespace UnityEngine.UI
             {
                 var rt = t.GetChild(i) as RectTransform;
                 if (rt == null || !rt.gameObject.activeInHierarchy) continue;
-                var le = rt.GetComponent<LayoutElement>();
-                if (le != null && le.ignoreLayout) continue;
                 _children.Add(rt);
             }
         }

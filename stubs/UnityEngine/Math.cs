@@ -253,12 +253,6 @@ namespace UnityEngine
         public bool Equals(Vector4 other) => x == other.x && y == other.y && z == other.z && w == other.w;
         public override bool Equals(object obj) => obj is Vector4 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-
-        public override string ToString()
-        {
-            CultureInfo ci = CultureInfo.InvariantCulture;
-            return "(" + x.ToString("F2", ci) + ", " + y.ToString("F2", ci) + ", " + z.ToString("F2", ci) + ", " + w.ToString("F2", ci) + ")";
-        }
     }
 
     public struct Quaternion : IEquatable<Quaternion>
@@ -500,16 +494,10 @@ namespace UnityEngine
         public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
         public override bool Equals(object obj) => obj is Quaternion q && Equals(q);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-
-        public override string ToString()
-        {
-            CultureInfo ci = CultureInfo.InvariantCulture;
-            return "(" + x.ToString("F5", ci) + ", " + y.ToString("F5", ci) + ", " + z.ToString("F5", ci) + ", " + w.ToString("F5", ci) + ")";
-        }
     }
 
     // Column-major like Unity: mRC is row R, column C; index = row + column * 4.
-    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    public struct Matrix4x4
     {
         public float m00, m10, m20, m30;
         public float m01, m11, m21, m31;
@@ -585,7 +573,6 @@ namespace UnityEngine
             }
         }
 
-        public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
         public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
 
         public Matrix4x4 inverse => Invert(this, out float _);
@@ -707,33 +694,6 @@ namespace UnityEngine
                 m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
                 m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
                 m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-        }
-
-        public bool Equals(Matrix4x4 other)
-        {
-            for (int i = 0; i < 16; i++)
-            {
-                if (this[i] != other[i])
-                {
-                    return false;
-                }
-            }
-            return true;
-        }
-
-        public override bool Equals(object obj) => obj is Matrix4x4 m && Equals(m);
-        public override int GetHashCode() => GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
-
-        public override string ToString()
-        {
-            CultureInfo ci = CultureInfo.InvariantCulture;
-            System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            for (int r = 0; r < 4; r++)
-            {
-                sb.Append(this[r, 0].ToString("F5", ci)).Append('\t').Append(this[r, 1].ToString("F5", ci)).Append('\t')
-                  .Append(this[r, 2].ToString("F5", ci)).Append('\t').Append(this[r, 3].ToString("F5", ci)).Append('\n');
-            }
-            return sb.ToString();
         }
     }
 
@@ -1065,12 +1025,6 @@ namespace UnityEngine
 
         public override bool Equals(object obj) => obj is Rect r && Equals(r);
         public override int GetHashCode() => m_XMin.GetHashCode() ^ (m_Width.GetHashCode() << 2) ^ (m_YMin.GetHashCode() >> 2) ^ (m_Height.GetHashCode() >> 1);
-
-        public override string ToString()
-        {
-            CultureInfo ci = CultureInfo.InvariantCulture;
-            return "(x:" + x.ToString("F2", ci) + ", y:" + y.ToString("F2", ci) + ", width:" + width.ToString("F2", ci) + ", height:" + height.ToString("F2", ci) + ")";
-        }
     }
 
     public class RectOffset
@@ -1091,8 +1045,6 @@ namespace UnityEngine
             this.top = top;
             this.bottom = bottom;
         }
-
-        public override string ToString() => "RectOffset (l:" + left + " r:" + right + " t:" + top + " b:" + bottom + ")";
     }
 
     public struct Plane
@@ -1117,8 +1069,6 @@ namespace UnityEngine
             get => m_Distance;
             set => m_Distance = value;
         }
-
-        public override string ToString() => "(normal:" + m_Normal + ", distance:" + m_Distance.ToString("F2", CultureInfo.InvariantCulture) + ")";
     }
 
     // Xorshift128 generator like Unity's; Range(int) excludes max, Range(float) and value include it.
@@ -1131,7 +1081,7 @@ namespace UnityEngine
             InitState(Environment.TickCount ^ Guid.NewGuid().GetHashCode());
         }
 
-        public static void InitState(int seed)
+        private static void InitState(int seed)
         {
             s0 = (uint)seed;
             s1 = s0 * 1812433253u + 1u;

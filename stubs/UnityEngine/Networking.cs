@@ -221,8 +221,6 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        int _raised;
-
         internal UnityWebRequestAsyncOperation(UnityWebRequest request)
         {
             webRequest = request;
@@ -230,16 +228,7 @@ namespace UnityEngine.Networking
 
         public UnityWebRequest webRequest { get; }
 
-        public override bool isDone
-        {
-            get
-            {
-                bool done = webRequest.isDone;
-                // Raised on the thread that first sees it done (the game's main loop).
-                if (done && Interlocked.Exchange(ref _raised, 1) == 0) RaiseCompleted();
-                return done;
-            }
-        }
+        public override bool isDone => webRequest.isDone;
     }
 
     public abstract class DownloadHandler : IDisposable

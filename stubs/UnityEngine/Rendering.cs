@@ -71,8 +71,6 @@ namespace UnityEngine.Rendering
         public MeshTopology topology { get; set; }
         public int baseVertex { get; set; }
         public Bounds bounds { get; set; }
-        public int firstVertex { get; set; }
-        public int vertexCount { get; set; }
 
         public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
         {
@@ -81,8 +79,6 @@ namespace UnityEngine.Rendering
             this.topology = topology;
             baseVertex = 0;
             bounds = default;
-            firstVertex = 0;
-            vertexCount = 0;
         }
     }
 
@@ -138,8 +134,6 @@ namespace UnityEngine
         public static void SetGlobalColor(string name, Color value) => s_globals.SetVector(PropertyToID(name), value);
         public static void SetGlobalVector(string name, Vector4 value) => s_globals.SetVector(PropertyToID(name), value);
         public static void SetGlobalTexture(string name, Texture value) => s_globals.SetTexture(PropertyToID(name), value);
-
-        public static float GetGlobalFloat(string name) => s_globals.GetFloat(PropertyToID(name));
     }
 
     // Property values by id, shared by Material, MaterialPropertyBlock and the shader globals.
@@ -153,7 +147,6 @@ namespace UnityEngine
         internal void SetFloat(int id, float v) => Floats[id] = v;
         internal void SetVector(int id, Vector4 v) => Vectors[id] = v;
         internal void SetTexture(int id, Texture t) => Textures[id] = t;
-        internal float GetFloat(int id) => Floats.TryGetValue(id, out float v) ? v : 0f;
 
         internal void Clear()
         {
@@ -221,19 +214,11 @@ namespace UnityEngine
             }
         }
 
-        public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => SetVertices(value); }
-        public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => SetUVs(0, value); }
+        public Vector3[] vertices { set => SetVertices(value); }
+        public Vector2[] uv { set => SetUVs(0, value); }
 
-        // Indices of every triangle sub-mesh, base vertex applied.
         public int[] triangles
         {
-            get
-            {
-                var all = new List<int>();
-                for (int i = 0; i < _subMeshes.Count; i++)
-                    if (_subMeshes[i].topology == MeshTopology.Triangles) all.AddRange(GetIndices(i));
-                return all.ToArray();
-            }
             set
             {
                 subMeshCount = 1;
@@ -326,14 +311,6 @@ namespace UnityEngine
                 at += parts[i].Length;
             }
             if (calculateBounds) RecalculateBounds();
-        }
-
-        public int[] GetIndices(int submesh)
-        {
-            var d = _subMeshes[submesh];
-            var r = new int[d.indexCount];
-            for (int i = 0; i < r.Length; i++) r[i] = _indices[d.indexStart + i] + d.baseVertex;
-            return r;
         }
 
         public void SetIndexBufferParams(int indexCount, IndexFormat format)
@@ -501,12 +478,11 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         Mesh _mesh;
-        bool _instanced;
 
         public Mesh sharedMesh
         {
             get => _mesh;
-            set { _mesh = value; _instanced = false; }
+            set => _mesh = value;
         }
     }
 

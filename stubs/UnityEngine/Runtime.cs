@@ -19,13 +19,11 @@ namespace UnityEngine
         public static float smoothDeltaTime => deltaTime;
         public static float realtimeSinceStartup => unscaledTime;
         public static float timeSinceLevelLoad => time - LevelLoadTime;
-        public static int frameCount { get; internal set; }
         public static float timeScale { get => s_timeScale; set => s_timeScale = Math.Max(0f, value); }
         internal static float LevelLoadTime;
 
         internal static void Advance()
         {
-            frameCount++;
             unscaledDeltaTime = Step;
             unscaledTime += Step;
             deltaTime = Step * s_timeScale;
@@ -35,7 +33,6 @@ namespace UnityEngine
         internal static void Reset()
         {
             time = deltaTime = unscaledTime = unscaledDeltaTime = LevelLoadTime = 0f;
-            frameCount = 0;
             s_timeScale = 1f;
         }
     }
@@ -70,7 +67,6 @@ namespace UnityEngine
             if (isFocused == focused) return;
             isFocused = focused;
             focusChanged?.Invoke(focused);
-            Lifecycle.Broadcast(m => m.OnApplicationFocus, false, focused);
         }
     }
 

@@ -39,12 +39,11 @@ namespace TMPro
     public class TMP_FontAsset : Object
     {
         public List<TMP_FontAsset> fallbackFontAssetTable = new List<TMP_FontAsset>();
-        public Font sourceFontFile { get; private set; }
 
         public static TMP_FontAsset CreateFontAsset(Font font)
         {
             if (font == null) return null;
-            return new TMP_FontAsset { sourceFontFile = font, name = font.name + " SDF" };
+            return new TMP_FontAsset { name = font.name + " SDF" };
         }
     }
 

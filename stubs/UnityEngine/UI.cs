@@ -225,15 +225,13 @@ namespace UnityEngine
         }
     }
 
-    // Multiplies the alpha of everything under it and can make it non-interactable or transparent to clicks.
+    // Multiplies the alpha of everything under it and can make it transparent to clicks.
     public sealed class CanvasGroup : Behaviour
     {
         float _alpha = 1f;
 
         public float alpha { get => _alpha; set => _alpha = Mathf.Clamp01(value); }
-        public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 }
 

@@ -40,7 +40,7 @@ namespace UnityEngine.UI
             return sb.ToString();
         }
 
-        // Clicks the visible, interactable button whose label holds the text (an exact label first, then the
+        // Clicks the visible button whose label holds the text (an exact label first, then the
         // front-most canvas), as the mouse would: enter, press (which selects it), release, click.
         internal static bool Click(string text)
         {
@@ -55,7 +55,7 @@ namespace UnityEngine.UI
                 {
                     if (!clickable) return;
                     foreach (var b in t.GetComponents<Button>())
-                        if (b.isActiveAndEnabled && b.IsInteractable()) buttons.Add((b, Labels(b.transform, a)));
+                        if (b.isActiveAndEnabled) buttons.Add((b, Labels(b.transform, a)));
                 });
             }
             var pick = Find(buttons, want, CompareOptions.IgnoreCase)
@@ -64,12 +64,12 @@ namespace UnityEngine.UI
 
             var go = pick.gameObject;
             var es = EventSystem.current;
-            EventTrigger.Send(go, EventTriggerType.PointerEnter, es);
-            EventTrigger.Send(go, EventTriggerType.PointerDown, es);
-            if (es != null && pick.navigation.mode != Navigation.Mode.None) es.SetSelectedGameObject(go);
-            EventTrigger.Send(go, EventTriggerType.PointerUp, es);
+            EventTrigger.Send(go, EventTriggerType.PointerEnter);
+            EventTrigger.Send(go, EventTriggerType.PointerDown);
+            if (es != null) es.SetSelectedGameObject(go);
+            EventTrigger.Send(go, EventTriggerType.PointerUp);
             pick.Press();
-            EventTrigger.Send(go, EventTriggerType.PointerClick, es);
+            EventTrigger.Send(go, EventTriggerType.PointerClick);
             return true;
         }
 
@@ -128,7 +128,7 @@ namespace UnityEngine.UI
             foreach (var g in t.GetComponents<CanvasGroup>())
             {
                 if (!g.enabled) continue;
-                alpha = g.ignoreParentGroups ? g.alpha : alpha * g.alpha;
+                alpha *= g.alpha;
                 if (!g.blocksRaycasts) clickable = false;
             }
             if (alpha < Hidden) return;

@@ -1,5 +1,5 @@
-// Stand-in for Unity's UI controls (UnityEngine.UI Selectable, Button, Slider, ScrollRect): interactability,
-// navigation between selectables, button clicks, slider values and scroll positions are computed for real.
+// Stand-in for Unity's UI controls (UnityEngine.UI Selectable, Button, Slider, ScrollRect): navigation
+// between selectables, button clicks, slider values and scroll positions are computed for real.
 using System.Collections.Generic;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -12,35 +12,7 @@ namespace UnityEngine.UI
         public Color highlightedColor { get; set; }
         public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
-        public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
         public float fadeDuration { get; set; }
-
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = new Color32(255, 255, 255, 255),
-            highlightedColor = new Color32(245, 245, 245, 255),
-            pressedColor = new Color32(200, 200, 200, 255),
-            selectedColor = new Color32(245, 245, 245, 255),
-            disabledColor = new Color32(200, 200, 200, 128),
-            colorMultiplier = 1f,
-            fadeDuration = 0.1f,
-        };
-    }
-
-    public struct Navigation
-    {
-        [System.Flags]
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
-
-        public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
-        public Selectable selectOnUp { get; set; }
-        public Selectable selectOnDown { get; set; }
-        public Selectable selectOnLeft { get; set; }
-        public Selectable selectOnRight { get; set; }
-
-        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
     internal enum MoveDirection { Left, Up, Right, Down, None }
@@ -53,44 +25,17 @@ namespace UnityEngine.UI
 
         internal static readonly List<Selectable> s_active = new List<Selectable>();
 
-        public bool interactable { get; set; } = true;
-        public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public Transition transition { get; set; } = Transition.ColorTint;
-        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+        public ColorBlock colors { get; set; }
         public Graphic targetGraphic { get; set; }
 
         protected virtual void OnEnable() { if (!s_active.Contains(this)) s_active.Add(this); }
         protected virtual void OnDisable() { s_active.Remove(this); }
 
-        // Interactable, and no CanvasGroup above forbids it.
-        public virtual bool IsInteractable()
-        {
-            if (!interactable) return false;
-            for (var t = transform; t != null; t = t.parent)
-            {
-                bool stop = false;
-                foreach (var g in t.GetComponents<CanvasGroup>())
-                {
-                    if (g.enabled && !g.interactable) return false;
-                    if (g.ignoreParentGroups) stop = true;
-                }
-                if (stop) break;
-            }
-            return true;
-        }
-
-        public virtual Selectable FindSelectableOnLeft() => FindAlong(Vector2.left, Navigation.Mode.Horizontal, navigation.selectOnLeft);
-        public virtual Selectable FindSelectableOnRight() => FindAlong(Vector2.right, Navigation.Mode.Horizontal, navigation.selectOnRight);
-        public virtual Selectable FindSelectableOnUp() => FindAlong(Vector2.up, Navigation.Mode.Vertical, navigation.selectOnUp);
-        public virtual Selectable FindSelectableOnDown() => FindAlong(Vector2.down, Navigation.Mode.Vertical, navigation.selectOnDown);
-
-        Selectable FindAlong(Vector2 dir, Navigation.Mode axis, Selectable explicitTarget)
-        {
-            var nav = navigation;
-            if (nav.mode == Navigation.Mode.Explicit) return explicitTarget;
-            if ((nav.mode & axis) != 0) return FindSelectable(dir);
-            return null;
-        }
+        public virtual Selectable FindSelectableOnLeft() => FindSelectable(Vector2.left);
+        public virtual Selectable FindSelectableOnRight() => FindSelectable(Vector2.right);
+        public virtual Selectable FindSelectableOnUp() => FindSelectable(Vector2.up);
+        public virtual Selectable FindSelectableOnDown() => FindSelectable(Vector2.down);
 
         // Unity's automatic navigation: from the edge of this rect in the direction, the selectable whose
         // centre scores best (dot / squared distance), in screen space.
@@ -103,28 +48,20 @@ namespace UnityEngine.UI
                 var r = rt.rect;
                 from = rt.ToScreen(r.center + new Vector2(r.width * dir.x, r.height * dir.y) * 0.5f);
             }
-            bool wrap = navigation.wrapAround && (navigation.mode == Navigation.Mode.Vertical || navigation.mode == Navigation.Mode.Horizontal);
-            float best = float.NegativeInfinity, bestFar = float.NegativeInfinity;
-            Selectable pick = null, farPick = null;
+            float best = float.NegativeInfinity;
+            Selectable pick = null;
             foreach (var sel in s_active.ToArray())
             {
                 if (sel == this || sel == null || !sel.isActiveAndEnabled) continue;
-                if (!sel.IsInteractable() || sel.navigation.mode == Navigation.Mode.None) continue;
                 var srt = sel.transform as RectTransform;
                 Vector2 centre = srt != null ? srt.ToScreen(srt.rect.center) : Vector2.zero;
                 Vector2 v = centre - from;
                 float dot = Vector2.Dot(dir, v);
-                if (wrap && dot < 0f)
-                {
-                    float far = -dot * v.sqrMagnitude;
-                    if (far > bestFar) { bestFar = far; farPick = sel; }
-                    continue;
-                }
                 if (dot <= 0f) continue;
                 float score = dot / v.sqrMagnitude;
                 if (score > best) { best = score; pick = sel; }
             }
-            return wrap && pick == null ? farPick : pick;
+            return pick;
         }
 
         // A move event while selected: go to the selectable found in that direction.
@@ -157,7 +94,7 @@ namespace UnityEngine.UI
 
         internal void Press()
         {
-            if (!isActiveAndEnabled || !IsInteractable()) return;
+            if (!isActiveAndEnabled) return;
             onClick.Invoke();
         }
 
@@ -166,7 +103,7 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, TopToBottom }
+        public enum Direction { LeftToRight }
 
         public class SliderEvent : UnityEvent<float> { }
 
@@ -194,8 +131,6 @@ namespace UnityEngine.UI
 
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
-        bool Horizontal => _direction == Direction.LeftToRight || _direction == Direction.RightToLeft;
-        bool Reversed => _direction == Direction.RightToLeft || _direction == Direction.TopToBottom;
         float StepSize => _whole ? 1f : (_max - _min) * 0.1f;
 
         float ClampValue(float input)
@@ -220,57 +155,43 @@ namespace UnityEngine.UI
             UpdateVisuals();
         }
 
-        // The fill stretches to the value along the slider's axis; the handle's anchors sit on it.
+        // The fill stretches from the left to the value; the handle's anchors sit on it.
         void UpdateVisuals()
         {
-            int axis = Horizontal ? 0 : 1;
             float n = normalizedValue;
             if (_fillRect != null && _fillRect.parent is RectTransform)
             {
                 Vector2 min = Vector2.zero, max = Vector2.one;
-                if (Reversed) min[axis] = 1f - n; else max[axis] = n;
+                max.x = n;
                 _fillRect.anchorMin = min;
                 _fillRect.anchorMax = max;
             }
             if (_handleRect != null && _handleRect.parent is RectTransform)
             {
                 Vector2 min = Vector2.zero, max = Vector2.one;
-                min[axis] = max[axis] = Reversed ? 1f - n : n;
+                min.x = max.x = n;
                 _handleRect.anchorMin = min;
                 _handleRect.anchorMax = max;
             }
         }
 
-        public override Selectable FindSelectableOnLeft() =>
-            navigation.mode == Navigation.Mode.Automatic && Horizontal ? null : base.FindSelectableOnLeft();
-        public override Selectable FindSelectableOnRight() =>
-            navigation.mode == Navigation.Mode.Automatic && Horizontal ? null : base.FindSelectableOnRight();
-        public override Selectable FindSelectableOnUp() =>
-            navigation.mode == Navigation.Mode.Automatic && !Horizontal ? null : base.FindSelectableOnUp();
-        public override Selectable FindSelectableOnDown() =>
-            navigation.mode == Navigation.Mode.Automatic && !Horizontal ? null : base.FindSelectableOnDown();
+        public override Selectable FindSelectableOnLeft() => null;
+        public override Selectable FindSelectableOnRight() => null;
 
-        // Left/right on a horizontal slider (up/down on a vertical one) move the value by a step.
+        // Left/right move the value by a step; up/down move the selection.
         internal override void OnMove(MoveDirection dir)
         {
-            if (!isActiveAndEnabled || !IsInteractable()) { base.OnMove(dir); return; }
+            if (!isActiveAndEnabled) { base.OnMove(dir); return; }
             switch (dir)
             {
                 case MoveDirection.Left:
-                    if (Horizontal && FindSelectableOnLeft() == null) Set(Reversed ? value + StepSize : value - StepSize);
-                    else base.OnMove(dir);
+                    Set(value - StepSize);
                     break;
                 case MoveDirection.Right:
-                    if (Horizontal && FindSelectableOnRight() == null) Set(Reversed ? value - StepSize : value + StepSize);
-                    else base.OnMove(dir);
+                    Set(value + StepSize);
                     break;
-                case MoveDirection.Up:
-                    if (!Horizontal && FindSelectableOnUp() == null) Set(Reversed ? value - StepSize : value + StepSize);
-                    else base.OnMove(dir);
-                    break;
-                case MoveDirection.Down:
-                    if (!Horizontal && FindSelectableOnDown() == null) Set(Reversed ? value + StepSize : value - StepSize);
-                    else base.OnMove(dir);
+                default:
+                    base.OnMove(dir);
                     break;
             }
         }

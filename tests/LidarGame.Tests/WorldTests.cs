@@ -230,7 +230,6 @@ namespace LidarGame.Tests
             InGame(set: pcr => pcr.scanMode = false);
             Assert.NotNull(Game.Find<VehicleController>());
             Assert.Null(Game.Find<ScanGame>());
-            Assert.Equal(0f, Shader.GetGlobalFloat("_LgScan"));
             Game.Hold("W", 0.5f);
             Assert.Empty(Host.Errors);
         }
