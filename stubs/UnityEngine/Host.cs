@@ -87,7 +87,6 @@ namespace UnityEngine
                 s_pendingScene = null;
                 LoadNow(name);
             }
-            InputHost.EndFrame();
         }
 
         public static void Step(int frames)
