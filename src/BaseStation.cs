@@ -16,6 +16,8 @@ namespace LidarGame
         private Mesh _zoneMesh;
         private Vector3[] _zoneVerts;
         private Material _pillarMat;
+        private Mesh _pillarMesh;
+        private Material[] _bodyMats;
         private float _nextGroundCheck;
         private float _range = 150f;                      // réglé via SetRange
         static readonly Color ZoneCyan  = new Color(0.2f, 0.7f, 1f);
@@ -53,6 +55,9 @@ namespace LidarGame
         void OnDestroy()
         {
             if (Instance == this) Instance = null;
+            // The materials and meshes built at runtime are released with the base.
+            if (_bodyMats != null) foreach (var m in _bodyMats) Destroy(m);
+            Destroy(_zoneMat); Destroy(_pillarMat); Destroy(_zoneMesh); Destroy(_pillarMesh);
         }
 
         /// <summary>Adapte le carré au rayon réel et l'épouse au sol.</summary>
@@ -205,6 +210,7 @@ namespace LidarGame
             var dark = Mat(new Color(0.16f, 0.17f, 0.2f));
             var steel = Mat(new Color(0.55f, 0.58f, 0.62f));
             var orange = Mat(new Color(1f, 0.45f, 0.1f));
+            _bodyMats = new[] { dark, steel, orange };
             var root = new GameObject("BaseBody");
             root.transform.SetParent(transform, false);
 
@@ -242,7 +248,7 @@ namespace LidarGame
             pillarGo.transform.SetParent(transform, false);
             pillarGo.transform.localPosition = new Vector3(0f, 1f, 0f);
             // A 260 m tall pillar stays readable from far away.
-            pillarGo.AddComponent<MeshFilter>().sharedMesh = PillarMesh(14f, 260f);
+            pillarGo.AddComponent<MeshFilter>().sharedMesh = _pillarMesh = PillarMesh(14f, 260f);
             var pmr = pillarGo.AddComponent<MeshRenderer>();
             pmr.sharedMaterial = _pillarMat;
             pmr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;

@@ -21,7 +21,8 @@ namespace LidarGame
         {
             var e = transform.eulerAngles;
             _yaw = e.y;
-            _pitch = e.x;
+            // eulerAngles gives 0..360; an upward tilt (e.g. 350) becomes -10 for the ±89 clamp.
+            _pitch = Mathf.DeltaAngle(0f, e.x);
         }
 
         void Update()

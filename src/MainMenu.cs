@@ -41,6 +41,7 @@ namespace LidarGame
         private GameObject _firstMain, _firstOptions, _firstMaps, _firstTuto;
         private RectTransform _mapsListRoot;
         private TMP_Text _mapsStatus;
+        private int _mapsFetch;
         private readonly List<RectTransform> _mainBtns = new List<RectTransform>();
         private float _born;
         // ---- presentation (SplashScreen) affichee avant le menu ----
@@ -211,7 +212,9 @@ namespace LidarGame
         IEnumerator FetchMapsRoutine()
         {
             // Children are destroyed from the last index down, so the list is cleared before each
-            // fetch and reopening the page never duplicates buttons.
+            // fetch; a fetch overtaken by a newer one drops its answer, so reopening the page
+            // never duplicates buttons.
+            int fetch = ++_mapsFetch;
             if (_mapsListRoot != null)
                 for (int i = _mapsListRoot.childCount - 1; i >= 0; i--)
                     Destroy(_mapsListRoot.GetChild(i).gameObject);
@@ -228,6 +231,7 @@ namespace LidarGame
                 if (req.result != UnityEngine.Networking.UnityWebRequest.Result.Success) err = req.error;
                 else body = req.downloadHandler.text;
             }
+            if (fetch != _mapsFetch) yield break;
             if (err != null) { _mapsStatus.text = $"<color=#ff6050>Cartes inaccessibles : {err}</color>"; yield break; }
             MapManifest man = null;
             try

@@ -171,9 +171,10 @@ namespace LidarGame
         {
             Resolve();
             // While the renderer or camera is still missing, application is retried every frame
-            // for up to 3 unscaled seconds after the menu starts. After that, whatever exists is
-            // configured once and the rest keeps its defaults. _applied is never reset.
-            if (_pcr == null || _cam == null) { if (Time.unscaledTime - _born < 3f) return; }
+            // for up to 3 unscaled seconds after the menu starts, and for as long as the renderer
+            // is still building its world (the camera comes with it). After that, whatever exists
+            // is configured once and the rest keeps its defaults. _applied is never reset.
+            if (_pcr == null || _cam == null) { if (Time.unscaledTime - _born < 3f || (_pcr != null && !_pcr.WorldReady)) return; }
             _applied = true;
             if (_pcr != null)
             {

@@ -403,6 +403,7 @@ namespace LidarGame
             _streamer = null;
             _reveal?.Dispose();
             _reveal = null;
+            if (_mat != null) Destroy(_mat);
         }
     }
 }

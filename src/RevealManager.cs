@@ -320,7 +320,8 @@ namespace LidarGame
 
         public void Dispose()
         {
-            if (_rt != null) { _rt.Release(); _rt = null; }
+            if (_rt != null) { _rt.Release(); Object.Destroy(_rt); _rt = null; }
+            if (_stamp != null) Object.Destroy(_stamp);
             if (Instance == this) Instance = null;
         }
     }

@@ -88,9 +88,10 @@ namespace LidarGame
 
                 bool muted = PauseMenu.IsPaused || !Application.isFocused;
                 float l = muted ? 0f : _low, h = muted ? 0f : _high;
-                // Speeds are sent only when either changes by more than 0.005, avoiding a device
-                // call every frame.
-                if (Mathf.Abs(l - _sentLow) > 0.005f || Mathf.Abs(h - _sentHigh) > 0.005f)
+                // Speeds are sent only when either changes by more than 0.005, or reaches zero,
+                // avoiding a device call every frame without leaving a faint vibration on.
+                if (Mathf.Abs(l - _sentLow) > 0.005f || Mathf.Abs(h - _sentHigh) > 0.005f
+                    || (l == 0f && _sentLow != 0f) || (h == 0f && _sentHigh != 0f))
                 {
                     pad.SetMotorSpeeds(l, h);
                     _sentLow = l; _sentHigh = h;

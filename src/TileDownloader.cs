@@ -434,9 +434,10 @@ namespace LidarGame
 
         void OnCancelClicked()
         {
-            // While a run is active the button cancels. After Finish it retries when tiles failed,
-            // otherwise it goes back.
+            // While a run is active the button cancels. After a success it does nothing, since the
+            // launch follows; after a failure it retries when tiles failed, otherwise it goes back.
             if (!_finished) { Cancel(); return; }
+            if (_failures == 0 && _filesTotal > 0) return;
             // Échec partiel : le bouton propose de reprendre là où on s'est arrêté
             if (_failures > 0 && _filesTotal > 0) { Begin(_manifestUrl, _onDone, _onCancel); return; }
             _page.SetActive(false);

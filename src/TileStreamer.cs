@@ -374,6 +374,9 @@ namespace LidarGame {
             // process alive.
             _worker?.Join(500);
             _wake.Dispose();
+            // Meshes in use go back to the pool, then every pooled mesh and its object is released.
+            foreach (var t in _all) if (t.pooled != null) _freeMeshes.Push(t.pooled);
+            foreach (var pm in _freeMeshes) { UnityEngine.Object.Destroy(pm.mesh); UnityEngine.Object.Destroy(pm.go); }
         }
     }
 }

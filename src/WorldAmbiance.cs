@@ -8,6 +8,7 @@ namespace LidarGame
 
         Material _sky;
         Material _gridMat;
+        Mesh _gridMesh;
         GameObject _grid;
         CameraPostFx _fx;
         const string PostFxPref = "lg_postfx";
@@ -48,7 +49,7 @@ namespace LidarGame
             // Half-extent is 1.6x the larger horizontal size, so the plane reaches well past the
             // terrain edge.
             float hs = Mathf.Max(world.size.x, world.size.z) * 1.6f;
-            Mesh m = new Mesh();
+            Mesh m = _gridMesh = new Mesh();
             m.vertices = new[]
             {
                 new Vector3(c.x - hs, y, c.z - hs), new Vector3(c.x + hs, y, c.z - hs),
@@ -87,6 +88,7 @@ namespace LidarGame
             if (Instance == this) Instance = null;
             if (_sky != null) Destroy(_sky);
             if (_gridMat != null) Destroy(_gridMat);
+            if (_gridMesh != null) Destroy(_gridMesh);
         }
     }
 }
