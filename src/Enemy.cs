@@ -103,10 +103,9 @@ namespace LidarGame
 
         public override void GetCapsule(out Vector3 a, out Vector3 b, out float radius)
         {
-            // Both ends coincide, so the hit shape is a sphere; the radius literal matches
-            // HitRadius and both must change together.
+            // Both ends coincide, so the hit shape is a sphere.
             a = b = pos + Vector3.up * 1f;
-            radius = 5f;
+            radius = HitRadius;
         }
         public override Vector3 NameplateWorld() { return pos + Vector3.up * 7f; }
         /// <summary>

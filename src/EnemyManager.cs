@@ -167,9 +167,8 @@ namespace LidarGame
         public Boss SpawnBossAt(Vector3 pos, int level, int zone, bool shielded)
         {
             float bhp = BossBaseHp + BossHpPerLevel * level;
-            Vector3 floorAt(Vector3 c) => pos + Vector3.up * 45f;
-            // The 45 m offset is always taken from pos, and home stays on the ground point.
-            var b = new Boss { zone = zone, level = level, maxHp = bhp, hp = bhp, home = pos, pos = floorAt(pos), target = floorAt(pos), shielded = shielded, persistId = -1 };
+            // Home stays on the ground point.
+            var b = new Boss { zone = zone, level = level, maxHp = bhp, hp = bhp, home = pos, pos = pos + Vector3.up * 45f, target = pos + Vector3.up * 45f, shielded = shielded, persistId = -1 };
             _enemies.Add(b);
             _zoneBoss[zone] = b;
             BuildBoss(b);
@@ -229,16 +228,16 @@ namespace LidarGame
             int zones = Mathf.Clamp(Mathf.RoundToInt(b.size.x * b.size.z / 1e6f / 150f), 3, 10);
             // Première zone : la tuile la plus proche entre 1600 et 3200 m de la base ; les suivantes sont choisies loin des précédentes.
             var centers = new List<Bounds>();
-            Bounds? farthest = null;
+            Bounds? nearestInRing = null;
             float fbest = float.MaxValue;
             foreach (var tl in tiles)
             {
                 float dx = tl.bounds.center.x - basePos.x, dz = tl.bounds.center.z - basePos.z, d = dx * dx + dz * dz;
-                // Despite its name, farthest holds the nearest tile whose centre lies in the
-                // 1600–3200 m ring. If there is none, every zone comes from the random search.
-                if (d >= 1600f * 1600f && d <= 3200f * 3200f && d < fbest) { fbest = d; farthest = tl.bounds; }
+                // If no tile centre lies in the 1600–3200 m ring, every zone comes from the random
+                // search.
+                if (d >= 1600f * 1600f && d <= 3200f * 3200f && d < fbest) { fbest = d; nearestInRing = tl.bounds; }
             }
-            if (farthest != null) centers.Add(farthest.Value);
+            if (nearestInRing != null) centers.Add(nearestInRing.Value);
             // Random tries are capped at 120 per zone, so a small or crowded map can end up with
             // fewer than the target number of zones.
             for (int att = 0; centers.Count < zones && att < zones * 120; att++)
@@ -525,7 +524,7 @@ namespace LidarGame
             // The boss engages from 440 m plus 30 m per level, with no memory. It drops out of
             // combat as soon as the player leaves that range.
             bool combat = dist < 440f + b.level * 30f;
-            float speed = DroneBaseHp + b.level * 2.6f;
+            float speed = 24f + b.level * 2.6f;
             Vector3 dir; float wantY;
             if (combat)
             {
@@ -537,7 +536,7 @@ namespace LidarGame
                 // between.
                 float approach = hd > 140f ? 1f : (hd < 90f ? -1f : 0f);
                 dir = (fwd * approach + strafe * (Mathf.Sin(now * 0.6f) * 0.7f)).normalized;
-                wantY = pp.y + EBoltLen;    // un peu au-dessus du joueur
+                wantY = pp.y + 10f;    // un peu au-dessus du joueur
 
                 if (now >= b.nextFire)
                 {
@@ -559,7 +558,7 @@ namespace LidarGame
                 wantY = b.target.y;
             }
 
-            b.vel = Vector3.MoveTowards(b.vel, dir * speed, DroneBaseHp * dt);
+            b.vel = Vector3.MoveTowards(b.vel, dir * speed, 24f * dt);
             b.pos += b.vel * dt;
             float bob = Mathf.Sin(now * 1.8f) * 1.6f;
             b.pos.y = Mathf.MoveTowards(b.pos.y, wantY + bob, 18f * dt);
@@ -577,7 +576,7 @@ namespace LidarGame
         {
             // Point de patrouille au hasard autour du site du boss, 55 m au-dessus du sol connu.
             float a = Random.value * Mathf.PI * 2f;
-            float d = TowerHpPerLevel + Random.value * 320f;
+            float d = 80f + Random.value * 320f;
             float x = Mathf.Clamp(b.home.x + Mathf.Cos(a) * d, _bounds.min.x + 40f, _bounds.max.x - 40f);
             float z = Mathf.Clamp(b.home.z + Mathf.Sin(a) * d, _bounds.min.z + 40f, _bounds.max.z - 40f);
             // A NaN height means the ground there is unknown, so the boss keeps its current
@@ -636,23 +635,21 @@ namespace LidarGame
             // Free drones have no home and patrol around their current position.
             Vector3 center = d.home != null ? d.home.pos : d.pos;
             // Parmi 6 points au hasard : le plus révélé s'il l'est assez (pour l'effacer), sinon le moins exploré.
-            Vector3 best = new Vector3(d.pos.x, 0, d.pos.z), worst = best;
-            // Despite their names, best ends up with the lowest revealed fraction and worst with
-            // the highest.
-            float bestF = float.MaxValue, worstF = -1f;
+            Vector3 leastRevealed = new Vector3(d.pos.x, 0, d.pos.z), mostRevealed = leastRevealed;
+            float leastF = float.MaxValue, mostF = -1f;
             for (int i = 0; i < 6; i++)
             {
                 float a = Random.value * Mathf.PI * 2f;
-                float dist = Mathf.Lerp(TowerHpPerLevel, DronePatrolRadius, Random.value);
+                float dist = Mathf.Lerp(80f, DronePatrolRadius, Random.value);
                 float x = Mathf.Clamp(center.x + Mathf.Cos(a) * dist, _bounds.min.x + 40f, _bounds.max.x - 40f);
                 float z = Mathf.Clamp(center.z + Mathf.Sin(a) * dist, _bounds.min.z + 40f, _bounds.max.z - 40f);
                 float f = _reveal.RevealedFraction(x, z, 45f);
-                if (f < bestF) { bestF = f; best = new Vector3(x, 0, z); }
-                if (f > worstF) { worstF = f; worst = new Vector3(x, 0, z); }
+                if (f < leastF) { leastF = f; leastRevealed = new Vector3(x, 0, z); }
+                if (f > mostF) { mostF = f; mostRevealed = new Vector3(x, 0, z); }
             }
             // When the most revealed sample is over 20% revealed, the drone heads there to erase
             // it. Otherwise it heads for the least explored sample.
-            Vector3 target = worstF > 0.2f ? worst : best;
+            Vector3 target = mostF > 0.2f ? mostRevealed : leastRevealed;
             float gy = _reveal.GroundHeightNear(target.x, target.z, float.NaN);
             // Patrols run 45 m above the known ground. If the ground is unknown, the drone keeps
             // its current height.
@@ -681,7 +678,7 @@ namespace LidarGame
             // The fan grows by one bolt every three levels and is capped at 9. For example, level
             // 7 gives 3 + 2 = 5 bolts.
             int n = Mathf.Clamp(3 + b.level / 3, 3, 9);     // le boss arrose en éventail, plus large avec le niveau
-            float dmg = DroneHpPerLevel + 4f * b.level;
+            float dmg = 12f + 4f * b.level;
             for (int i = 0; i < n; i++)
             {
                 // The angles are centred on the aim. For example, with n = 5 they are −12, −6, 0,
@@ -891,13 +888,13 @@ namespace LidarGame
             {
                 Material dark = Body(ref _matDark, new Color(0.12f, 0.13f, 0.16f));
                 Material steel = Body(ref _matSteel, new Color(0.30f, 0.32f, 0.38f));
-                Box(go.transform, new Vector3(0, 1.2f, 0), new Vector3(EBoltLen, 2.4f, EBoltLen), dark);
-                Box(go.transform, new Vector3(3.4f, 5f, 3.4f), new Vector3(1.2f, EBoltLen, 1.2f), steel);
-                Box(go.transform, new Vector3(-3.4f, 5f, 3.4f), new Vector3(1.2f, EBoltLen, 1.2f), steel);
-                Box(go.transform, new Vector3(3.4f, 5f, -3.4f), new Vector3(1.2f, EBoltLen, 1.2f), steel);
-                Box(go.transform, new Vector3(-3.4f, 5f, -3.4f), new Vector3(1.2f, EBoltLen, 1.2f), steel);
+                Box(go.transform, new Vector3(0, 1.2f, 0), new Vector3(10f, 2.4f, 10f), dark);
+                Box(go.transform, new Vector3(3.4f, 5f, 3.4f), new Vector3(1.2f, 10f, 1.2f), steel);
+                Box(go.transform, new Vector3(-3.4f, 5f, 3.4f), new Vector3(1.2f, 10f, 1.2f), steel);
+                Box(go.transform, new Vector3(3.4f, 5f, -3.4f), new Vector3(1.2f, 10f, 1.2f), steel);
+                Box(go.transform, new Vector3(-3.4f, 5f, -3.4f), new Vector3(1.2f, 10f, 1.2f), steel);
                 Box(go.transform, new Vector3(0, 11f, 0), new Vector3(2.6f, 22f, 2.6f), dark);
-                Box(go.transform, new Vector3(0, 18.5f, 0), new Vector3(PlayerHitRadius, 1.4f, PlayerHitRadius), steel);
+                Box(go.transform, new Vector3(0, 18.5f, 0), new Vector3(6.5f, 1.4f, 6.5f), steel);
                 // With a prefab there is no coreMat, so Update skips the flash and no core colour
                 // is shown.
                 t.coreMat = new Material(LgShader.Find("LidarGame/UnlitColor"));
@@ -914,7 +911,7 @@ namespace LidarGame
             var pg = new GameObject("towerPillar");
             pg.transform.SetParent(go.transform, false);
             pg.transform.localPosition = new Vector3(0, 1f, 0);
-            pg.AddComponent<MeshFilter>().sharedMesh = BaseStation.PillarMesh(EBoltLen, 380f);
+            pg.AddComponent<MeshFilter>().sharedMesh = BaseStation.PillarMesh(10f, 380f);
             var pmr = pg.AddComponent<MeshRenderer>();
             pmr.sharedMaterial = _matPillar;
             pmr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -987,7 +984,7 @@ namespace LidarGame
             var pg = new GameObject("bossPillar");
             pg.transform.SetParent(go.transform, false);
             pg.transform.localPosition = new Vector3(0, 2f, 0);
-            pg.AddComponent<MeshFilter>().sharedMesh = BaseStation.PillarMesh(DroneHpPerLevel, 150f);
+            pg.AddComponent<MeshFilter>().sharedMesh = BaseStation.PillarMesh(12f, 150f);
             var pmr = pg.AddComponent<MeshRenderer>();
             pmr.sharedMaterial = _matBossPillar;
             pmr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -1000,7 +997,7 @@ namespace LidarGame
             var go = new GameObject("enemyBurst") { transform = { position = at } };
             var mat = new Material(LgShader.Find("LidarGame/LightPillar"));
             // Each burst gets its own material, passed to EnemyBurst.
-            go.AddComponent<MeshFilter>().sharedMesh = BaseStation.PillarMesh(EBoltLen * scale, 90f * scale);
+            go.AddComponent<MeshFilter>().sharedMesh = BaseStation.PillarMesh(10f * scale, 90f * scale);
             var mr = go.AddComponent<MeshRenderer>();
             mr.sharedMaterial = mat;
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
