@@ -26,7 +26,7 @@ namespace LidarGame
         [Tooltip("Dossier de tuiles en dev : s'il contient des .bin, aucun telechargement.")]
         public string devTilesFolder = @"D:\LidarGame\baked_tiles";
 
-        private const string P = "lg_";
+        private const string PrefPrefix = "lg_";
 
         // ---- decor + plein ecran ----
         private Camera _cam;
@@ -62,7 +62,7 @@ namespace LidarGame
             Cursor.visible = true;
             // Volume is stored as 0..1 under "lg_vol", while the options slider shows it as
             // 0..100.
-            AudioListener.volume = PlayerPrefs.GetFloat($"{P}vol", 0.5f);
+            AudioListener.volume = PlayerPrefs.GetFloat($"{PrefPrefix}vol", 0.5f);
             EnsureEventSystem();
             SetupBackdrop();
             BuildUi();
@@ -253,7 +253,7 @@ namespace LidarGame
 
         void PopulateMaps(MapEntry[] maps)
         {
-            string curMap = PlayerPrefs.GetString($"{P}map", "");
+            string curMap = PlayerPrefs.GetString($"{PrefPrefix}map", "");
             bool installed = TileDownloader.HasDownloaded;
             foreach (var m in maps)                                    // une carte par ligne
             {
@@ -281,7 +281,7 @@ namespace LidarGame
         {
             // Cache reuse needs both downloaded tiles and the same map name; picking another map
             // wipes the tiles before a new download starts.
-            bool cached = TileDownloader.HasDownloaded && PlayerPrefs.GetString($"{P}map", "") == m.mapName;
+            bool cached = TileDownloader.HasDownloaded && PlayerPrefs.GetString($"{PrefPrefix}map", "") == m.mapName;
             // The save is deleted before any branch, so choosing a map always starts a fresh game,
             // even when the download later fails.
             SaveSystem.Delete(); SaveSystem.Enabled = true;
@@ -290,7 +290,7 @@ namespace LidarGame
             _pageMaps.SetActive(false);
             // The map name is stored only in the success callback, so an aborted download never
             // marks the map as installed; on failure the map list is shown again.
-            _dl.Begin(m.TileTxt, () => { PlayerPrefs.SetString($"{P}map", m.mapName); PlayerPrefs.Save(); ShowTutorialAsk(); }, ShowMapSelection);
+            _dl.Begin(m.TileTxt, () => { PlayerPrefs.SetString($"{PrefPrefix}map", m.mapName); PlayerPrefs.Save(); ShowTutorialAsk(); }, ShowMapSelection);
         }
 
         IEnumerator LoadGameRoutine()
@@ -384,7 +384,7 @@ namespace LidarGame
             _fx = _cam.gameObject.GetComponent<CameraPostFx>();
             if (_fx == null) _fx = _cam.gameObject.AddComponent<CameraPostFx>();
             // Reads the same "lg_postfx" key the options toggle writes, defaulting to on.
-            _fx.enabled = PlayerPrefs.GetInt($"{P}postfx", 1) != 0;
+            _fx.enabled = PlayerPrefs.GetInt($"{PrefPrefix}postfx", 1) != 0;
         }
 
         // ------------------------------------------------------------
@@ -665,31 +665,31 @@ namespace LidarGame
 
             // The slider works in percent (0..100) and stores value/100, matching the 0..1 read in
             // Start.
-            _firstOptions = SliderRow(col, "Volume général", 0f, 100f, PlayerPrefs.GetFloat($"{P}vol", 0.5f) * 100f, true,
-                                      x => { AudioListener.volume = x / 100f; PlayerPrefs.SetFloat($"{P}vol", x / 100f); },
+            _firstOptions = SliderRow(col, "Volume général", 0f, 100f, PlayerPrefs.GetFloat($"{PrefPrefix}vol", 0.5f) * 100f, true,
+                                      x => { AudioListener.volume = x / 100f; PlayerPrefs.SetFloat($"{PrefPrefix}vol", x / 100f); },
                                       x => $"{x:0} %").gameObject;
 
             ToggleRow(col, "Plein écran", Screen.fullScreen, b => Screen.fullScreen = b);
             // Without a saved value the current VSync state is the default.
-            ToggleRow(col, "VSync", PlayerPrefs.GetInt($"{P}vsync", QualitySettings.vSyncCount > 0 ? 1 : 0) != 0, b =>
+            ToggleRow(col, "VSync", PlayerPrefs.GetInt($"{PrefPrefix}vsync", QualitySettings.vSyncCount > 0 ? 1 : 0) != 0, b =>
             {
                 QualitySettings.vSyncCount = b ? 1 : 0;
-                PlayerPrefs.SetInt($"{P}vsync", b ? 1 : 0);
+                PlayerPrefs.SetInt($"{PrefPrefix}vsync", b ? 1 : 0);
             });
-            ToggleRow(col, "Effets visuels (bloom, vignette)", PlayerPrefs.GetInt($"{P}postfx", 1) != 0, b =>
+            ToggleRow(col, "Effets visuels (bloom, vignette)", PlayerPrefs.GetInt($"{PrefPrefix}postfx", 1) != 0, b =>
             {
-                PlayerPrefs.SetInt($"{P}postfx", b ? 1 : 0);
+                PlayerPrefs.SetInt($"{PrefPrefix}postfx", b ? 1 : 0);
                 if (_fx != null) _fx.enabled = b;
             });
 
             // The slider shows width in ninths: 16:9 appears as 16, and the stored aspect is x/9.
             SliderRow(col, "Largeur du HUD", 12f, 36f, HudSafeArea.MaxAspect * 9f, true,
                       x => HudSafeArea.MaxAspect = x / 9f, x => $"{x:0}:9");
-            SliderRow(col, "Sensibilité souris", 0.05f, 0.6f, PlayerPrefs.GetFloat($"{P}sensi", 0.18f), false,
-                      x => { PlayerPrefs.SetFloat($"{P}sensi", x); }, x => $"{x:0.00}");
-            SliderRow(col, "Sensibilité manette", 30f, 240f, PlayerPrefs.GetFloat($"{P}padsensi", 90f), true,
-                      x => { PlayerPrefs.SetFloat($"{P}padsensi", x); }, x => $"{x:0}°/s");
-            ToggleRow(col, "Inverser l'axe Y", PlayerPrefs.GetInt($"{P}invy", 0) != 0, b => PlayerPrefs.SetInt($"{P}invy", b ? 1 : 0));
+            SliderRow(col, "Sensibilité souris", 0.05f, 0.6f, PlayerPrefs.GetFloat($"{PrefPrefix}sensi", 0.18f), false,
+                      x => { PlayerPrefs.SetFloat($"{PrefPrefix}sensi", x); }, x => $"{x:0.00}");
+            SliderRow(col, "Sensibilité manette", 30f, 240f, PlayerPrefs.GetFloat($"{PrefPrefix}padsensi", 90f), true,
+                      x => { PlayerPrefs.SetFloat($"{PrefPrefix}padsensi", x); }, x => $"{x:0}°/s");
+            ToggleRow(col, "Inverser l'axe Y", PlayerPrefs.GetInt($"{PrefPrefix}invy", 0) != 0, b => PlayerPrefs.SetInt($"{PrefPrefix}invy", b ? 1 : 0));
 
             // Prefs are flushed to disk only when leaving options (and in OnDestroy); slider
             // changes on their own are not saved right away.

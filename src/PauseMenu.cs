@@ -30,7 +30,7 @@ namespace LidarGame
         private bool _applied;
         private float _born;
         private TMP_FontAsset _font;
-        private const string P = "lg_";
+        private const string PrefPrefix = "lg_";
 
         private static readonly string[] ThemeNames = { "Blanc (intensité)", "Altitude (carto)", "Altitude (viridis)", "Thermique", "Vision nocturne", "Crépuscule (altitude)" };
         private static readonly Color[] LaserColors = {
@@ -161,11 +161,11 @@ namespace LidarGame
         }
 
         // ------------- persistence -------------
-        static bool GetB(string k, bool def) => PlayerPrefs.GetInt(P + k, def ? 1 : 0) != 0;
-        static void SetB(string k, bool v) => PlayerPrefs.SetInt(P + k, v ? 1 : 0);
+        static bool GetB(string k, bool def) => PlayerPrefs.GetInt(PrefPrefix + k, def ? 1 : 0) != 0;
+        static void SetB(string k, bool v) => PlayerPrefs.SetInt(PrefPrefix + k, v ? 1 : 0);
         static Color GetColor(string k, Color def) => new Color(
-            PlayerPrefs.GetFloat(P + k + "_r", def.r), PlayerPrefs.GetFloat(P + k + "_g", def.g), PlayerPrefs.GetFloat(P + k + "_b", def.b));
-        static void SetColor(string k, Color c) { PlayerPrefs.SetFloat(P + k + "_r", c.r); PlayerPrefs.SetFloat(P + k + "_g", c.g); PlayerPrefs.SetFloat(P + k + "_b", c.b); }
+            PlayerPrefs.GetFloat(PrefPrefix + k + "_r", def.r), PlayerPrefs.GetFloat(PrefPrefix + k + "_g", def.g), PlayerPrefs.GetFloat(PrefPrefix + k + "_b", def.b));
+        static void SetColor(string k, Color c) { PlayerPrefs.SetFloat(PrefPrefix + k + "_r", c.r); PlayerPrefs.SetFloat(PrefPrefix + k + "_g", c.g); PlayerPrefs.SetFloat(PrefPrefix + k + "_b", c.b); }
 
         void TryApplySaved()
         {
@@ -180,7 +180,7 @@ namespace LidarGame
             {
                 _pcr.autoQuality = GetB("autoq", _pcr.autoQuality);
                 // These keys are spelled out in full, and they must match the setter keys in
-                // RebuildSettings and P + name for the GetB/SetB ones ("lg_autoq", "lg_stats"…).
+                // RebuildSettings and PrefPrefix + name for the GetB/SetB ones ("lg_autoq", "lg_stats"…).
                 _pcr.targetFPS = PlayerPrefs.GetFloat("lg_tfps", _pcr.targetFPS);
                 _pcr.pointBudget = PlayerPrefs.GetInt("lg_budget", _pcr.pointBudget);
                 _pcr.pointSizePx = PlayerPrefs.GetFloat("lg_ptsize", _pcr.pointSizePx);
@@ -313,7 +313,7 @@ namespace LidarGame
                 ToggleRow("Stats (FPS / tuiles / budget)", _pcr.showStats, b => { _pcr.showStats = b; SetB("stats", b); });
                 ToggleRow("Minimap (N : zoom)", _pcr.showMinimap, b => { _pcr.showMinimap = b; SetB("minimap", b); });
             }
-            if (_map != null) SliderRow("Taille de la minimap", 120f, 512f, _map.sizePx, true, x => { _map.SetSize(x); PlayerPrefs.SetFloat("lg_mapsz", _map.sizePx); }, x => $"{x:0} px");
+            if (_map != null) SliderRow("Taille de la minimap", 120f, 512f, _map.sizePx, true, x => { _map.SetSize(x); PlayerPrefs.SetFloat(MinimapHUD.SizePref, _map.sizePx); }, x => $"{x:0} px");
 
             // Sauvegarde
             Header("PARTIE");
@@ -456,13 +456,13 @@ namespace LidarGame
                 int idx = i;
                 var swGo = NewRect("Swatch" + i, control).gameObject;
                 var fill = swGo.AddComponent<Image>();      // fond de case + cible du Button : couleur neutre
-                var ringGo = NewRect("Ring", swGo.GetComponent<RectTransform>()); Fill(ringGo as RectTransform);
-                (ringGo as RectTransform).offsetMin = new Vector2(2f, 2f); (ringGo as RectTransform).offsetMax = new Vector2(-2f, -2f);
-                var ring = ringGo.gameObject.AddComponent<Image>(); ring.raycastTarget = false;
+                var ringRt = NewRect("Ring", swGo.GetComponent<RectTransform>()); Fill(ringRt);
+                ringRt.offsetMin = new Vector2(2f, 2f); ringRt.offsetMax = new Vector2(-2f, -2f);
+                var ring = ringRt.gameObject.AddComponent<Image>(); ring.raycastTarget = false;
                 rings[i] = ring;
-                var fillGo = NewRect("Fill", ringGo as RectTransform); Fill(fillGo as RectTransform);
-                (fillGo as RectTransform).offsetMin = new Vector2(3f, 3f); (fillGo as RectTransform).offsetMax = new Vector2(-3f, -3f);
-                var fi = fillGo.gameObject.AddComponent<Image>(); fi.color = palette[idx]; fi.raycastTarget = false;
+                var fillRt = NewRect("Fill", ringRt); Fill(fillRt);
+                fillRt.offsetMin = new Vector2(3f, 3f); fillRt.offsetMax = new Vector2(-3f, -3f);
+                var fi = fillRt.gameObject.AddComponent<Image>(); fi.color = palette[idx]; fi.raycastTarget = false;
                 var btn = swGo.AddComponent<Button>(); btn.targetGraphic = fill;
                 var cbc = btn.colors;
                 cbc.normalColor = new Color(1f, 1f, 1f, 0.05f); cbc.highlightedColor = new Color(0.35f, 0.65f, 1f);
