@@ -435,41 +435,41 @@ namespace LidarGame
 
         private static AudioClip MakePingClip()
         {
-            int sr = 22050;
-            var data = new float[sr];
-            for (int i = 0; i < sr; i++)
+            int samples = 22050;
+            var data = new float[samples];
+            for (int i = 0; i < samples; i++)
             {
                 // This is sampled at 44100 Hz over 22050 samples, so the clip lasts 0.5 s. The
-                // first sine term is about 1150 Hz and the second about 1730 Hz.
+                // first sine term is 1150 Hz and the second 1730 Hz.
                 double t = i / 44100.0;
-                double s = Math.Sin(7225.663103256524 * t) * Math.Exp(-t * 10.0) * 0.5
-                         + Math.Sin(10869.910581420685 * t) * Math.Exp(-t * 14.0) * 0.15;
+                double s = Math.Sin(2 * Math.PI * 1150 * t) * Math.Exp(-t * 10.0) * 0.5
+                         + Math.Sin(2 * Math.PI * 1730 * t) * Math.Exp(-t * 14.0) * 0.15;
                 // A 2.5 ms linear fade-in avoids a click at the start.
                 data[i] = (float)(s * Math.Min(t * 400, 1.0));
             }
-            var clip = AudioClip.Create("ping", sr, 1, 44100, false);
+            var clip = AudioClip.Create("ping", samples, 1, 44100, false);
             clip.SetData(data, 0);
             return clip;
         }
 
         private static AudioClip MakeChimeClip()
         {
-            int sr = 57329; // 1.30 s
-            var data = new float[sr];
+            int samples = 57329; // 1.30 s
+            var data = new float[samples];
             double[] freqs = { 523.25, 659.25, 783.99 }; // do-mi-sol
             for (int n = 0; n < freqs.Length; n++)
             {
                 // The notes start 0.13 s apart (5733 samples each) and are summed in place. Peak
                 // amplitude stays below 3 × 0.22.
                 int start = (int)(n * 0.13 * 44100);
-                for (int i = start; i < sr; i++)
+                for (int i = start; i < samples; i++)
                 {
                     double t = (i - start) / 44100.0;
                     double env = Math.Exp(-t * 3.2);
                     data[i] += (float)(Math.Sin(2 * Math.PI * freqs[n] * t) * env * 0.22 * Math.Min(t * 300, 1.0));
                 }
             }
-            var clip = AudioClip.Create("chime", sr, 1, 44100, false);
+            var clip = AudioClip.Create("chime", samples, 1, 44100, false);
             clip.SetData(data, 0);
             return clip;
         }
