@@ -210,8 +210,8 @@ namespace LidarGame
                 if (existing.GetComponent<DroneTrail>() == null) existing.gameObject.AddComponent<DroneTrail>();
                 return;
             }
-            Vector3 feetFallback = _streamer.UnionBounds.center;
-            var tile = _streamer.NearestTo(feetFallback);
+            Vector3 worldCenter = _streamer.UnionBounds.center;
+            var tile = _streamer.NearestTo(worldCenter);
             // The default spawn is 60 m above the top of the tile nearest the world centre.
             Vector3 spawn = new Vector3(tile.bounds.center.x, tile.bounds.max.y + 60f, tile.bounds.center.z);
             var save = SaveSystem.Pending;

@@ -190,7 +190,7 @@ namespace LidarGame
             {
                 // The marker is written only when nothing failed. HasDownloaded relies on it, so a
                 // partial install never passes for complete.
-                File.WriteAllText(Path.Combine(TilesFolder, Marker), string.Format("{0} tuiles — {1:yyyy-MM-dd HH:mm}", _filesTotal, DateTime.Now));
+                File.WriteAllText(MarkerPath, string.Format("{0} tuiles — {1:yyyy-MM-dd HH:mm}", _filesTotal, DateTime.Now));
                 if (_skipped > 0) Log(string.Format("> {0} tuiles déjà présentes (reprise)", _skipped));
                 Log(string.Format("<color=#50ff88>+ TERMINÉ — {0} tuiles, {1} téléchargés</color>", _filesTotal, ScanGame.FmtBytes(_bytesDone)));
                 Log("> lancement du jeu...");

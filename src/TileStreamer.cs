@@ -43,7 +43,7 @@ namespace LidarGame {
         /// of 80k and 120k points with a limit of 100k give 100k.
         /// </summary>
         readonly int _cap;          // points alloués par mesh
-        readonly int _pointCap;     // stride max choisi
+        readonly int _maxPointsPerTile;     // stride max choisi
         int _createdMeshes;
 
         readonly List<StreamedTile> _all = new List<StreamedTile>();
@@ -73,7 +73,7 @@ namespace LidarGame {
 
         public TileStreamer(string folder, Material mat, Transform parent, int maxPointsPerTile)
         {
-            _mat = mat; _parent = parent; _pointCap = maxPointsPerTile;
+            _mat = mat; _parent = parent; _maxPointsPerTile = maxPointsPerTile;
             foreach (string f in Directory.GetFiles(folder, "tile_*.bin"))
             {
                 try
@@ -338,7 +338,7 @@ namespace LidarGame {
                 try
                 {
                     t.state = 2;   // lecture disque + dé-delta + boules
-                    s.count = BinTile.ParseInto(t.path, _pointCap, s.pts, s.scratch, out _);
+                    s.count = BinTile.ParseInto(t.path, _maxPointsPerTile, s.pts, s.scratch, out _);
                     // ingestion gameplay ICI (thread worker), une seule fois par tuile.
                     if (!t.ingested && _reveal != null)
                     {

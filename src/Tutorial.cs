@@ -150,7 +150,7 @@ namespace LidarGame
         /// <summary>
         /// Returns a point lying on the generated terrain at (x, z), used for spawn positions.
         /// </summary>
-        Vector3 Gp(float x, float z) { return new Vector3(x, _reveal.GroundHeight(x, z, 12f), z); }
+        Vector3 GroundPoint(float x, float z) { return new Vector3(x, _reveal.GroundHeight(x, z, 12f), z); }
 
         /// <summary>
         /// Each step's enter lambda captures a baseline. Its done lambda then measures progress
@@ -181,18 +181,18 @@ namespace LidarGame
 
             // Enemies
             Add("Une <b>TOUR</b> ennemie est devant toi (au nord). Détruis-la au laser.",
-                () => _tTower = _em.SpawnTowerAt(Gp(0f, 140f), 1, 10, false),
+                () => _tTower = _em.SpawnTowerAt(GroundPoint(0f, 140f), 1, 10, false),
                 () => _tTower != null && !_tTower.alive);
 
             // The drone spawns 45 units above the ground near the tower's area, so it is already
             // airborne.
             Add("Un <b>DRONE</b> ennemi patrouille. Abats-le — bouge pour esquiver ses tirs.",
-                () => _tDrone = _em.SpawnDroneNear(Gp(30f, 130f) + Vector3.up * 45f, 1),
+                () => _tDrone = _em.SpawnDroneNear(GroundPoint(30f, 130f) + Vector3.up * 45f, 1),
                 () => _tDrone != null && !_tDrone.alive);
             // A second drone is spawned here as the lock target. _tDrone is reassigned, so the
             // next step waits on this drone, not the earlier one.
             Add("<b>VERROUILLE</b> une cible : <b>R</b> / <b>R3</b> (clic du stick droit). Le drone lui fait face.",
-                () => _tDrone = _em.SpawnDroneNear(Gp(-30f, 135f) + Vector3.up * 45f, 1),
+                () => _tDrone = _em.SpawnDroneNear(GroundPoint(-30f, 135f) + Vector3.up * 45f, 1),
                 () => _em.LockTarget != null);
             // This step reuses the drone from the previous step, so it needs no enter action.
             Add("Verrouillé, tes tirs la <b>visent tout seuls</b> : abats ce drone.", null,
@@ -203,8 +203,8 @@ namespace LidarGame
                 () => {
                     // The tower spawns before the boss because the boss stays invulnerable while
                     // its tower stands. Only the boss's death ends the step.
-                    _tTower = _em.SpawnTowerAt(Gp(55f, 175f), 1, 20, false);
-                    _tBoss = _em.SpawnBossAt(Gp(20f, 185f), 1, 20, true);
+                    _tTower = _em.SpawnTowerAt(GroundPoint(55f, 175f), 1, 20, false);
+                    _tBoss = _em.SpawnBossAt(GroundPoint(20f, 185f), 1, 20, true);
                     // Both max and current hp are set so the boss starts at full health on the 220
                     // scale.
                     _tBoss.maxHp = _tBoss.hp = 220f;

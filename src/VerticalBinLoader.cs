@@ -190,9 +190,9 @@ namespace LidarGame
         static void DecodeLevel(byte[] p, int c, int take, VPoint[] dst, int at,
                                 float[] bb, float kx, float ky, float kz, ref uint rng)
         {
-            int o1 = c, o2 = 2 * c, o3 = 3 * c, oxl = 4 * c, oxh = 5 * c, ic = 6 * c;
+            int o1 = c, o2 = 2 * c, o3 = 3 * c, ohl = 4 * c, ohh = 5 * c, ic = 6 * c;
             uint code = 0;
-            int xacc = 0;
+            int hacc = 0;
             byte I = 0;
             if (take == c)
             {
@@ -202,11 +202,11 @@ namespace LidarGame
                     // not kept.
                     code += (uint)p[i] | ((uint)p[o1 + i] << 8) | ((uint)p[o2 + i] << 16) | ((uint)p[o3 + i] << 24);
                     // Height accumulates modulo 65536, matching the 16-bit delta.
-                    xacc = (xacc + (p[oxl + i] | (p[oxh + i] << 8))) & 0xFFFF;
+                    hacc = (hacc + (p[ohl + i] | (p[ohh + i] << 8))) & 0xFFFF;
                     I += p[ic + i];
                     uint u = Compact1By1(code), w = Compact1By1(code >> 1);
                     dst[at + i] = new VPoint {
-                        x = bb[0] + u * kx, y = bb[2] + xacc * kz, z = bb[1] + w * ky,
+                        x = bb[0] + u * kx, y = bb[2] + hacc * kz, z = bb[1] + w * ky,
                         c = new Color32(I, I, I, 255)
                     };
                 }
@@ -217,12 +217,12 @@ namespace LidarGame
             for (int i = 0; i < c && todo > 0; i++)
             {
                 code += (uint)p[i] | ((uint)p[o1 + i] << 8) | ((uint)p[o2 + i] << 16) | ((uint)p[o3 + i] << 24);
-                xacc = (xacc + (p[oxl + i] | (p[oxh + i] << 8))) & 0xFFFF;
+                hacc = (hacc + (p[ohl + i] | (p[ohh + i] << 8))) & 0xFFFF;
                 I += p[ic + i];
                 if (Next(ref rng) % (uint)(c - i) >= (uint)todo) continue;
                 uint u = Compact1By1(code), w = Compact1By1(code >> 1);
                 dst[outIdx++] = new VPoint {
-                    x = bb[0] + u * kx, y = bb[2] + xacc * kz, z = bb[1] + w * ky,
+                    x = bb[0] + u * kx, y = bb[2] + hacc * kz, z = bb[1] + w * ky,
                     c = new Color32(I, I, I, 255)
                 };
                 todo--;
@@ -235,12 +235,7 @@ namespace LidarGame
             for (int i = len - 1; i > 0; i--)
             {
                 int j = (int)(Next(ref rng) % (uint)(i + 1));
-                // Values are copied out first because u and w alias the same slot when i equals j.
-                ref VPoint u = ref dst[at + i];
-                ref VPoint w = ref dst[at + j];
-                VPoint tu = dst[at + j], tw = dst[at + i];
-                u = tu;
-                w = tw;
+                (dst[at + i], dst[at + j]) = (dst[at + j], dst[at + i]);
             }
         }
 
