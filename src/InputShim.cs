@@ -10,40 +10,40 @@ namespace LidarGame
     /// Gamepad.current et Touchscreen.current.
     public static class InputShim
     {
-        private static bool K(Key k) { var kb = Keyboard.current; return kb != null && kb[k].isPressed; }
+        private static bool Held(Key k) { var kb = Keyboard.current; return kb != null && kb[k].isPressed; }
 
         /// Manette courante, null si aucune n'est connectee.
         private static Gamepad GP => Gamepad.current;
 
         /// D/A + stick gauche horizontal
-        public static float MoveX => (K(Key.D) ? 1f : 0f) - (K(Key.A) ? 1f : 0f)
+        public static float MoveX => (Held(Key.D) ? 1f : 0f) - (Held(Key.A) ? 1f : 0f)
                                    + (GP != null ? GP.leftStick.ReadValue().x : 0f);
 
         /// W ou Z / S + stick gauche vertical
-        public static float MoveY => ((K(Key.W) || K(Key.Z) ? 1f : 0f) - (K(Key.S) ? 1f : 0f))
+        public static float MoveY => ((Held(Key.W) || Held(Key.Z) ? 1f : 0f) - (Held(Key.S) ? 1f : 0f))
                                    + (GP != null ? GP.leftStick.ReadValue().y : 0f);
 
         /// Espace = haut | Ctrl = bas ; manette : bouton d'epaule droit / gauche
-        public static float UpDown => ((K(Key.Space) ? 1f : 0f) - (K(Key.LeftCtrl) ? 1f : 0f))
+        public static float UpDown => ((Held(Key.Space) ? 1f : 0f) - (Held(Key.LeftCtrl) ? 1f : 0f))
                                     + (GP != null ? ((GP.rightShoulder.isPressed ? 1f : 0f)
                                                      - (GP.leftShoulder.isPressed ? 1f : 0f)) : 0f);
 
         /// Clavier : pitch fleches haut/bas, roll fleches droite/gauche
-        public static float Pitch => (K(Key.UpArrow) ? 1f : 0f) - (K(Key.DownArrow) ? 1f : 0f);
-        public static float Roll => (K(Key.RightArrow) ? 1f : 0f) - (K(Key.LeftArrow) ? 1f : 0f);
+        public static float Pitch => (Held(Key.UpArrow) ? 1f : 0f) - (Held(Key.DownArrow) ? 1f : 0f);
+        public static float Roll => (Held(Key.RightArrow) ? 1f : 0f) - (Held(Key.LeftArrow) ? 1f : 0f);
 
         /// E/Q + stick droit horizontal
-        public static float YawAE => ((K(Key.E) ? 1f : 0f) - (K(Key.Q) ? 1f : 0f))
+        public static float YawAE => ((Held(Key.E) ? 1f : 0f) - (Held(Key.Q) ? 1f : 0f))
                                     + (GP != null ? GP.rightStick.ReadValue().x : 0f);
 
-        public static bool Boost => K(Key.LeftShift) || K(Key.RightShift)
+        public static bool Boost => Held(Key.LeftShift) || Held(Key.RightShift)
                                     || (GP != null && GP.leftTrigger.ReadValue() > 0.25f);
         /// <summary>
         /// LeftCtrl is also UpDown's down key, so holding it both descends and sets Slow.
         /// </summary>
-        public static bool Slow => K(Key.LeftCtrl);
+        public static bool Slow => Held(Key.LeftCtrl);
 
-        public static bool SpaceHeld => K(Key.Space);
+        public static bool SpaceHeld => Held(Key.Space);
 
         public static bool GamepadConnected => GP != null;
 
@@ -83,7 +83,7 @@ namespace LidarGame
         public static Vector2 LookStick => GP != null ? GP.rightStick.ReadValue() : Vector2.zero;
 
         /// F, clic gauche ou gachette droite maintenus
-        public static bool FireHeld => K(Key.F) || (Mouse.current != null && Mouse.current.leftButton.isPressed)
+        public static bool FireHeld => Held(Key.F) || (Mouse.current != null && Mouse.current.leftButton.isPressed)
                                        || (GP != null && GP.rightTrigger.ReadValue() > 0.25f);
         public static bool PausePressed
         {

@@ -89,7 +89,7 @@ namespace LidarGame
             float sy = Mathf.Clamp(InputShim.YawAE + R.x, -1f, 1f);
             // Climb sums three inputs and is clamped to -1..1 together, so holding several never
             // exceeds full speed.
-            float tilt = Mathf.Clamp(InputShim.UpDown + InputShim.Pitch + R.y, -1f, 1f);
+            float climb = Mathf.Clamp(InputShim.UpDown + InputShim.Pitch + R.y, -1f, 1f);
 
             Boosting = InputShim.Boost || _touchBoost;
             // Boost triples speed: 55 becomes 165 units/s with the defaults.
@@ -118,7 +118,7 @@ namespace LidarGame
             // while partial stick still gives partial speed.
             if (wish.sqrMagnitude > 1f) wish.Normalize();
             // Climb speed is 70% of horizontal speed at full tilt.
-            Vector3 target3 = wish * v + Vector3.up * (tilt * v * 0.7f);
+            Vector3 target3 = wish * v + Vector3.up * (climb * v * 0.7f);
             // Frame-rate independent smoothing with a rate of 4/s: about 63% of the gap closes in
             // 0.25 s.
             _vel = Vector3.Lerp(_vel, target3, 1f - Mathf.Exp(-dt * 4f));
